@@ -1,0 +1,566 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Collections.Concurrent;
+using System.Drawing;
+using System.IO.Compression;
+using System.Net.Http;
+using Microsoft.Win32;
+using Toast = Microsoft.Toolkit.Uwp.Notifications.ToastContentBuilder;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Net.Smtp;
+using MailKit.Security;
+using MailKit.Search;
+using MimeKit;
+using MimeKit.Utils;
+
+namespace TalkMail;
+
+public partial class MainForm : Form
+{
+    private sealed partial class gu
+    {
+        internal async Task<List<UniqueId>> FindUnmatchedAsync(ImapClient imap)
+        {
+            IMailFolder f = await imap.GetFolderAsync(fullName);
+            // Unwatched and junk folders always yield an empty list.
+            if (!MainForm.Watched(f) || f.Attributes.HasFlag(FolderAttributes.Junk))
+            {
+                return new List<UniqueId>();
+            }
+            // Read-only is enough, since this only searches and fetches summaries.
+            await f.OpenAsync(FolderAccess.ReadOnly);
+            // Counts days back from local midnight today, not from now.
+            IList<UniqueId> found = await f.SearchAsync(SearchQuery.DeliveredAfter(DateTime.Today.AddDays(-bey.days)));
+            // Returns early so that no fetch is issued for an empty set.
+            if (found.Count == 0)
+            {
+                return new List<UniqueId>();
+            }
+            IList<IMessageSummary> summaries = await f.FetchAsync(found, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.Size);
+            // With no rules, All is true, so every message that does not mention the name is
+            // returned.
+            bfa ??= (IMessageSummary s) =>
+                !MentionsName(s.Envelope) && rules.All((MailRule r) => r.MatchesEnvelope(s.Envelope, s.Size, accountId) == false);
+            return summaries.Where(bfa).Select((IMessageSummary s) => s.UniqueId).ToList();
+        }
+
+        internal bool MentionsName(Envelope e)
+        {
+            // A name under 3 characters never counts as mentioned, and neither does a null
+            // envelope. Such messages fall through to the rule check.
+            if (shortName.Length >= 3 && e is not null)
+            {
+                // The subject is tried first; a null subject is treated as empty. The From
+                // mailboxes are tried only if the subject does not match.
+                if (!(e.Subject ?? "").Contains(shortName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return Enumerable.Any<MailboxAddress>(e.From.Mailboxes, bez ??= AddressMentionsName);
+                }
+                return true;
+            }
+            return false;
+        }
+
+        internal bool AddressMentionsName(MailboxAddress m)
+        {
+            // Matches against the display name and address together, so a name found in either
+            // part counts.
+            return (m.Name + " " + m.Address).Contains(shortName, StringComparison.OrdinalIgnoreCase);
+        }
+
+        internal async Task MoveBackToInboxAsync()
+        {
+            MailConnection connection = conn;
+            bfb ??= async (ImapClient imap) =>
+            {
+                IMailFolder f = await imap.GetFolderAsync(fullName);
+                // Moving needs write access, unlike the read-only search.
+                await f.OpenAsync(FolderAccess.ReadWrite);
+                await f.MoveToAsync((IList<UniqueId>)bad, imap.Inbox);
+            };
+            await connection.RunAsync(bfb);
+        }
+    }
+
+    private sealed class MessageMenuBuilder
+    {
+        public MainForm form;
+
+        public ContextMenuStrip m;
+
+        /// <summary>
+        /// ShortcutKeyDisplayString only shows the keys beside the text; it does not bind them.
+        /// </summary>
+        public void AddItem(string text, string keys, Func<Task> action)
+        {
+            MessageMenuHandler handler = new MessageMenuHandler();
+            handler.builder = this;
+            handler.action = action;
+            ToolStripMenuItem toolStripMenuItem = new ToolStripMenuItem(text)
+            {
+                ShortcutKeyDisplayString = keys
+            };
+            toolStripMenuItem.Click += handler.OnClick;
+            m.Items.Add(toolStripMenuItem);
+        }
+
+        internal Task Reply()
+        {
+            return form.ReplyAsync("reply");
+        }
+
+        internal Task ReplyAll()
+        {
+            return form.ReplyAsync("replyall");
+        }
+
+        internal Task Forward()
+        {
+            return form.ReplyAsync("forward");
+        }
+
+        internal Task ForwardAsAttachment()
+        {
+            return form.ReplyAsync("forwardattach");
+        }
+
+        internal Task SetMark()
+        {
+            return form.MarkAsync(on: true);
+        }
+
+        internal Task ClearMark()
+        {
+            return form.MarkAsync(on: false);
+        }
+
+        internal Task MoveToFolder()
+        {
+            return form.MoveOrCopyToFolderAsync(copy: false);
+        }
+
+        internal Task CopyToFolder()
+        {
+            return form.MoveOrCopyToFolderAsync(copy: true);
+        }
+
+        internal Task AddSender()
+        {
+            form.AddSenderToContacts();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class MessageMenuHandler
+    {
+        public Func<Task> action;
+
+        public MainForm.MessageMenuBuilder builder;
+
+        /// <summary>
+        /// Click handlers must return void, so the action is awaited here through RunCore.
+        /// </summary>
+        internal async void OnClick(object a, EventArgs b)
+        {
+            await builder.form.RunCore(action);
+        }
+    }
+
+    private sealed class FolderMenuBuilder
+    {
+        public MainForm form;
+
+        public ContextMenuStrip m;
+
+        public void AddItem(string text, string keys, Func<Task> action)
+        {
+            MainForm.FolderMenuHandler handler = new MainForm.FolderMenuHandler();
+            handler.builder = this;
+            handler.action = action;
+            ToolStripMenuItem toolStripMenuItem = new ToolStripMenuItem(text)
+            {
+                ShortcutKeyDisplayString = keys
+            };
+            toolStripMenuItem.Click += handler.OnClick;
+            m.Items.Add(toolStripMenuItem);
+        }
+
+        internal Task FocusList()
+        {
+            Control control = form._list;
+            control.Focus();
+            return Task.CompletedTask;
+        }
+
+        internal async Task CreateFolder()
+        {
+            await form.NewFolderAsync(form);
+        }
+
+        internal Task MoveFolder()
+        {
+            return form.MoveOrCopyFolderAsync(copy: false);
+        }
+
+        internal Task CopyFolder()
+        {
+            return form.MoveOrCopyFolderAsync(copy: true);
+        }
+
+        internal Task Compact()
+        {
+            return form.CompactAsync(record: false);
+        }
+    }
+
+    private sealed class FolderMenuHandler
+    {
+        public Func<Task> action;
+
+        public MainForm.FolderMenuBuilder builder;
+
+        internal async void OnClick(object a, EventArgs b)
+        {
+            await builder.form.RunCore(action);
+        }
+    }
+
+    private sealed class AttendeeFilter
+    {
+        public Appointment a;
+
+        internal bool IsNew(Attendee p)
+        {
+            return !Enumerable.Any<Attendee>(a.Attendees, (Attendee x) => {
+                // Emails compare case-insensitively, so an address differing only in case is not
+                // new.
+                return x.Email.Equals(p.Email, StringComparison.OrdinalIgnoreCase);
+            });
+        }
+    }
+
+    private sealed class MessageFetch
+    {
+        public FolderTag t;
+
+        public Row row;
+
+        internal async Task<MimeMessage> FetchAsync(ImapClient imap)
+        {
+            await MainForm.OpenFolder(t.Folder);
+            return await t.Folder.GetMessageAsync(row.Uid);
+        }
+    }
+
+    private sealed class TypedPrefix
+    {
+        public string typed;
+
+        internal bool MatchesFirst(char ch)
+        {
+            // Only the first typed character is compared, and typed must not be empty.
+            return char.ToLowerInvariant(ch) == char.ToLowerInvariant(typed[0]);
+        }
+    }
+
+    private sealed class FlagChange
+    {
+        public FolderTag t;
+
+        public bool on;
+
+        public List<UniqueId> uids;
+
+        public MessageFlags flag;
+
+        internal async Task ApplyAsync(ImapClient imap)
+        {
+            await MainForm.OpenFolder(t.Folder);
+            if (on)
+            {
+                // The trailing true asks the server not to echo the changed flags back.
+                await IMailFolderExtensions.AddFlagsAsync(t.Folder, (IList<UniqueId>)uids, flag, true);
+            }
+            else
+            {
+                await IMailFolderExtensions.RemoveFlagsAsync(t.Folder, (IList<UniqueId>)uids, flag, true);
+            }
+        }
+    }
+
+    private sealed class FolderPicker
+    {
+        public FolderTag t;
+
+        public string last;
+
+        public MainForm form;
+
+        public List<(FolderTag Folder, string Code)> all;
+
+        public string chosen;
+
+        public Func<(FolderTag Folder, string Code), bool> notSelf;
+
+        internal bool IsOther((FolderTag Folder, string Code) f)
+        {
+            return f.Folder != t;
+        }
+
+        internal bool IsLast((FolderTag Folder, string Code) f)
+        {
+            return MainForm.FolderCode(f.Folder) == last;
+        }
+
+        /// <summary>
+        /// Returns null when folder creation is cancelled. The list is rebuilt so it includes the
+        /// new folder while still leaving out the current one.
+        /// </summary>
+        internal async Task<string> CreateAndPickAsync(IWin32Window owner)
+        {
+            CreatedFolder created = new CreatedFolder();
+            created.made = await form.NewFolderAsync(owner);
+            if (created.made == null)
+            {
+                return null;
+            }
+            all = form.AllFolders().Where(notSelf ??= ((FolderTag Folder, string Code) f) => f.Folder != t).ToList();
+            // If the new folder is not in the rebuilt list, the default tuple is returned and its
+            // Code is null.
+            return all.FirstOrDefault(created.IsMade).Code;
+        }
+
+        internal bool IsOtherFolder((FolderTag Folder, string Code) f)
+        {
+            return f.Folder != t;
+        }
+
+        internal bool IsChosen((FolderTag Folder, string Code) f)
+        {
+            return f.Code == chosen;
+        }
+    }
+
+    private sealed class CreatedFolder
+    {
+        public FolderTag made;
+
+        internal bool IsMade((FolderTag Folder, string Code) f)
+        {
+            // The cast forces a reference comparison. The match works only if AllFolders yields
+            // the same FolderTag instance NewFolderAsync returned.
+            return (object)f.Folder == made;
+        }
+    }
+
+    private sealed class SenderMatch
+    {
+        public MailboxAddress from;
+
+        public Func<MailboxAddress, bool> sameAddress;
+
+        internal bool FromSender(ListViewItem i)
+        {
+            // Rows with no envelope never match.
+            Envelope e = ((Row)i.Tag).Summary.Envelope;
+            if (e is null)
+            {
+                return false;
+            }
+            return Enumerable.Any<MailboxAddress>(e.From.Mailboxes, sameAddress ??= IsSameAddress);
+        }
+
+        internal bool IsSameAddress(MailboxAddress a)
+        {
+            // Only the address is compared, case-insensitively; display names are ignored.
+            return a.Address.Equals(from.Address, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+
+    private sealed class TrayContext
+    {
+        public ContextMenuStrip menu;
+
+        public MainForm form;
+
+        public EventWaitHandle signal;
+
+        public Func<Task> checkMail;
+
+        internal void AddItem(string text, Action a)
+        {
+            ToolStripMenuItem toolStripMenuItem = new ToolStripMenuItem(text);
+            toolStripMenuItem.Click += delegate
+            {
+                a();
+            };
+            menu.Items.Add(toolStripMenuItem);
+        }
+
+        internal void CheckNow()
+        {
+            form.ShowFromTray();
+            form.Run((Func<Task>)CheckMailNowAsync);
+        }
+
+        internal Task CheckMailNowAsync()
+        {
+            return form.CheckMailAsync(what: true, next: true, silent: true);
+        }
+
+        internal void NewMessage()
+        {
+            form.ShowFromTray();
+            form.Compose();
+        }
+
+        internal void OpenCalendar()
+        {
+            form.ShowCalendar();
+        }
+
+        internal void OnTrayMouseClick(object a, MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left)
+            {
+                form.ShowFromTray();
+            }
+        }
+
+        internal void OnBalloonClick(object a, EventArgs b)
+        {
+            form.ShowFromTray();
+        }
+
+        internal void OnResize(object a, EventArgs b)
+        {
+            // The _hiddenToTray check keeps an already hidden window from being hidden again.
+            if (form.WindowState == FormWindowState.Minimized && form._settings.MinimizeToTray && !form._hiddenToTray)
+            {
+                form.HideToTray(quiet: true);
+            }
+        }
+
+        internal void OnReminderTick(object a, EventArgs b)
+        {
+            form.CheckReminders();
+        }
+
+        /// <summary>
+        /// This blocks on the signal, so it must run off the UI thread. Each signal brings the
+        /// window back through BeginInvoke.
+        /// </summary>
+        internal void WatchSignal()
+        {
+            while (true)
+            {
+                try
+                {
+                    signal.WaitOne();
+                }
+                catch (Exception)
+                {
+                    // A failed wait, a disposed form or a failed BeginInvoke ends the loop for
+                    // good.
+                    break;
+                }
+                if (!form.IsDisposed)
+                {
+                    try
+                    {
+                        form.BeginInvoke(new Action(form.ShowFromTray));
+                    }
+                    catch (Exception)
+                    {
+                        break;
+                    }
+                    continue;
+                }
+                break;
+            }
+        }
+
+        internal void HideWindow()
+        {
+            form.HideToTray();
+        }
+    }
+
+    /// <summary>
+    /// A sent folder never triggers a receipt. Under Never, a row whose headers were not fetched
+    /// stops here without being recorded; one with headers is recorded as handled below before the
+    /// Never check returns.
+    /// </summary>
+    private async Task CheckReadReceiptAsync(FolderTag t, Row row)
+    {
+        if (IsSentFolder(t) || (_settings.ReceiptResponse == ReceiptMode.Never && row.Summary.Headers is null))
+        {
+            return;
+        }
+        string requestedBy = row.Summary.Headers?[HeaderId.DispositionNotificationTo];
+        // The summary may lack the header even when the message asks for a receipt, so a fully
+        // downloaded copy in the cache is checked too.
+        if (requestedBy == null && _fullCache.TryGetValue(CacheKey(t, row), out MimeMessage cached))
+        {
+            requestedBy = cached.Headers[HeaderId.DispositionNotificationTo];
+        }
+        if (string.IsNullOrWhiteSpace(requestedBy))
+        {
+            return;
+        }
+        // Uses the Message-Id when the envelope has one, so the same message seen in another
+        // folder counts as handled. Otherwise it falls back to the per-folder cache key.
+        string handledKey = row.Summary.Envelope?.MessageId ?? CacheKey(t, row);
+        if (_settings.ReceiptsHandled.Contains(handledKey))
+        {
+            return;
+        }
+        // The key is recorded and saved before asking or sending. A declined prompt, a missing
+        // account, an unparseable address or a failed send is therefore never offered again for
+        // this message.
+        _settings.ReceiptsHandled.Add(handledKey);
+        // Once the list passes 2000 entries, the oldest 500 are dropped, leaving 1501. A dropped
+        // message can prompt again if it is opened later.
+        if (_settings.ReceiptsHandled.Count > 2000)
+        {
+            _settings.ReceiptsHandled.RemoveRange(0, 500);
+        }
+        _settings.Save();
+        if (_settings.ReceiptResponse == ReceiptMode.Never)
+        {
+            return;
+        }
+        if (_settings.ReceiptResponse == ReceiptMode.Ask && MessageBox.Show(this, "The sender of this message has requested a read receipt. Do you want to send a receipt?", "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+        {
+            return;
+        }
+        // Uses the folder's own account first, then the default sending account. With neither,
+        // nothing is sent.
+        MailConnection mailConnection = t.Conn ?? DefaultSendingAccount();
+        if (mailConnection == null || !InternetAddressList.TryParse(requestedBy, out InternetAddressList recipients))
+        {
+            return;
+        }
+        Envelope envelope = row.Summary.Envelope;
+        MimeMessage receipt = new MimeMessage();
+        receipt.From.Add(new MailboxAddress(mailConnection.Account.DisplayName, mailConnection.Account.Email));
+        receipt.To.AddRange(recipients);
+        // A null subject gives just "Read: ".
+        receipt.Subject = "Read: " + envelope?.Subject;
+        receipt.Body = new TextPart("plain")
+        {
+            Text = $"Your message\r\n\r\n  To: {mailConnection.Account.DisplayName}\r\n  Subject: {envelope?.Subject}\r\n  Sent: {envelope?.Date?.LocalDateTime:f}\r\n\r\nwas read on {DateTime.Now:f}.\r\n"
+        };
+        try
+        {
+            await mailConnection.SendAsync(receipt);
+            ScreenReader.Speak(this, "Read receipt sent.", true);
+        }
+        catch (Exception exception)
+        {
+            Log.Error(exception, "CheckReadReceiptAsync");
+            SetStatus("The read receipt wasn't sent: " + Friendly(exception));
+        }
+    }
+}

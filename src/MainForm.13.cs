@@ -1,0 +1,359 @@
+using Microsoft.Win32;
+using NAudio.Wave;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Net.Pop3;
+using MailKit.Net.Smtp;
+using MailKit.Search;
+using MimeKit;
+using System.Text.Json;
+using Microsoft.Toolkit.Uwp.Notifications;
+
+namespace TalkMail;
+
+public partial class MainForm : Form
+{
+    private async Task LoadFolderAsync(FolderTag t, SearchQuery find = null, Func<MimeMessage, bool> findLocal = null, string findDescription = null)
+    {
+        // Starting a new folder load cancels any earlier folder load and message preview, so they
+        // stop touching the list.
+        _folderCancel?.Cancel();
+        _previewCancel?.Cancel();
+        CancellationTokenSource folderCancel = (_folderCancel = new CancellationTokenSource());
+        CancellationToken token = folderCancel.Token;
+        FolderTag previous = _current;
+        _current = t;
+        _findDescription = findDescription;
+        _list.Items.Clear();
+        _hiddenItems.Clear();
+        ClearReader("No message selected.");
+        RetitleColumns();
+        string name = FolderName(t);
+        Text = (name + $" - {(t.IsLocal ? "Local Folders" : t.Conn.Account.Name)} - TalkMail");
+        SetStatus("Opening " + name + "...");
+        // Purging only happens when leaving a server folder for a different folder.
+        if (_settings.PurgeOnLeave && previous != null && !previous.IsLocal && previous != t)
+        {
+            PurgeAsync(previous, true);
+        }
+
+        if (t.IsLocal)
+        {
+            List<Row> result;
+            try
+            {
+                result = await Task.Run(() => LoadFolder(t.Folder, findLocal, t, token), token);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+
+            // The user may have opened another folder during the await. Results are dropped unless
+            // this call's token is live and the folder is still current.
+            if (token.IsCancellationRequested || _current != t)
+            {
+                return;
+            }
+
+            _list.BeginUpdate();
+            AddItems(result.Select(MakeItem));
+            SortList();
+            _list.EndUpdate();
+            SelectFirst();
+            ShowFolderStatus(t, result.Count, false);
+            if (findDescription != null)
+            {
+                ScreenReader.Speak(this, Plural(result.Count, "message") + " found.", true);
+            }
+
+            return;
+        }
+
+        try
+        {
+            if (find != null)
+            {
+                IList<IMessageSummary> found = await t.Conn.RunAsync(async (ImapClient imap) =>
+                {
+                    await OpenFolder(t.Folder, token);
+                    IList<UniqueId> uids = await t.Folder.SearchAsync(find, token);
+                    return await t.Folder.FetchAsync(uids, SummaryItems, token);
+                }, token);
+                if (token.IsCancellationRequested || _current != t)
+                {
+                    return;
+                }
+
+                AppendRows(found);
+                SelectFirst();
+                ShowFolderStatus(t, found.Count, false);
+                ScreenReader.Speak(this, Plural(found.Count, "message") + " found.", true);
+                return;
+            }
+
+            (int total, IList<IMessageSummary> first) = await t.Conn.RunAsync((ImapClient imap) => FetchWindowAsync(t.Folder, t.IsSearch ? null : SummaryItems, token), token);
+            if (token.IsCancellationRequested || _current != t)
+            {
+                return;
+            }
+
+            // The first batch is the newest messages, taken from the end of the folder. For
+            // example, with total 500, FirstBatch 50 and MessagesPerFolder 200, next is 450 and
+            // floor is 300, so later batches fill indexes 449 down to 300. With total 0 or fewer
+            // than FirstBatch, next is 0 and no later batches load.
+            int next = Math.Max(0, total - FirstBatch);
+            AppendRows(first);
+            SelectFirst();
+            ShowFolderStatus(t, total, next > 0);
+            int floor = Math.Max(0, total - _settings.MessagesPerFolder);
+            while (next > floor)
+            {
+                // Clamping to floor keeps the last batch within the MessagesPerFolder limit. The
+                // fetch range is zero-based and inclusive, so it ends at next - 1.
+                int from = Math.Max(floor, next - LaterBatch);
+                int to = next - 1;
+                IList<IMessageSummary> more = await t.Conn.RunAsync(async (ImapClient imap) =>
+                {
+                    await OpenFolder(t.Folder, token);
+                    return await t.Folder.FetchAsync(from, to, SummaryItems, token);
+                }, token);
+                if (token.IsCancellationRequested || _current != t)
+                {
+                    return;
+                }
+
+                AppendRows(more);
+                next = from;
+            }
+
+            ShowFolderStatus(t, total, false);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            if (_current == t)
+            {
+                Log.Error(ex, "LoadFolderAsync");
+                SetStatus("Couldn't open " + name + ": " + Friendly(ex));
+                ShowError(ex, t.Conn);
+            }
+        }
+    }
+
+    private async Task PrefetchAroundAsync(FolderTag t, int index)
+    {
+        if (t.IsLocal)
+        {
+            return;
+        }
+
+        _prefetchCancel?.Cancel();
+        CancellationTokenSource prefetchCancel = (_prefetchCancel = new CancellationTokenSource());
+        CancellationToken token = prefetchCancel.Token;
+        // Prefetch order is the next two messages, then the previous one, then the third one
+        // ahead. Indexes outside the list are skipped.
+        int[] order = new int[5] { index, index + 1, index + 2, index - 1, index + 3 };
+        foreach (int i in order)
+        {
+            if (token.IsCancellationRequested || _current != t || i < 0 || i >= _list.Items.Count)
+            {
+                continue;
+            }
+
+            Row row = (Row)_list.Items[i].Tag;
+            string key = CacheKey(t, row);
+            if (_textCache.ContainsKey(key))
+            {
+                continue;
+            }
+
+            try
+            {
+                (MessageView view, MimeMessage message) = await FetchRowAsync(t, row, token);
+                Remember(key, view, message);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, "PrefetchAroundAsync");
+                return;
+            }
+        }
+    }
+
+    private async Task SaveAppointmentAsync(Appointment a, Appointment before, IWin32Window owner)
+    {
+        // Meetings the user doesn't organise, or that have no attendees, are only saved locally
+        // and send no mail.
+        if (!a.IAmOrganizer || a.Attendees.Count == 0)
+        {
+            Calendar.Save(a);
+            ScreenReader.Speak(this, "Saved.", true);
+            return;
+        }
+
+        bool changed = before == null
+            || before.Title != a.Title
+            || before.Location != a.Location
+            || before.Start != a.Start
+            || before.End != a.End
+            || before.AllDay != a.AllDay
+            || before.Repeat != a.Repeat
+            || before.RepeatUntil != a.RepeatUntil
+            || before.Notes != a.Notes
+            || !SamePeople(before.Attendees, a.Attendees);
+
+        // The sequence number rises only when an existing meeting actually changed. A new meeting
+        // keeps its own sequence.
+        if (before != null && changed)
+        {
+            a.Sequence = before.Sequence + 1;
+        }
+
+        // The meeting is saved before any mail goes out, so a failed send still leaves it in the
+        // calendar.
+        Calendar.Save(a);
+        if (!changed)
+        {
+            ScreenReader.Speak(this, "Saved.", true);
+            return;
+        }
+
+        MailConnection conn = ConnectionFor(a.AccountId);
+        if (conn == null)
+        {
+            MessageBox.Show(owner, "The meeting is saved, but no invitations went out: there's no email account to send them from.", "TalkMail");
+            return;
+        }
+
+        // Attendees are matched by email, ignoring case. A new meeting has no removed attendees,
+        // so the list is empty.
+        List<Attendee> removed = before?.Attendees.Where((Attendee old) => !a.Attendees.Any((Attendee now) => string.Equals(now.Email, old.Email, StringComparison.OrdinalIgnoreCase))).ToList() ?? new List<Attendee>();
+        bool sent = await SendCalendarMailAsync(conn, Calendar.BuildRequest(a, conn.Account, "REQUEST"), owner);
+        if (removed.Count > 0)
+        {
+            // Removed attendees get a cancellation. Its result doesn't change what is spoken.
+            await SendCalendarMailAsync(conn, Calendar.BuildRequest(a, conn.Account, "CANCEL", removed), owner);
+        }
+
+        if (sent)
+        {
+            string text = ((before != null) ? "The update was sent to everyone invited." : $"Meeting request sent to {a.Attendees.Count} {((a.Attendees.Count == 1) ? "person" : "people")} and added to your calendar.");
+            ScreenReader.Speak(this, text, true);
+        }
+    }
+
+    private static async Task SetFlagsAsync(FolderTag t, List<ListViewItem> items, MessageFlags flag, bool on)
+    {
+        List<Row> list = items.Select((ListViewItem i) => (Row)i.Tag).ToList();
+        if (t.IsLocal)
+        {
+            foreach (Row current in list)
+            {
+                // The new local flags are built from the row's current flags, adding or clearing
+                // only the given flag.
+                MessageFlags flags = current.Flags;
+                flags = on ? (flags | flag) : (flags & ~flag);
+                LocalStore.SetFlags(t.Local, current.File, flags);
+            }
+
+            return;
+        }
+
+        List<UniqueId> uids = list.Select((Row r) => r.Uid).ToList();
+        await t.Conn.RunAsync(async delegate (ImapClient imap)
+        {
+            await OpenFolder(t.Folder);
+            if (on)
+            {
+                // silent: true asks the server not to send back the updated flags.
+                await t.Folder.AddFlagsAsync(uids, flag, silent: true);
+            }
+            else
+            {
+                await t.Folder.RemoveFlagsAsync(uids, flag, silent: true);
+            }
+        });
+    }
+
+    private async Task<bool> ShowRowAsync(FolderTag t, Row row, bool markRead)
+    {
+        // The same message is already shown with no encoding override, so it isn't fetched again.
+        if (row.Uid == _shownUid && _readerHasMessage && _encoding == null)
+        {
+            if (markRead)
+            {
+                MarkRead(row.Uid);
+            }
+
+            return true;
+        }
+
+        _prefetchCancel?.Cancel();
+        string key = CacheKey(t, row);
+        // An encoding override needs the full message in _fullCache so it can be decoded again.
+        if (!_textCache.TryGetValue(key, out MessageView view) || (_encoding != null && !_fullCache.ContainsKey(key)))
+        {
+            _previewCancel?.Cancel();
+            CancellationTokenSource previewCancel = (_previewCancel = new CancellationTokenSource());
+            CancellationToken token = previewCancel.Token;
+            try
+            {
+                if (_encoding != null && !t.IsLocal)
+                {
+                    MimeMessage message = await t.Conn.RunAsync(async (ImapClient imap) =>
+                    {
+                        await OpenFolder(t.Folder, token);
+                        return await t.Folder.GetMessageAsync(row.Uid, token);
+                    }, token);
+                    Remember(key, MessageView.From(message), message);
+                    view = _textCache[key];
+                }
+                else
+                {
+                    (MessageView fetched, MimeMessage message) = await FetchRowAsync(t, row, token);
+                    Remember(key, fetched, message);
+                    view = fetched;
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                return false;
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, "ShowRowAsync");
+                SetStatus("Couldn't load the message: " + Friendly(exception));
+                return false;
+            }
+
+            // The selection or folder may have changed during the fetch. The result is then cached
+            // but not shown.
+            if (token.IsCancellationRequested || _current != t || SelectedRow != row)
+            {
+                return false;
+            }
+        }
+
+        // Here the cached full message is decoded again with the chosen encoding.
+        if (_encoding != null && _fullCache.TryGetValue(key, out var value))
+        {
+            view = MessageView.From(value, _encoding);
+        }
+
+        ShowMessage(view);
+        _shownUid = row.Uid;
+        if (markRead)
+        {
+            MarkRead(row.Uid);
+        }
+
+        return true;
+    }
+}
