@@ -197,7 +197,7 @@ public class AppointmentForm : FieldDialog
     private List<Attendee>? ParsePeople(string text)
     {
         var people = new List<Attendee>();
-        foreach (var raw in text.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var raw in text.Split(new[] { ';', ',' }).Select(w => w.Trim()).Where(w => w.Length > 0))
         {
             // A string that parses but has no '@' is looked up in the Address Book as a name.
             if (MimeKit.MailboxAddress.TryParse(raw, out var mb) && mb.Address.Contains('@'))

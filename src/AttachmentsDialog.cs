@@ -86,7 +86,6 @@ public class AttachmentsDialog : FieldDialog
 		using var dlg = new FolderBrowserDialog
 		{
 			Description = "Choose a folder for the attachments",
-			UseDescriptionForTitle = true
 		};
 		if (dlg.ShowDialog(this) != DialogResult.OK) return;
 		try

@@ -240,7 +240,7 @@ public class CalendarForm : Form
             var parts = new List<string> { Calendar.When(a, occurrence.Start, occurrence.End, spanDays) };
             parts.Add(a.Title.Length > 0 ? a.Title : "(no subject)");
             if (a.Location.Length > 0) parts.Add("at " + a.Location);
-            if (a.Repeat != Recur.None) parts.Add("repeats");
+            if (a.Repeat != Repeat.None) parts.Add("repeats");
             if (a.IsMeeting) parts.Add(a.IAmOrganizer
                 ? $"meeting with {a.Attendees.Count} {(a.Attendees.Count == 1 ? "person" : "people")}"
                 : "meeting" + (a.MyResponse.Length > 0 ? ", " + Calendar.StatusWord(a.MyResponse) : ", not answered"));
@@ -379,7 +379,7 @@ public class CalendarForm : Form
         if (SelectedOccurrence is not { Item: var a } o) return;
         // a is the whole appointment, not this occurrence, so deleting a repeating one removes the
         // series.
-        string forSeries = a.Repeat != Recur.None ? " This deletes every time it repeats." : "";
+        string forSeries = a.Repeat != Repeat.None ? " This deletes every time it repeats." : "";
         // No is the default button, so pressing Enter on the prompt keeps the appointment.
         if (MessageBox.Show(this, "Delete \"" + a.Title + "\"?" + forSeries, Text,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)

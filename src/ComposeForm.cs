@@ -363,7 +363,7 @@ public class ComposeForm : Form
         {
             // Commas and semicolons both separate entries, and the result is written back joined
             // by "; ".
-            var parts = box.Text.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var parts = box.Text.Split([';', ',']).Select(w => w.Trim()).Where(w => w.Length > 0);
             var resolved = new List<string>();
             foreach (var part in parts)
             {
@@ -501,7 +501,7 @@ public class ComposeForm : Form
     private static bool TryAddresses(string text, out InternetAddressList list)
     {
         list = [];
-        foreach (var part in text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var part in text.Split([',', ';']).Select(w => w.Trim()).Where(w => w.Length > 0))
         {
             // Group addresses pass, but a single mailbox must contain "@". Empty text gives an
             // empty list and true.

@@ -4,7 +4,6 @@ using System.Linq;
 using MailKit;
 using MailKit.Search;
 using MimeKit;
-using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace TalkMail;
 
@@ -56,7 +55,7 @@ public class MailRule
     /// words.
     /// </summary>
     static IEnumerable<string> Words(string s) =>
-        s.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        s.Split([';', ',']).Select(w => w.Trim()).Where(w => w.Length > 0);
 
     // Every condition the person gave, as a search, ready for the server to run.
     List<SearchQuery> Parts()

@@ -10,6 +10,15 @@ public record MessageView(
     string FromName, string FromAddress, string To, string Cc, string Date, string Subject,
     List<string> Attachments, string Text)
 {
+    /// <summary>Nothing shown yet.</summary>
+    public static readonly MessageView Empty = new("", "", "", "", "", "", new(), "");
+
+    /// <summary>The HTML body, when the message has one: the web-page preview shows it.</summary>
+    public string? Html { get; init; }
+
+    /// <summary>Set once the message has been marked read while it is shown.</summary>
+    public bool WasRead { get; set; }
+
     /// <summary>
     /// A whole message, already parsed.
     /// </summary>
@@ -22,7 +31,22 @@ public record MessageView(
             m.Date.ToLocalTime().ToString("f"),
             m.Subject ?? "",
             MessageText.AttachmentsOf(m).Select(MessageText.AttachmentName).ToList(),
-            MessageText.Body(m));
+            MessageText.Body(m)) { Html = m.HtmlBody };
+    }
+
+    /// <summary>
+    /// A whole message with its text parts read in the encoding chosen under View, Encoding.
+    /// </summary>
+    public static MessageView From(MimeMessage m, System.Text.Encoding encoding)
+    {
+        var parts = m.BodyParts.OfType<TextPart>().Where(p => !p.IsAttachment).ToList();
+        var plain = parts.FirstOrDefault(p => p.IsPlain)?.GetText(encoding);
+        var html = parts.FirstOrDefault(p => p.IsHtml)?.GetText(encoding);
+        return From(m) with
+        {
+            Html = html,
+            Text = !string.IsNullOrWhiteSpace(plain) ? MessageText.Normalize(plain!) : html != null ? MessageText.HtmlToText(html) : "",
+        };
     }
 
     /// <summary>
@@ -42,6 +66,7 @@ public record MessageView(
             date,
             e?.Subject ?? "",
             s.Attachments.Select((a, i) => string.IsNullOrWhiteSpace(a.FileName) ? $"attachment {i + 1}" : a.FileName).ToList(),
-            body == null ? "" : body.IsHtml ? MessageText.HtmlToText(body.Text) : MessageText.Normalize(body.Text));
+            body == null ? "" : body.IsHtml ? MessageText.HtmlToText(body.Text) : MessageText.Normalize(body.Text))
+        { Html = body?.IsHtml == true ? body.Text : null };
     }
 }

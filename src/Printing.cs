@@ -29,7 +29,7 @@ public static class Printing
             // words.
             var format = new StringFormat(StringFormatFlags.LineLimit) { Trimming = StringTrimming.Word };
             // shown is the number of characters that fit. The rest goes on later pages.
-            g.MeasureString(remaining, font, area.Size, format, out int shown, out _);
+            g.MeasureString(remaining, font, area.Size, format, out int shown, out int _);
             g.DrawString(remaining[..shown], font, Brushes.Black, area, format);
             // Leading line breaks are dropped so the next page doesn't start blank.
             remaining = remaining[shown..].TrimStart('\r', '\n');

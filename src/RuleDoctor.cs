@@ -30,7 +30,7 @@ public static class RuleDoctor
     /// matches on.
     /// </summary>
     private static IEnumerable<string> Words(string s) =>
-        s.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        s.Split(new[] { ';', ',' }).Select(w => w.Trim()).Where(w => w.Length > 0);
 
     /// <summary>Why a word in this field would match nearly everything, or null if it is fine.</summary>
     private static string? Broad(string where, string word, Settings s)

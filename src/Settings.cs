@@ -62,7 +62,7 @@ public class Settings
 
     // — Tools, Options, General —
     public int MessagesPerFolder { get; set; } = 100;     // how many messages of a folder are kept in memory
-    public MarkReadMode MarkRead { get; set; } = MarkReadMode.SelectSeconds;
+    public MarkReadMode MarkRead { get; set; } = MarkReadMode.WhenSelected;
     public bool ShowRecipients { get; set; } = false;     // who each message went to, in the Sent folders
     public bool HideQuoteMarks { get; set; } = false;     // strip a reply's “>” marks when we read it
     public string Signature { get; set; } = "";
@@ -91,7 +91,7 @@ public class Settings
     /// points at a real .wav, rather than one on a machine that’s gone and its drive letter with it.
     /// </summary>
     private const string OldBase = "\\TalkMail Data\\";
-    public SoundStyle SoundStyle { get; set; } = SoundStyle.ClassicWindows;
+    public SoundStyle SoundStyle { get; set; } = SoundStyle.Windows;
     public string SoundSet { get; set; } = "Default (TalkMail)";
     public bool PlayCheckSounds { get; set; } = false;   // start/stop sounds around send-receive
 

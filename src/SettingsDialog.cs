@@ -401,7 +401,7 @@ public class SettingsDialog : Form
         // For Received, an unchecked box means newest first (descending), so the flag is inverted.
         // For every other order, unchecked means ascending. Example: Received with SortDescending
         // true leaves the box unchecked.
-        _sortReverse.Checked = settings.SortBy == SortBy.Received ? !settings.SortDescending : settings.SortDescending;
+        _sortReverse.Checked = settings.SortBy == SortBy.Date ? !settings.SortDescending : settings.SortDescending;
         // Stored values are clamped because NumericUpDown.Value throws ArgumentOutOfRangeException
         // outside Minimum..Maximum. These bounds must match the field's own.
         _perFolder.Value = Math.Clamp(settings.MessagesPerFolder, 50, 5000);
@@ -567,7 +567,7 @@ public class SettingsDialog : Form
             _settings.SortBy = (SortBy)Math.Max(0, _sortBy.SelectedIndex);
             // Mirrors the inversion used when loading. Changing one without the other flips the
             // saved order for Received.
-            _settings.SortDescending = _settings.SortBy == SortBy.Received ? !_sortReverse.Checked : _sortReverse.Checked;
+            _settings.SortDescending = _settings.SortBy == SortBy.Date ? !_sortReverse.Checked : _sortReverse.Checked;
             _settings.MessagesPerFolder = (int)_perFolder.Value;
             _settings.MarkRead = (MarkReadMode)Math.Max(0, _markRead.SelectedIndex);
             _settings.ShowRecipients = _showRecipients.Checked;

@@ -146,8 +146,8 @@ public static class Updater {
         // With no Content-Length the manifest's size is used; if that is 0 too, no progress is
         // reported.
         var total = resp.Content.Headers.ContentLength ?? (portable ? info.PortableSize : info.Size);
-        await using var src = await resp.Content.ReadAsStreamAsync(ct);
-        await using (var dst = File.Create(path))
+        using var src = await resp.Content.ReadAsStreamAsync(ct);
+        using (var dst = File.Create(path))
         using (var sha = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256)) {
             var buffer = new byte[81920];
             long done = 0; int last = -1;
@@ -271,7 +271,7 @@ static class UpdateErrors {
     /// shows its own message, such as the checksum and portable messages thrown above.
     /// </summary>
     public static string Friendly(Exception ex) => ex switch {
-        HttpRequestException h when h.StatusCode == System.Net.HttpStatusCode.NotFound =>
+        HttpRequestException h when h.Message.Contains("404") =>
             "The update isn't on the website yet. Try again later.",
         HttpRequestException => "TalkMail couldn't reach nordatia.net. Check your internet connection and try again.",
         TaskCanceledException => "The website took too long to answer. Try again later.",
