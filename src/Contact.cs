@@ -211,15 +211,9 @@ public static class Contacts
 }
 
 /// <summary>The address book dialog: pick To, Cc or Bcc recipients, write to people, and add, group, edit or delete contacts.</summary>
-public class ContactsDialog : FieldDialog
+public partial class ContactsDialog : FieldDialog
 {
-    public List<Contact> Chosen { get; } = [];
-    public string ChosenField { get; private set; } = "To";
-    public List<Contact> WriteTo { get; } = [];
-
-    private readonly TextBox _find;
-    private readonly ListBox _list;
-    private readonly bool _picking;
+    private readonly TextBox _find = new();
     private List<Contact> _shown = [];
 
     private void Fill(int select = 0)
@@ -402,7 +396,7 @@ public class GroupMembersDialog : FieldDialog
             // Members is rebuilt only on OK and stays empty otherwise. Typed entries are split on
             // semicolons or commas, and only those containing an @ are kept.
             Members = [.. _people.CheckedItems.Cast<Contact>().Select(Contacts.Format),
-                .. _others.Text.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(c => c.Contains('@'))];
+                .. _others.Text.Split([';', ','], StringSplitOptions.RemoveEmptyEntries).Select(c => c.Trim()).Where(c => c.Contains('@'))];
         };
     }
 }

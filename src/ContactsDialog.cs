@@ -9,7 +9,7 @@ namespace TalkMail;
 /// <para><b>Manage</b>: write a message to the selected contacts, reported through
 /// <see cref="WriteTo"/>, add a contact, or delete contacts.</para>
 /// </summary>
-public class ContactsDialog : FieldDialog
+public partial class ContactsDialog : FieldDialog
 {
 	/// <summary>
 	/// Fixed at construction. It also decides what Enter and Delete do in the list.
@@ -28,12 +28,13 @@ public class ContactsDialog : FieldDialog
 	/// <summary>Whom to write to, in Manage mode: all of them if several are selected.</summary>
 	public List<Contact> WriteTo { get; } = [];
 
-	public ContactsDialog(bool picking) : base(picking ? "Choose from contacts" : "Contacts")
+	public ContactsDialog(bool selecting, bool find = false) : base(selecting ? "Choose from contacts" : "Contacts")
 	{
-		_picking = picking;
+		_picking = selecting;
+		AddField("&Find:", _find, 420).TextChanged += (_, _) => Fill();
 		AddField("&Contacts:", _list, 420);
 
-		if (picking)
+		if (selecting)
 		{
 			var to = AddRow(new Button { Text = "Add to &To" });
 			to.Click += (_, _) => Pick("To");
@@ -54,11 +55,13 @@ public class ContactsDialog : FieldDialog
 
 			var delete = AddRow(new Button { Text = "&Delete contact" });
 			delete.Click += (_, _) => DeleteSelected();
-
+			AddRow(new Button { Text = "New &group..." }).Click += (_, _) => NewGroup();
+			AddRow(new Button { Text = "&Properties..." }).Click += (_, _) => EditSelected();
 		}
 
 		AddButtons("Close", false);
 		Fill();
+		ActiveControl = find ? _find : _list;
 
 		// Enter belongs to the list, so it acts on the selected contacts.
 		_list.PreviewKeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) e.IsInputKey = true; };
@@ -79,84 +82,5 @@ public class ContactsDialog : FieldDialog
 				DeleteSelected();
 			}
 		};
-	}
-
-	/// <summary>Refill, and select something sensible.</summary>
-	private void Fill(int select = 0)
-	{
-		_list.Items.Clear();
-		foreach (Contact c in Contacts.All)
-			_list.Items.Add(c);
-
-		if (_list.Items.Count == 0)
-			_list.Items.Add("(no contacts yet)");
-
-		// Keeps the index in range after deletions: a keep of 5 with three contacts left selects
-		// index 2. The list always holds at least one item here.
-		_list.SelectedIndex = Math.Clamp(select, 0, _list.Items.Count - 1);
-	}
-
-	private List<Contact> Selected() => _list.SelectedItems.OfType<Contact>().ToList();
-
-	private void Pick(string to)
-	{
-		List<Contact> people = Selected();
-		if (people.Count == 0)
-			return;
-
-		Chosen.AddRange(people);
-		ChosenField = to;
-		// Setting DialogResult closes the modal dialog, and the caller then reads Chosen and
-		// ChosenField.
-		DialogResult = DialogResult.OK;
-	}
-
-	private void Write()
-	{
-		List<Contact> people = Selected();
-		if (people.Count == 0)
-			return;
-
-		WriteTo.AddRange(people);
-		DialogResult = DialogResult.OK;
-	}
-
-	private void NewContact()
-	{
-		using var dlg = new NewContactDialog();
-		if (dlg.ShowDialog(this) != DialogResult.OK)
-			return;
-
-		Contacts.Add(dlg.ContactName, dlg.ContactEmail);
-		// Saving re-sorts the list, so the new contact's position is looked up by address. A miss
-		// gives -1, which Fill clamps to 0.
-		Fill(Contacts.All.FindIndex(c => c.Email.Equals(dlg.ContactEmail, StringComparison.OrdinalIgnoreCase)));
-		ScreenReader.Speak(this, "Contact added.", true);
-		_list.Focus();
-	}
-
-	private void DeleteSelected()
-	{
-		List<Contact> picked = Selected();
-		if (picked.Count == 0)
-			return;
-
-		string noun = picked.Count == 1
-			? picked[0].ToString()
-			: $"{picked.Count} contacts";
-
-		// No is the default, so pressing Enter on the prompt keeps the contacts.
-		if (MessageBox.Show(this, "Delete " + noun + " from your contacts?", Text, MessageBoxButtons.YesNo,
-				MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
-			return;
-
-		// Keep the selection where the first deletion was, instead of jumping to the
-		// top, so deleting several does not lose its place.
-		int keep = _list.SelectedIndex;
-		foreach (Contact c in picked)
-			Contacts.Remove(c); // writes after each one
-		Fill(keep);
-		ScreenReader.Speak(this, "Deleted.", true);
-		_list.Focus();
 	}
 }

@@ -142,9 +142,9 @@ public static partial class MessageText
     // address is part of that address.
     public static string? LinkAt(string line, int column)
     {
-        var links = Url().Matches(line).Select(m => (Start: m.Index, Length: m.Length, Target: m.Value))
-            .Concat(Email().Matches(line)
-                .Where(m => !Url().Matches(line).Any(u => m.Index >= u.Index && m.Index < u.Index + u.Length))
+        var links = Url().Matches(line).Cast<Match>().Select(m => (Start: m.Index, Length: m.Length, Target: m.Value))
+            .Concat(Email().Matches(line).Cast<Match>()
+                .Where(m => !Url().Matches(line).Cast<Match>().Any(u => m.Index >= u.Index && m.Index < u.Index + u.Length))
                 .Select(m => (Start: m.Index, Length: m.Length, Target: "mailto:" + m.Value)))
             .OrderBy(l => l.Start)
             .ToList();
@@ -155,10 +155,10 @@ public static partial class MessageText
         return links.FirstOrDefault(l => column >= l.Start && column <= l.Start + l.Length).Target ?? links[0].Target;
     }
 
-    [GeneratedRegex(@"\bhttps?://[^\s<>""'()]+[^\s<>""'.,;:!?()\]]", RegexOptions.IgnoreCase)]
-    private static partial Regex Url();
-    [GeneratedRegex(@"\b[A-Za-z0-9._%+'\-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}\b")]
-    private static partial Regex Email();
+    private static readonly Regex UrlRegex = new(@"\bhttps?://[^\s<>""'()]+[^\s<>""'.,;:!?()\]]", RegexOptions.IgnoreCase);
+    private static Regex Url() => UrlRegex;
+    private static readonly Regex EmailRegex = new(@"\b[A-Za-z0-9._%+'\-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}\b");
+    private static Regex Email() => EmailRegex;
 
     // Follows every bare email address in the page with a mailto: link labelled "Send mail
     // to <address>".  Addresses already inside a link are left as the sender wrote them.
@@ -205,8 +205,8 @@ public static partial class MessageText
 
     // The leading quote marks of a line, every level of them: mail that replies to mail
     // arrives with the ancestors quoted, every level adding a ">".
-    [GeneratedRegex(@"^(\s*>)+ ?")]
-    private static partial Regex QuoteMarks();
+    private static readonly Regex QuoteMarksRegex = new(@"^(\s*>)+ ?");
+    private static Regex QuoteMarks() => QuoteMarksRegex;
 
     public static string ForwardHeader(MimeMessage m) =>
         "\r\n\r\n----- Original Message -----\r\n" +
@@ -477,8 +477,8 @@ public static partial class MessageText
     public static string ConversationKey(string subject) =>
         ReplyPrefix().Replace(subject ?? "", "").Trim().ToLowerInvariant();
 
-    [GeneratedRegex(@"^\s*((re|fwd?|aw|sv|antw)(\[\d+\])?\s*:\s*)+", RegexOptions.IgnoreCase)]
-    private static partial Regex ReplyPrefix();
+    private static readonly Regex ReplyPrefixRegex = new(@"^\s*((re|fwd?|aw|sv|antw)(\[\d+\])?\s*:\s*)+", RegexOptions.IgnoreCase);
+    private static Regex ReplyPrefix() => ReplyPrefixRegex;
 
     /// <summary>The message text read from its text parts in the given character set.</summary>
     public static string Body(MimeMessage m, Encoding encoding)
@@ -520,20 +520,20 @@ public static partial class MessageText
         return name.Replace(f.DirectorySeparator.ToString(), " / ");
     }
 
-    [GeneratedRegex(@"<(head|style|script|title)\b[^>]*>.*?</\1\s*>|<!--.*?-->", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex HiddenParts();
+    private static readonly Regex HiddenPartsRegex = new(@"<(head|style|script|title)\b[^>]*>.*?</\1\s*>|<!--.*?-->", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    private static Regex HiddenParts() => HiddenPartsRegex;
     // Links keep their targets: the reading view shows them next to the text.
-    [GeneratedRegex(@"<a\b[^>]*?href\s*=\s*[""']([^""']*)[""'][^>]*>(.*?)</a\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
-    private static partial Regex Links();
-    [GeneratedRegex(@"<br\s*/?>", RegexOptions.IgnoreCase)]
-    private static partial Regex LineBreaks();
-    [GeneratedRegex(@"</(p|div|h[1-6]|tr|table|ul|ol|blockquote)\s*>", RegexOptions.IgnoreCase)]
-    private static partial Regex BlockEnds();
+    private static readonly Regex LinksRegex = new(@"<a\b[^>]*?href\s*=\s*[""']([^""']*)[""'][^>]*>(.*?)</a\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    private static Regex Links() => LinksRegex;
+    private static readonly Regex LineBreaksRegex = new(@"<br\s*/?>", RegexOptions.IgnoreCase);
+    private static Regex LineBreaks() => LineBreaksRegex;
+    private static readonly Regex BlockEndsRegex = new(@"</(p|div|h[1-6]|tr|table|ul|ol|blockquote)\s*>", RegexOptions.IgnoreCase);
+    private static Regex BlockEnds() => BlockEndsRegex;
     // A list's own opening and closing tags and its items.
-    [GeneratedRegex(@"<(/?)(ol|ul|li)\b([^>]*)>", RegexOptions.IgnoreCase)]
-    private static partial Regex ListTags();
-    [GeneratedRegex(@"<[^>]+>")]
-    private static partial Regex Tags();
-    [GeneratedRegex(@"[ \t]+")]
-    private static partial Regex Spaces();
+    private static readonly Regex ListTagsRegex = new(@"<(/?)(ol|ul|li)\b([^>]*)>", RegexOptions.IgnoreCase);
+    private static Regex ListTags() => ListTagsRegex;
+    private static readonly Regex TagsRegex = new(@"<[^>]+>");
+    private static Regex Tags() => TagsRegex;
+    private static readonly Regex SpacesRegex = new(@"[ \t]+");
+    private static Regex Spaces() => SpacesRegex;
 }

@@ -42,7 +42,7 @@ static class Program
             e.SetObserved();
         };
 
-        ApplicationConfiguration.Initialize();
+        Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
 
         // One mutex per mail folder, not just one per machine.
         string scope = Convert.ToHexString(SHA256.HashData(
@@ -119,6 +119,11 @@ static class Program
         }
     }
 
+    /// <summary>
+    /// Write the full detail down and say briefly out loud what happened. The dialog
+    /// reads as one control ("Something went wrong in TalkMail...") so a failure is
+    /// announced instead of the window quietly going dead.
+    /// </summary>
     static void Report(Exception ex, string where)
     {
         Log.Crash(ex, where);
