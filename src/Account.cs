@@ -3,6 +3,20 @@ using System.Text.Json.Serialization;
 namespace TalkMail;
 
 /// <summary>
+/// How the connection to the outgoing mail server is secured.
+/// </summary>
+public enum SmtpSecurity
+{
+    /// <summary>
+    /// The ports noted here are what ForGmail and ForICloud pass in; nothing in this enum enforces
+    /// them.
+    /// </summary>
+    SslTls,      // encrypted from the first byte, port 465 (Gmail)
+    StartTls,    // plain first, then upgraded, port 587 (iCloud)
+    None,        // no TLS
+}
+
+/// <summary>
 /// A mail account. What lives in settings is not the password — that sits in Windows’ credential
 /// store. We keep the target name so that we can find it, and the username used to log in.
 ///

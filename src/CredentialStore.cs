@@ -84,7 +84,7 @@ public static class CredentialStore
             // Overwrites the unmanaged copy with zeros before freeing it, because freed memory is
             // not cleared.
             Marshal.Copy(new byte[bytes.Length], 0, blob, bytes.Length);   // drop our copy as well
-            Array.Clear(bytes);
+            Array.Clear(bytes, 0, bytes.Length);
             Marshal.FreeHGlobal(blob);
         }
     }

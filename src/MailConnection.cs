@@ -7,9 +7,6 @@ using MimeKit;
 
 namespace TalkMail;
 
-/// <summary>Thrown when there's no saved password to sign in with.</summary>
-public class SignInNeededException(string message) : Exception(message);
-
 /// <summary>Something needed the network and TalkMail is working offline.</summary>
 public class OfflineException() : Exception("TalkMail is working offline. To connect, choose File, Work Offline again.");
 

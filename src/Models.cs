@@ -12,8 +12,6 @@ public enum ReceiptMode { Never, Ask, Always }
 
 public enum Repeat { None, Daily, Weekdays, Weekly, Monthly, Yearly }
 
-public enum SmtpSecurity { SslTls, StartTls, None }
-
 public enum SortBy { Date, Sender, Subject, Unread, Size }
 
 public enum SoundEvent { NewMail, CheckStarted, CheckFinished, MessageSent, MailError, Reminder, FolderMail }
