@@ -102,10 +102,13 @@ public class FieldDialog : Form
         return AddRow(box);
     }
 
+    /// <summary>The OK button, once AddButtons has put it in.</summary>
+    protected Button Ok { get; private set; } = null!;
+
     /// <summary>Call once after every field is added, to put the buttons in.</summary>
     protected Button AddButtons(string okText = "OK", bool cancel = true)
     {
-        Button ok = new() { Text = okText, AutoSize = true, DialogResult = DialogResult.OK };
+        Button ok = Ok = new() { Text = okText, AutoSize = true, DialogResult = DialogResult.OK };
         ok.AccessibleName = okText.Replace("&", "");
         _buttons.Controls.Add(ok);
         Button? c = null;

@@ -13,7 +13,7 @@ public class MessageRemindersDialog : FieldDialog {
         AddField("&Reminders (Delete cancels one):", _list, 620);
         AddRow(new Button {Text = "&Cancel This Reminder"}).Click += (_, _) => Remove();
         _list.KeyDown += (_, e) => { if (e.KeyCode == Keys.Delete) { e.SuppressKeyPress = true; Remove(); } };
-        AddButtons("Close", ok: false);
+        AddButtons("Close", cancel: false);
         Fill();
         Shown += (_, _) => _list.Focus();
     }
