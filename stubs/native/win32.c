@@ -1,0 +1,280 @@
+/* Stands in for the Windows calls TalkMail makes itself (advapi32 CredReadW, CredWriteW, CredDeleteW, CredFree;
+   user32 NotifyWinEvent, ShowWindow, SetWindowPos, SetForegroundWindow, GetForegroundWindow, GetWindowThreadProcessId,
+   AttachThreadInput, BringWindowToTop, IsChild, RegisterHotKey, UnregisterHotKey; kernel32 GetCurrentThreadId) under
+   Mono on Linux. src/App.config's dllmaps send the DllImports here. Credentials are kept, unencrypted but readable by
+   the user only, in ~/.TalkMail-credentials. Window calls go to Mono's own window layer. */
+#include <errno.h>
+#include <fcntl.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/syscall.h>
+#include <time.h>
+#include <unistd.h>
+
+typedef int BOOL;
+typedef uint32_t DWORD;
+typedef uint16_t WCHAR;   /* CharSet.Unicode strings are UTF-16, whatever wchar_t is here */
+
+typedef struct {
+	DWORD Flags, Type;
+	WCHAR *TargetName, *Comment;
+	DWORD LastWrittenLow, LastWrittenHigh;
+	DWORD CredentialBlobSize;
+	uint8_t *CredentialBlob;
+	DWORD Persist, AttributeCount;
+	void *Attributes;
+	WCHAR *TargetAlias, *UserName;
+} CREDENTIALW;
+
+#define ERROR_INVALID_PARAMETER 87
+#define ERROR_NOT_FOUND 1168
+
+static size_t wlen(const WCHAR *s) { size_t n = 0; while (s && s[n]) n++; return n; }
+
+static void path(char *p, size_t n, const char *suffix)
+{
+	const char *home = getenv("HOME");
+	snprintf(p, n, "%s/.TalkMail-credentials%s", home ? home : ".", suffix);
+}
+
+/* One credential a line: type, persist, last written, then target, comment, user name and secret as hex ("-": none). */
+static void put_hex(FILE *f, const void *p, size_t n)
+{
+	if (!p || !n) { fputs(" -", f); return; }
+	fputc(' ', f);
+	for (size_t i = 0; i < n; i++) fprintf(f, "%02x", ((const uint8_t *)p)[i]);
+}
+
+static size_t unhex(const char *h, uint8_t *out)
+{
+	size_t n = 0;
+	if (strcmp(h, "-") == 0) return 0;
+	for (; h[0] && h[1]; h += 2) { unsigned b; sscanf(h, "%2x", &b); if (out) out[n] = (uint8_t)b; n++; }
+	return n;
+}
+
+/* Splits a line into its 7 fields; true if it holds a credential of this type and target (ASCII letters matched without case, as Windows does). */
+static int fields(char *line, char **f, DWORD type, const WCHAR *target)
+{
+	int n = 0;
+	char *rest = NULL;
+	for (char *t = strtok_r(line, " \n", &rest); t && n < 7; t = strtok_r(NULL, " \n", &rest)) f[n++] = t;
+	if (n < 7 || strtoul(f[0], NULL, 10) != type) return 0;
+	size_t len = wlen(target);
+	if (strlen(f[3]) != len * 4) return 0;
+	for (size_t i = 0; i < len; i++) {
+		unsigned lo, hi;
+		sscanf(f[3] + i * 4, "%2x%2x", &lo, &hi);
+		WCHAR a = (WCHAR)(lo | hi << 8), b = target[i];
+		if (a < 128 && b < 128 ? (a | 32 * (a >= 'A' && a <= 'Z')) != (b | 32 * (b >= 'A' && b <= 'Z')) : a != b) return 0;
+	}
+	return 1;
+}
+
+/* Copies the store without the target's line, adding add's line if given; -1 when the store can't be written. */
+static int rewrite(const WCHAR *target, DWORD type, const CREDENTIALW *add)
+{
+	char p[4096], tmp[4096], *line = NULL, *copy, *f[7];
+	size_t cap = 0;
+	int found = 0;
+	path(p, sizeof p, "");
+	path(tmp, sizeof tmp, ".new");
+	int fd = open(tmp, O_WRONLY | O_CREAT | O_TRUNC, 0600);
+	FILE *in = fopen(p, "r"), *out = fd < 0 ? NULL : fdopen(fd, "w");
+	if (!out) { if (in) fclose(in); return -1; }
+	while (in && getline(&line, &cap, in) > 0) {
+		copy = strdup(line);
+		if (fields(copy, f, type, target)) found++;
+		else fputs(line, out);
+		free(copy);
+	}
+	free(line);
+	if (in) fclose(in);
+	if (add) {
+		uint64_t now = ((uint64_t)time(NULL) + 11644473600ULL) * 10000000ULL;   /* FILETIME: 100 ns since 1601 */
+		fprintf(out, "%u %u %llu", add->Type, add->Persist, (unsigned long long)now);
+		put_hex(out, add->TargetName, wlen(add->TargetName) * 2);
+		put_hex(out, add->Comment, wlen(add->Comment) * 2);
+		put_hex(out, add->UserName, wlen(add->UserName) * 2);
+		put_hex(out, add->CredentialBlob, add->CredentialBlobSize);
+		fputc('\n', out);
+	}
+	if (fclose(out) != 0 || rename(tmp, p) != 0) { unlink(tmp); return -1; }
+	return found;
+}
+
+BOOL CredWriteW(const CREDENTIALW *c, DWORD flags)
+{
+	(void)flags;
+	if (!c || !c->TargetName || !c->TargetName[0]) { errno = ERROR_INVALID_PARAMETER; return 0; }
+	return rewrite(c->TargetName, c->Type, c) >= 0;
+}
+
+BOOL CredDeleteW(const WCHAR *target, DWORD type, DWORD flags)
+{
+	(void)flags;
+	int found = rewrite(target, type, NULL);
+	if (found <= 0) { errno = ERROR_NOT_FOUND; return 0; }
+	return 1;
+}
+
+/* One allocation holds the CREDENTIALW, its strings and its secret, so CredFree frees it all. */
+static WCHAR *take_string(const char *h, uint8_t **at)
+{
+	if (strcmp(h, "-") == 0) return NULL;
+	WCHAR *s = (WCHAR *)*at;
+	size_t n = unhex(h, *at);
+	s[n / 2] = 0;
+	*at += n + 2;
+	return s;
+}
+
+BOOL CredReadW(const WCHAR *target, DWORD type, DWORD flags, CREDENTIALW **credential)
+{
+	char p[4096], *line = NULL, *f[7];
+	size_t cap = 0;
+	CREDENTIALW *c = NULL;
+	(void)flags;
+	path(p, sizeof p, "");
+	FILE *in = fopen(p, "r");
+	while (in && !c && getline(&line, &cap, in) > 0) {
+		if (!fields(line, f, type, target)) continue;
+		c = calloc(1, sizeof *c + strlen(f[3]) / 2 + strlen(f[4]) / 2 + strlen(f[5]) / 2 + strlen(f[6]) / 2 + 6);
+		uint8_t *at = (uint8_t *)(c + 1);
+		unsigned long long written = strtoull(f[2], NULL, 10);
+		c->Type = type;
+		c->Persist = (DWORD)strtoul(f[1], NULL, 10);
+		c->LastWrittenLow = (DWORD)written;
+		c->LastWrittenHigh = (DWORD)(written >> 32);
+		c->TargetName = take_string(f[3], &at);
+		c->Comment = take_string(f[4], &at);
+		c->UserName = take_string(f[5], &at);
+		c->CredentialBlobSize = (DWORD)unhex(f[6], at);
+		c->CredentialBlob = c->CredentialBlobSize ? at : NULL;
+	}
+	free(line);
+	if (in) fclose(in);
+	if (!c) { errno = ERROR_NOT_FOUND; return 0; }
+	*credential = c;
+	return 1;
+}
+
+void CredFree(void *buffer) { free(buffer); }
+
+/* ---- user32: each call is handed to Mono's own window layer, System.Windows.Forms.XplatUI, which does for the
+   windows of Mono's Windows Forms what user32 does on Windows. The embedding calls come from the mono program itself. */
+typedef struct _MonoObject MonoObject;
+extern void *mono_image_loaded(const char *name) __attribute__((weak));
+extern void *mono_class_from_name(void *image, const char *name_space, const char *name) __attribute__((weak));
+extern void *mono_class_get_method_from_name(void *klass, const char *name, int param_count) __attribute__((weak));
+extern MonoObject *mono_runtime_invoke(void *method, void *obj, void **params, MonoObject **exc) __attribute__((weak));
+extern void *mono_object_unbox(MonoObject *obj) __attribute__((weak));
+
+/* Runs XplatUI.name(args); NULL when it can't be run or throws. */
+static MonoObject *xplatui(const char *name, int argc, void **args)
+{
+	void *image = mono_image_loaded ? mono_image_loaded("System.Windows.Forms") : NULL;
+	void *klass = image ? mono_class_from_name(image, "System.Windows.Forms", "XplatUI") : NULL;
+	void *method = klass ? mono_class_get_method_from_name(klass, name, argc) : NULL;
+	MonoObject *exc = NULL, *result = method ? mono_runtime_invoke(method, NULL, args, &exc) : NULL;
+	return exc ? NULL : result;
+}
+
+static intptr_t as_handle(MonoObject *o) { return o ? *(intptr_t *)mono_object_unbox(o) : 0; }
+static BOOL as_bool(MonoObject *o) { return o && *(uint8_t *)mono_object_unbox(o); }
+
+/* There is no WinEvent hook here for a screen reader to listen with, so there is no one to tell. */
+void NotifyWinEvent(DWORD event, intptr_t hwnd, int object_id, int child_id)
+{
+	(void)event; (void)hwnd; (void)object_id; (void)child_id;
+}
+
+/* Returns whether the window was visible before. SW_HIDE hides; every other command shows, the NOACTIVATE/NA ones without activating. */
+BOOL ShowWindow(intptr_t hwnd, int cmd)
+{
+	uint8_t show = cmd != 0, activate = cmd != 0 && cmd != 4 && cmd != 7 && cmd != 8;
+	BOOL was = as_bool(xplatui("IsVisible", 1, (void *[]){ &hwnd }));
+	xplatui("SetVisible", 3, (void *[]){ &hwnd, &show, &activate });
+	return was;
+}
+
+BOOL SetWindowPos(intptr_t hwnd, intptr_t after, int x, int y, int cx, int cy, unsigned flags)
+{
+	uint8_t yes = 1, no = 0, activate = !(flags & 0x10);   /* SWP_NOACTIVATE */
+	intptr_t none = 0;
+	if ((flags & 0x3) != 0x3) {   /* SWP_NOSIZE and SWP_NOMOVE both: neither changes */
+		if (flags & 0x3) {         /* one of them: that part stays as it is */
+			int cur[6];
+			uint8_t top_level = as_handle(xplatui("GetParent", 2, (void *[]){ &hwnd, &no })) == 0;
+			xplatui("GetWindowPos", 8, (void *[]){ &hwnd, &top_level, &cur[0], &cur[1], &cur[2], &cur[3], &cur[4], &cur[5] });
+			if (flags & 0x2) { x = cur[0]; y = cur[1]; }
+			if (flags & 0x1) { cx = cur[2]; cy = cur[3]; }
+		}
+		xplatui("SetWindowPos", 5, (void *[]){ &hwnd, &x, &y, &cx, &cy });
+	}
+	if (!(flags & 0x4)) {   /* SWP_NOZORDER; HWND_TOPMOST -1, HWND_NOTOPMOST -2, HWND_TOP 0, HWND_BOTTOM 1, or the window to go behind */
+		if (after == -1 || after == -2) xplatui("SetTopmost", 2, (void *[]){ &hwnd, after == -1 ? &yes : &no });
+		if (after == -1 || after == 0) xplatui("SetZOrder", 4, (void *[]){ &hwnd, &none, &yes, &no });
+		else if (after == 1) xplatui("SetZOrder", 4, (void *[]){ &hwnd, &none, &no, &yes });
+		else if (after != -2) xplatui("SetZOrder", 4, (void *[]){ &hwnd, &after, &no, &no });
+	}
+	if (flags & 0x40) xplatui("SetVisible", 3, (void *[]){ &hwnd, &yes, &activate });   /* SWP_SHOWWINDOW */
+	if (flags & 0x80) xplatui("SetVisible", 3, (void *[]){ &hwnd, &no, &no });         /* SWP_HIDEWINDOW */
+	return 1;
+}
+
+BOOL BringWindowToTop(intptr_t hwnd)
+{
+	intptr_t none = 0;
+	uint8_t yes = 1, no = 0;
+	return as_bool(xplatui("SetZOrder", 4, (void *[]){ &hwnd, &none, &yes, &no }));
+}
+
+BOOL SetForegroundWindow(intptr_t hwnd)
+{
+	xplatui("Activate", 1, (void *[]){ &hwnd });
+	return as_handle(xplatui("GetActive", 0, NULL)) == hwnd;
+}
+
+intptr_t GetForegroundWindow(void) { return as_handle(xplatui("GetActive", 0, NULL)); }
+
+/* Mono's windows carry no thread, and there are no thread input queues to join: answered as Windows does for an unknown window. */
+DWORD GetWindowThreadProcessId(intptr_t hwnd, DWORD *process_id) { (void)hwnd; (void)process_id; return 0; }
+
+BOOL AttachThreadInput(DWORD attach, DWORD attach_to, BOOL on) { (void)attach; (void)attach_to; (void)on; return 0; }
+
+DWORD GetCurrentThreadId(void) { return (DWORD)syscall(SYS_gettid); }
+
+BOOL IsChild(intptr_t parent, intptr_t child)
+{
+	uint8_t no = 0;
+	for (intptr_t p = child; (p = as_handle(xplatui("GetParent", 2, (void *[]){ &p, &no }))) != 0;)
+		if (p == parent) return 1;
+	return 0;
+}
+
+/* Hot keys are kept so a key can't be taken twice, as Windows does; nothing here presses them. */
+static struct { intptr_t hwnd; int id; unsigned mods, vk; } hot_keys[64];
+
+BOOL RegisterHotKey(intptr_t hwnd, int id, unsigned mods, unsigned vk)
+{
+	int free_slot = -1;
+	for (int i = 0; i < 64; i++) {
+		if (!hot_keys[i].vk) { if (free_slot < 0) free_slot = i; continue; }
+		if ((hot_keys[i].mods & 0xF) == (mods & 0xF) && hot_keys[i].vk == vk) { errno = 1409; return 0; }   /* ERROR_HOTKEY_ALREADY_REGISTERED */
+	}
+	if (free_slot < 0 || !vk) { errno = ERROR_INVALID_PARAMETER; return 0; }
+	hot_keys[free_slot].hwnd = hwnd; hot_keys[free_slot].id = id;
+	hot_keys[free_slot].mods = mods; hot_keys[free_slot].vk = vk;
+	return 1;
+}
+
+BOOL UnregisterHotKey(intptr_t hwnd, int id)
+{
+	for (int i = 0; i < 64; i++)
+		if (hot_keys[i].vk && hot_keys[i].hwnd == hwnd && hot_keys[i].id == id) { hot_keys[i].vk = 0; return 1; }
+	errno = 1419;   /* ERROR_HOTKEY_NOT_REGISTERED */
+	return 0;
+}
