@@ -4,6 +4,7 @@ using TalkMail;
 
 namespace TalkMail.Tests;
 
+[Collection("data")]
 public class CalendarTests
 {
 	private static readonly Account Ann = new() { DisplayName = "Ann Organizer", Email = "ann@example.com" };
