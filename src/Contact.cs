@@ -131,6 +131,8 @@ public static class Contacts
                 // Google: "First Name" + "Last Name"; Outlook: "Display Name".
                 int firstCol = header.FindIndex(h => h.Equals("First Name", StringComparison.OrdinalIgnoreCase));
                 int lastCol = header.FindIndex(h => h.Equals("Last Name", StringComparison.OrdinalIgnoreCase));
+                int phoneCol = header.FindIndex(h => h.Equals("Phone", StringComparison.OrdinalIgnoreCase));
+                int notesCol = header.FindIndex(h => h.Equals("Notes", StringComparison.OrdinalIgnoreCase));
 
                 foreach (string row in rows.Skip(first))
                 {
@@ -148,7 +150,7 @@ public static class Contacts
                         : nameCol >= 0 ? Cell(nameCol) : (Cell(firstCol) + " " + Cell(lastCol)).Trim();
 
                     if (email.Contains('@') && !Contains(email))
-                    { All.Add(new() { Name = name, Email = email }); added++; }
+                    { All.Add(new() { Name = name, Email = email, Phone = Cell(phoneCol), Notes = Cell(notesCol) }); added++; }
                 }
             }
         }

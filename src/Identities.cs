@@ -93,8 +93,9 @@ public static class Identities
     {
         // Throws if the old folder is missing or the new name is already taken. The caller catches
         // it.
+        bool current = Current() == id;
         Directory.Move(Path.Combine(Root, id), Path.Combine(Root, newName));
-        if (Current() == id)
+        if (current)
         {
             SetCurrent(newName);
         }

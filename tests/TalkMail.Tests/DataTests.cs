@@ -80,13 +80,13 @@ public class DataTests
 			new Contact { Email = "bo@example.com", Phone = "0100" },
 			new Contact { Name = "Smith, Jane", Email = "jane@example.com", Phone = "+1 555 0100", Notes = "Says \"hi\", often" },
 			new Contact { Name = "Team", Members = { "jane@example.com" } }]);
-		var people = Contacts.All.Where(c => !c.IsGroup).Select(c => (c.Name, c.Email)).ToList();
+		var people = Contacts.All.Where(c => !c.IsGroup).Select(c => (c.Name, c.Email, c.Phone, c.Notes)).ToList();
 		string csv = Path.Combine(dir, "c.csv"), vcf = Path.Combine(dir, "c.vcf");
 		Contacts.Export(csv, vcard: false);
 		Contacts.Export(vcf, vcard: true);
 		Contacts.All.Clear();
 		Assert.Equal((2, 0), (Contacts.Import(csv), Contacts.Import(csv)));
-		Assert.Equal(people, Contacts.All.Select(c => (c.Name, c.Email)));
+		Assert.Equal(people, Contacts.All.Select(c => (c.Name, c.Email, c.Phone, c.Notes)));
 		Contacts.All.Clear();
 		Assert.Equal(2, Contacts.Import(vcf));
 		Assert.Equal(new[] { " bo@example.com 0100", "Smith, Jane jane@example.com +1 555 0100" }, Contacts.All.Select(c => $"{c.Name} {c.Email} {c.Phone}"));
@@ -96,7 +96,7 @@ public class DataTests
 		Assert.Equal("Cy Young", Contacts.All.Single(c => c.Email == "cy@example.com").Name);
 	}
 
-	[Fact(Skip = "Updater's type initializer throws (UpdateInfo.cs:55 runs before :60 sets Current), so Backup.Create fails")]
+	[Fact]
 	public void BackupAndRestore()
 	{
 		string data = Fresh("Data"), root = Path.GetDirectoryName(data)!;
@@ -146,6 +146,7 @@ public class DataTests
 		Identities.SetCurrent("Work");
 		Assert.Equal("Work", Identities.Current());
 		Identities.Rename("Work", "Job");
+		Assert.Equal("Job", Identities.Current());
 		Settings.Identity = "Job";
 		Assert.Equal("work", Settings.Load().Signature);
 		Settings.Identity = "";
