@@ -57,6 +57,62 @@ public class FieldDialog : Form
         Controls.Add(root);
     }
 
+    /// <summary>Set by the (title, readOnly) constructor: the item is there to read, not to change.</summary>
+    protected bool ReadOnly { get; }
+
+    /// <summary>The OK button of a dialog laid out in tabs.</summary>
+    protected Button? OKButton { get; }
+
+    private readonly TabControl? _tabs;
+
+    /// <summary>A dialog laid out in tabs (Tab, then Add for each row), with OK and Cancel already in.</summary>
+    protected FieldDialog(string title, bool readOnly) : this(title)
+    {
+        ReadOnly = readOnly;
+        _tabs = AddRow(new TabControl { Width = 660, Height = 420 });
+        OKButton = AddButtons();
+    }
+
+    protected TabPage Tab(string text)
+    {
+        TabPage page = new(text);
+        page.Controls.Add(new TableLayoutPanel { ColumnCount = 2, Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(10) });
+        _tabs!.TabPages.Add(page);
+        return page;
+    }
+
+    /// <summary>
+    /// One row of a tab: the label, then its controls side by side. Each control but a check box
+    /// (which has its own text) is named from the label, and the label's mnemonic reaches the first.
+    /// </summary>
+    protected void Add(TabPage page, string label, params Control[] controls)
+    {
+        FlowLayoutPanel row = new() { AutoSize = true, WrapContents = false, Margin = Padding.Empty };
+        page.Controls[0].Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left, TabIndex = _tab++ });
+        row.TabIndex = _tab++;
+        foreach (var c in controls)
+        {
+            if (c is not CheckBox) c.AccessibleName = label.Replace("&", "").TrimEnd(':');
+            c.TabIndex = row.Controls.Count;
+            row.Controls.Add(c);
+        }
+        page.Controls[0].Controls.Add(row);
+    }
+
+    protected static TextBox Box(string text) => new() { Text = text, Width = 240 };
+
+    protected static TextBox Multi(string text) =>
+        new() { Text = text, Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Width = 480, Height = 180 };
+
+    protected static ComboBox Drop(string[] items)
+    {
+        ComboBox box = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
+        box.Items.AddRange(items);
+        return box;
+    }
+
+    protected static CheckBox Check(string text, bool on) => new() { Text = text, Checked = on, AutoSize = true };
+
     /// <summary>
     /// Add a labelled control to the form and return it. The control's AccessibleName
     /// is set from the label, which is how the screen reader announces the field.

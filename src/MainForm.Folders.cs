@@ -14,12 +14,8 @@ public partial class MainForm
             MessageBox.Show(this, was + " is one of TalkMail's own folders, so it can't be renamed.", "Rename Folder");
             return;
         }
-        string name;
-        using (var dialog = new RenameFolderDialog(tag.IsLocal ? Path.GetFileName(tag.Local) : tag.Folder.Name))
-        {
-            if (dialog.ShowDialog(this) != DialogResult.OK) return;
-            name = dialog.FolderName;
-        }
+        var name = InputDialog.Ask(this, "Rename Folder", "New &name:", tag.IsLocal ? Path.GetFileName(tag.Local) : tag.Folder.Name)?.Trim() ?? "";
+        if (name.Length == 0) return;
 
         if (tag.IsLocal)
         {

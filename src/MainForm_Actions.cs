@@ -328,12 +328,12 @@ namespace TalkMail
             var chosen = PickDialog.PickWithNew(this, copy ? "Copy" : "Move", $"&{(copy ? "Copy" : "Move")} {what} to the selected folder:", names, start, "OK",
                 async owner =>
                 {
-                    var nf = new NewFolderForm(_settings);
-                    if (nf.ShowDialog(owner) != DialogResult.OK || nf.ResultFolder == null) return null;
+                    var made = await NewFolderAsync(owner);
+                    if (made == null) return null;
                     await ReloadAsync();
                     // After a new folder is created, the tree is reloaded and the folder is found
                     // by its code. It is offered only if it passes the same target filter.
-                    var match = AllFolders().FirstOrDefault(f => FolderCode(f.t) == FolderCode(nf.ResultFolder));
+                    var match = AllFolders().FirstOrDefault(f => FolderCode(f.t) == FolderCode(made));
                     return (match.t != null && (match.t.IsLocal! || match.t.CanSendFrom)) ? match.name : null;
                 });
             if (chosen == null) { _list.Focus(); return; }
