@@ -136,7 +136,7 @@ public partial class MainForm
                         {
                             // If no rule's folder matches the first destination, why keeps the
                             // text from OwnRuleWouldFile.
-                            rules.FirstOrDefault(r => r.Folder == destinations[0])?.Describe(out why);
+                            why = rules.FirstOrDefault(r => r.MoveTo == destinations[0])?.Describe(folderName) ?? why;
                             Log.Info("Not flagging a " + shortName + " message from " +
                                 RuleDoctor.SenderLine(s.Index, src, s) + ": rule " + why + " is its own rule " +
                                 "and would file it there on its own.");

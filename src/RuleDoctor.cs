@@ -121,6 +121,39 @@ public static class RuleDoctor
         return problems;
     }
 
+    /// <summary>The whole messages, by UID, of those the envelope alone can't judge against some rule that's on.</summary>
+    public static async Task<Dictionary<UniqueId, MimeKit.MimeMessage>> SourceMessageAsync(IMailFolder folder, IEnumerable<IMessageSummary> sums, Account account, Settings s)
+    {
+        var whole = new Dictionary<UniqueId, MimeKit.MimeMessage>();
+        foreach (var m in sums.Where(m => s.Rules.Any(r => r.Enabled && r.MatchesEnvelope(m.Envelope, m.Size, account.Id) == null)))
+            whole[m.UniqueId] = await folder.GetMessageAsync(m.UniqueId);
+        return whole;
+    }
+
+    /// <summary>
+    /// Whether the rules that are on, run in order as on arrival, would leave the message in the folder by one of
+    /// its own rules: why names that rule, destinations lists where the rules matched copy and move it, in order.
+    /// A move, a delete or Stop processing ends the run.
+    /// </summary>
+    public static bool OwnRuleWouldFile(List<MailRule> own, Account account, IMessageSummary m, Dictionary<UniqueId, MimeKit.MimeMessage> source,
+        Settings s, out string why, out List<string> destinations)
+    {
+        why = "";
+        destinations = new List<string>();
+        foreach (var r in s.Rules.Where(r => r.Enabled))
+        {
+            if (!(r.MatchesEnvelope(m.Envelope, m.Size, account.Id) ?? (source.TryGetValue(m.UniqueId, out var whole) && r.Matches(whole, account.Id, m.Size ?? 0)))) continue;
+            if (r.CopyTo.Length > 0) destinations.Add(r.CopyTo);
+            if (r.MoveTo.Length > 0) destinations.Add(r.MoveTo);
+            if (r.MoveTo.Length > 0 || r.Delete || r.StopProcessing) { if (own.Contains(r) && !r.Delete) why = "\"" + r.Name + "\""; break; }
+        }
+        return why.Length > 0;
+    }
+
+    /// <summary>The sender of a message, and where it is, for the log.</summary>
+    public static string SenderLine(int index, IMailFolder folder, IMessageSummary m) =>
+        $"{m.Envelope?.From} (message {index + 1} in {folder.FullName})";
+
     /// <summary>One problem: the key to remember that the user set it aside, the sentence to show, and how to fix it.</summary>
     public sealed record Problem(string Key, string Text, Func<Task> Fix);
 }

@@ -49,16 +49,16 @@ public static class Updater {
         return client;
     }
 
-    /// <summary>
-    /// One client for every request, so connections are reused.
-    /// </summary>
-    static readonly HttpClient Http = CreateClient();
-
     static Version Normalize(Version v) => new(v.Major, Math.Max(v.Minor, 0), Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 
     /// <summary>The version of the copy that's running.</summary>
     public static Version Current { get; } = Normalize(System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0));
     public static string CurrentDisplay => Display(Current);
+
+    /// <summary>
+    /// One client for every request, so connections are reused.
+    /// </summary>
+    static readonly HttpClient Http = CreateClient();
 
     /// <summary>Read a version and pad it out to four parts, so 6 and 6.0.0.0
     /// compare the same way.</summary>
