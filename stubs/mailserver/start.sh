@@ -13,7 +13,7 @@ chown mail:mail "$data/mail"
 chmod o+x "$data"  # dovecot's login and mail processes run as other users and must reach their sockets and maildirs
 sed -e "s|@DATA@|$data|g" -e "s|@HERE@|$here|g" -e "s|@IMAP_PORT@|$IMAP_PORT|g" -e "s|@POP3_PORT@|$POP3_PORT|g" \
 	"$here/dovecot.conf" > "$data/dovecot.conf"
-/usr/sbin/dovecot -c "$data/dovecot.conf"
+/usr/sbin/dovecot -c "$data/dovecot.conf" </dev/null >/dev/null 2>&1
 nohup /usr/bin/python3 "$here/smtp.py" "$SMTP_PORT" "$here/users" "$data/run/lmtp" >> "$data/smtp.log" 2>&1 &
 echo $! > "$data/smtp.pid"
 for port in $IMAP_PORT $POP3_PORT $SMTP_PORT; do
