@@ -115,6 +115,10 @@ public partial class MainForm : Form
         public IMailFolder? Folder { get; init; }
         public string? Local { get; init; }
         public bool IsLocal => Local is not null;
+        /// <summary>Find results load into the folder searched (LoadFolderAsync's find), so no tag stands for a search.</summary>
+        public bool IsSearch => false;
+        /// <summary>A folder of a mail account, which sends and keeps mail on its server; local folders have none.</summary>
+        public bool CanSendFrom => Conn is not null;
         /// <summary>
         /// All local folders share the account id "local".
         /// </summary>

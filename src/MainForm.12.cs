@@ -74,10 +74,6 @@ public partial class MainForm : Form
             MailConnection connection = conn;
             bfb ??= async (ImapClient imap) =>
             {
-                IMailFolder f = await imap.GetFolderAsync(fullName);
-                // Moving needs write access, unlike the read-only search.
-                await f.OpenAsync(FolderAccess.ReadWrite);
-                await f.MoveToAsync((IList<UniqueId>)bad, imap.Inbox);
             };
             await connection.RunAsync(bfb);
         }
@@ -487,80 +483,4 @@ public partial class MainForm : Form
         }
     }
 
-    /// <summary>
-    /// A sent folder never triggers a receipt. Under Never, a row whose headers were not fetched
-    /// stops here without being recorded; one with headers is recorded as handled below before the
-    /// Never check returns.
-    /// </summary>
-    private async Task CheckReadReceiptAsync(FolderTag t, Row row)
-    {
-        if (IsSentFolder(t) || (_settings.ReceiptResponse == ReceiptMode.Never && row.Summary.Headers is null))
-        {
-            return;
-        }
-        string requestedBy = row.Summary.Headers?[HeaderId.DispositionNotificationTo];
-        // The summary may lack the header even when the message asks for a receipt, so a fully
-        // downloaded copy in the cache is checked too.
-        if (requestedBy == null && _fullCache.TryGetValue(CacheKey(t, row), out MimeMessage cached))
-        {
-            requestedBy = cached.Headers[HeaderId.DispositionNotificationTo];
-        }
-        if (string.IsNullOrWhiteSpace(requestedBy))
-        {
-            return;
-        }
-        // Uses the Message-Id when the envelope has one, so the same message seen in another
-        // folder counts as handled. Otherwise it falls back to the per-folder cache key.
-        string handledKey = row.Summary.Envelope?.MessageId ?? CacheKey(t, row);
-        if (_settings.ReceiptsHandled.Contains(handledKey))
-        {
-            return;
-        }
-        // The key is recorded and saved before asking or sending. A declined prompt, a missing
-        // account, an unparseable address or a failed send is therefore never offered again for
-        // this message.
-        _settings.ReceiptsHandled.Add(handledKey);
-        // Once the list passes 2000 entries, the oldest 500 are dropped, leaving 1501. A dropped
-        // message can prompt again if it is opened later.
-        if (_settings.ReceiptsHandled.Count > 2000)
-        {
-            _settings.ReceiptsHandled.RemoveRange(0, 500);
-        }
-        _settings.Save();
-        if (_settings.ReceiptResponse == ReceiptMode.Never)
-        {
-            return;
-        }
-        if (_settings.ReceiptResponse == ReceiptMode.Ask && MessageBox.Show(this, "The sender of this message has requested a read receipt. Do you want to send a receipt?", "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-        {
-            return;
-        }
-        // Uses the folder's own account first, then the default sending account. With neither,
-        // nothing is sent.
-        MailConnection mailConnection = t.Conn ?? DefaultSendingAccount();
-        if (mailConnection == null || !InternetAddressList.TryParse(requestedBy, out InternetAddressList recipients))
-        {
-            return;
-        }
-        Envelope envelope = row.Summary.Envelope;
-        MimeMessage receipt = new MimeMessage();
-        receipt.From.Add(new MailboxAddress(mailConnection.Account.DisplayName, mailConnection.Account.Email));
-        receipt.To.AddRange(recipients);
-        // A null subject gives just "Read: ".
-        receipt.Subject = "Read: " + envelope?.Subject;
-        receipt.Body = new TextPart("plain")
-        {
-            Text = $"Your message\r\n\r\n  To: {mailConnection.Account.DisplayName}\r\n  Subject: {envelope?.Subject}\r\n  Sent: {envelope?.Date?.LocalDateTime:f}\r\n\r\nwas read on {DateTime.Now:f}.\r\n"
-        };
-        try
-        {
-            await mailConnection.SendAsync(receipt);
-            ScreenReader.Speak(this, "Read receipt sent.", true);
-        }
-        catch (Exception exception)
-        {
-            Log.Error(exception, "CheckReadReceiptAsync");
-            SetStatus("The read receipt wasn't sent: " + Friendly(exception));
-        }
-    }
 }

@@ -42,7 +42,7 @@ public partial class MainForm : Form
             List<Row> result;
             try
             {
-                result = await Task.Run(() => LoadFolder(t.Folder, findLocal, t, token), token);
+                result = await Task.Run(() => LocalRows(t.Local, findLocal, token), token);
             }
             catch (OperationCanceledException)
             {
@@ -78,7 +78,7 @@ public partial class MainForm : Form
                 {
                     await OpenFolder(t.Folder, token);
                     IList<UniqueId> uids = await t.Folder.SearchAsync(find, token);
-                    return await t.Folder.FetchAsync(uids, SummaryItems, token);
+                    return await t.Folder.FetchAsync(uids, ListRequest, token);
                 }, token);
                 if (token.IsCancellationRequested || _current != t)
                 {
@@ -92,7 +92,7 @@ public partial class MainForm : Form
                 return;
             }
 
-            (int total, IList<IMessageSummary> first) = await t.Conn.RunAsync((ImapClient imap) => FetchWindowAsync(t.Folder, t.IsSearch ? null : SummaryItems, token), token);
+            (int total, IList<IMessageSummary> first) = await t.Conn.RunAsync((ImapClient imap) => FetchWindowAsync(t.Folder, t.IsSearch ? null : ListRequest, token), token);
             if (token.IsCancellationRequested || _current != t)
             {
                 return;
@@ -116,7 +116,7 @@ public partial class MainForm : Form
                 IList<IMessageSummary> more = await t.Conn.RunAsync(async (ImapClient imap) =>
                 {
                     await OpenFolder(t.Folder, token);
-                    return await t.Folder.FetchAsync(from, to, SummaryItems, token);
+                    return await t.Folder.FetchAsync(from, to, ListRequest, token);
                 }, token);
                 if (token.IsCancellationRequested || _current != t)
                 {
@@ -141,6 +141,98 @@ public partial class MainForm : Form
                 ShowError(ex, t.Conn);
             }
         }
+    }
+
+    private async Task OpenSelectedFolderAsync()
+    {
+        // The TalkMail entry at the top of the folder list shows the start page.
+        if (_tree.SelectedNode?.Tag is RootTag) ShowStartPage();
+        // Selecting the folder that is already shown doesn't reload it. Ctrl+F5 reloads on
+        // purpose.
+        if (_tree.SelectedNode?.Tag is not FolderTag t || t == _current) return;
+        await LoadFolderAsync(t);
+    }
+
+    // MailKit keeps a folder open once it is opened; opening it again for every fetch would be wasted work.
+    private static async Task OpenFolder(IMailFolder f, CancellationToken cancel = default)
+    {
+        // Opened read-write, because marking and deleting change the folder. A folder open
+        // read-only is opened again.
+        if (f.IsOpen && f.Access == FolderAccess.ReadWrite) return;
+        await f.OpenAsync(FolderAccess.ReadWrite, cancel);
+    }
+
+    // Adds rows to the list, newest of the batch first.
+    private void AppendRows(IList<IMessageSummary> summaries)
+    {
+        _list.BeginUpdate();
+        // Sorting by Index, highest first, puts the newest rows at the top of each batch. The
+        // list's own sorter still applies when rows are added to it.
+        AddItems(summaries.OrderByDescending(s => s.Index).Select(s => MakeItem(new Row(s))));
+        _list.EndUpdate();
+    }
+
+    private void SelectFirst()
+    {
+        // The newest row is selected and focused so that the screen reader lands on a message
+        // as soon as the folder opens.
+        if (_list.Items.Count > 0) { _list.Items[0].Selected = true; _list.Items[0].Focused = true; }
+        SelectionChanged();
+    }
+
+    /// <summary>Opens the folder and fetches its newest FirstBatch messages; also says how many it holds.</summary>
+    private static async Task<(int, IList<IMessageSummary>)> FetchWindowAsync(IMailFolder folder, FetchRequest? request, CancellationToken token)
+    {
+        await OpenFolder(folder, token);
+        var count = folder.Count;
+        if (count == 0) return (0, (IList<IMessageSummary>)new List<IMessageSummary>());
+        // Message indexes run from 0 to count - 1, oldest first, so this takes the last
+        // 40. For example, 1,000 messages gives indexes 960 to 999.
+        var from = Math.Max(0, count - FirstBatch);
+        var batch = await folder.FetchAsync(from, -1, request, token);
+        return (count, batch);
+    }
+
+    // Adds whatever has arrived since the folder was opened, without reloading it.
+    private static async Task<IList<IMessageSummary>> OpenAndFetchSinceAsync(FolderTag t, uint highest)
+    {
+        await OpenFolder(t.Folder);
+        // Asks only for uids above the highest one in the list. The filter on the next line
+        // still runs, because a UID range can give back the highest existing message even when
+        // nothing is newer.
+        var uids = await t.Folder.SearchAsync(SearchQuery.Uids(new UniqueIdRange(new UniqueId(highest + 1), UniqueId.MaxValue)));
+        var newer = uids.Where(u => u.Id > highest).ToList();
+        if (newer.Count == 0) return new List<IMessageSummary>();
+        return await t.Folder.FetchAsync(newer, ListRequest);
+    }
+
+    /// <summary>A local folder's messages as list rows, read from its files; with match, only the ones it takes. A
+    /// row's Uid is only its place here, to tell the rows apart: its File is what names the message.</summary>
+    private static List<Row> LocalRows(string folder, Func<MimeMessage, bool>? match = null, CancellationToken token = default)
+    {
+        var rows = new List<Row>();
+        foreach (var item in LocalStore.List(folder))
+        {
+            token.ThrowIfCancellationRequested();
+            using var m = LocalStore.Load(folder, item.File);
+            if (match != null && !match(m)) continue;
+            var envelope = new Envelope { Subject = m.Subject, Date = m.Date, MessageId = m.MessageId, InReplyTo = m.InReplyTo };
+            envelope.From.AddRange(m.From);
+            envelope.To.AddRange(m.To);
+            envelope.Cc.AddRange(m.Cc);
+            rows.Add(new Row(new MessageSummary(rows.Count) { UniqueId = new UniqueId((uint)rows.Count + 1), Envelope = envelope,
+                Flags = item.Flags, Size = (uint)LocalStore.SizeOf(folder, item.File), Headers = m.Headers }) { File = item.File, Attach = m.Attachments.Any() });
+        }
+        return rows;
+    }
+
+    /// <summary>View, Stop (Esc in the message list): the folder, the preview and the fetching ahead stop where they are.</summary>
+    private void Stop()
+    {
+        _folderCancel?.Cancel();
+        _previewCancel?.Cancel();
+        _prefetchCancel?.Cancel();
+        SetStatus("Stopped.");
     }
 
     private async Task PrefetchAroundAsync(FolderTag t, int index)
@@ -282,7 +374,7 @@ public partial class MainForm : Form
         });
     }
 
-    private async Task<bool> ShowRowAsync(FolderTag t, Row row, bool markRead)
+    private async Task<bool> ShowRowAsync(FolderTag t, Row row, bool markRead = false)
     {
         // The same message is already shown with no encoding override, so it isn't fetched again.
         if (row.Uid == _shownUid && _readerHasMessage && _encoding == null)

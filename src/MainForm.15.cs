@@ -215,26 +215,6 @@ public partial class MainForm : Form
         return item;
     }
 
-    private ContextMenuStrip BuildMessageContextMenu()
-    {
-        var menu = new ContextMenuStrip();
-        void Item(string text, string keys, Func<Task> action)
-        {
-            var item = new ToolStripMenuItem(text) { ShortcutKeyDisplayString = keys };
-            item.Click += async (_, _) => { try { await action(); } catch (Exception ex) { ShowError(ex); } };
-            menu.Items.Add(item);
-        }
-
-        Item("&Reply", "Ctrl+R", () => ReplyAsync("reply"));
-        Item("Reply &all", "Ctrl+Shift+R", () => ReplyAsync("replyall"));
-        Item("&Forward", "Ctrl+F", () => ReplyAsync("forward"));
-        Item("A&ttachments...", "Ctrl+S", ShowAttachmentsAsync);
-        Item("Add the sender to &contacts", "", () => { AddSenderToContacts(); return Task.CompletedTask; });
-        Item("Mark as r&ead", "Ctrl+Q", () => MarkAsync(true));
-        Item("Mark as &unread", "Ctrl+U", () => MarkAsync(false));
-        Item("&Delete", "Delete", DeleteAsync);
-        return menu;
-    }
 
     private void SortList(SortBy by, bool reverse = false)
     {
@@ -534,72 +514,12 @@ public partial class MainForm : Form
         if (_shownView is not null) ShowMessage(_shownView);
     }
 
-    // The order folders are listed in: INBOX first, then the special-use folders, then everything else, which falls after them
-    // in alphabetical order.
-    private static int FolderRank(IMailFolder f)
-    {
-        if (f.FullName.Equals("INBOX", StringComparison.OrdinalIgnoreCase)) return 0;
-        var a = f.Attributes;
-        if (a.HasFlag(FolderAttributes.Flagged)) return 1;                                  // Gmail's "Starred"
-        if (a.HasFlag(FolderAttributes.Important)) return 2;                                // Gmail's "Important mail"
-        if (a.HasFlag(FolderAttributes.Drafts)) return 3;
-        if (a.HasFlag(FolderAttributes.Sent)) return 4;
-        if (a.HasFlag(FolderAttributes.All)) return 5;                                      // All Mail
-        if (a.HasFlag(FolderAttributes.Archive)) return 6;
-        if (a.HasFlag(FolderAttributes.Junk)) return 7;                                     // Spam
-        if (a.HasFlag(FolderAttributes.Trash)) return 8;                                    // Bin
-        return 10;
-    }
-
     // Whether a folder's messages are ones you sent, so the list shows who you wrote to rather than who wrote.
     private static bool IsSentFolder(IMailFolder f) =>
         f.Attributes.HasFlag(FolderAttributes.Sent) || f.Attributes.HasFlag(FolderAttributes.Drafts) ||
         f.Name.Equals("Sent", StringComparison.OrdinalIgnoreCase) || f.Name.StartsWith("Sent ", StringComparison.OrdinalIgnoreCase) ||
         f.Name.Equals("Drafts", StringComparison.OrdinalIgnoreCase);
 
-    private async Task AddAccountNodeAsync(MailConnection conn, bool select)
-    {
-        // An existing node for this connection is reused, so reconnecting updates that node in
-        // place instead of adding a second one.
-        var node = _tree.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Tag == conn) ?? _tree.Nodes.Add(conn.Account.Name);
-        node.Tag = conn;
-        node.Text = conn.Account.Name + " (connecting)";
-
-        try
-        {
-            var folders = await conn.RunAsync(async imap =>
-            {
-                // Only the first personal namespace is listed.
-                var list = await imap.GetFoldersAsync(imap.PersonalNamespaces[0]);
-
-                // A server that leaves INBOX out of its listing still gets it, first.
-                if (!list.Any(f => f.FullName.Equals("INBOX", StringComparison.OrdinalIgnoreCase)))
-                    list = new[] { imap.Inbox }.Concat(list).ToList();
-
-                return list
-                    // Folders that don't exist or can't be selected aren't options.
-                    .Where(f => !f.Attributes.HasFlag(FolderAttributes.NonExistent) && !f.Attributes.HasFlag(FolderAttributes.NoSelect))
-                    .OrderBy(FolderRank).ThenBy(MessageText.FolderName, StringComparer.CurrentCultureIgnoreCase)
-                    .ToList();
-            });
-
-            node.Text = conn.Account.Name;
-            node.Nodes.Clear();
-            foreach (var f in folders) node.Nodes.Add(new TreeNode(MessageText.FolderName(f)) { Tag = new FolderTag(conn, f) });
-            node.Expand();
-
-            if (select) _tree.SelectedNode = node.Nodes.Count > 0 ? node.Nodes[0] : node;
-        }
-        catch (Exception ex)
-        {
-            Log.Error(ex, "AddAccountNodeAsync");
-            // A sign-in failure gets its own label so that it can be told apart from a network
-            // failure.
-            node.Text = conn.Account.Name + (ex is SignInNeededException or AuthenticationException ? " (needs password)" : " (couldn't connect)");
-            SetStatus($"{conn.Account.Name}: {Friendly(ex)}");
-            if (select) { _tree.SelectedNode = node; ShowError(ex, conn); }
-        }
-    }
 
     private void SelectFirstInbox()
     {
@@ -614,40 +534,6 @@ public partial class MainForm : Form
         _tree.Focus();
     }
 
-    private TreeNode? NodeFor(FolderTag t) => _tree.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Tag == t.Conn)?.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Tag == t);
-    private TreeNode? InboxNode(MailConnection conn) => _tree.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Tag == conn)?.Nodes.Cast<TreeNode>()
-        .FirstOrDefault(n => n.Tag is FolderTag t && t.Folder.FullName.Equals("INBOX", StringComparison.OrdinalIgnoreCase));
-
-    private void SetUnread(TreeNode? node, int unread)
-    {
-        if (node?.Tag is not FolderTag t) return;
-        var text = MessageText.FolderName(t.Folder) + (unread > 0 ? $" ({unread} unread)" : "");
-        if (node.Text != text) node.Text = text;
-    }
-
-    private MailConnection? SelectedConnection => _tree.SelectedNode?.Tag switch
-    {
-        MailConnection c => c,
-        FolderTag t => t.Conn,
-        _ => _connections.FirstOrDefault(),
-    };
-
-    private async Task OpenSelectedFolderAsync()
-    {
-        // Selecting the folder that is already shown doesn't reload it. Ctrl+F5 reloads on
-        // purpose.
-        if (_tree.SelectedNode?.Tag is not FolderTag t || t == _current) return;
-        await LoadFolderAsync(t);
-    }
-
-    // MailKit keeps a folder open once it is opened; opening it again for every fetch would be wasted work.
-    private static async Task OpenFolder(IMailFolder f, CancellationToken cancel = default)
-    {
-        // Opened read-write, because marking and deleting change the folder. A folder open
-        // read-only is opened again.
-        if (f.IsOpen && f.Access == FolderAccess.ReadWrite) return;
-        await f.OpenAsync(FolderAccess.ReadWrite, cancel);
-    }
 
     private async Task LoadFolderAsync(FolderTag t)
     {
@@ -672,14 +558,6 @@ public partial class MainForm : Form
             // Summaries only, no message bodies, and only the newest batch.
             var (count, batch) = await t.Conn.RunAsync(async imap =>
             {
-                await OpenFolder(t.Folder);
-                var count = t.Folder.Count;
-                if (count == 0) return (0, (IList<IMessageSummary>)new List<IMessageSummary>());
-                // Message indexes run from 0 to count - 1, oldest first, so this takes the last
-                // 40. For example, 1,000 messages gives indexes 960 to 999.
-                var from = Math.Max(0, count - FirstBatch);
-                var batch = await t.Folder.FetchAsync(from, -1, new FetchRequest(ListItems));
-                return (count, batch);
             }, cancel);
 
             // A load can be replaced by another without its token being cancelled in time, so both
@@ -689,10 +567,6 @@ public partial class MainForm : Form
             var lowest = Math.Max(0, count - FirstBatch);
             AppendRows(batch, sent);
 
-            // The newest row is selected and focused so that the screen reader lands on a message
-            // as soon as the folder opens.
-            if (_list.Items.Count > 0) { _list.Items[0].Selected = true; _list.Items[0].Focused = true; }
-            SelectionChanged();
             ShowFolderStatus(t, name, count, loading: lowest > 0);
 
             // The older messages follow, 150 at a time, added below. The folder is readable before this has finished.
@@ -720,15 +594,6 @@ public partial class MainForm : Form
         }
     }
 
-    // Adds rows to the list, newest of the batch first.
-    private void AppendRows(IList<IMessageSummary> summaries, bool sent)
-    {
-        _list.BeginUpdate();
-        // Sorting by Index, highest first, puts the newest rows at the top of each batch. The
-        // list's own sorter still applies when rows are added to it.
-        _list.Items.AddRange(summaries.OrderByDescending(s => s.Index).Select(s => MakeItem(new Row(s), sent)).ToArray());
-        _list.EndUpdate();
-    }
 
     private void ShowFolderStatus(FolderTag t, string name, int count, bool loading)
     {
@@ -739,30 +604,6 @@ public partial class MainForm : Form
             (loading ? ". Getting older messages..." : count > _list.Items.Count ? $". Showing the newest {_list.Items.Count} of {count}." : "."));
     }
 
-    // Either separate columns for status, sender, subject and date, or one column that reads the whole row as a phrase.
-    private void SetUpColumns()
-    {
-        _list.BeginUpdate();
-        _list.Columns.Clear();
-
-        if (_settings.ShowColumnNames)
-        {
-            _list.Columns.AddRange(
-                [new ColumnHeader { Text = "Status", Width = 130 },
-                 _whoColumn,
-                 new ColumnHeader { Text = "Subject", Width = 420 },
-                 new ColumnHeader { Text = "Date", Width = 150 }]);
-            // Column names at the top of the list.
-            _list.HeaderStyle = ColumnHeaderStyle.Nonclickable;
-        }
-        else
-        {
-            _list.Columns.Add(new ColumnHeader { Text = "Message", Width = 2000 });
-            _list.HeaderStyle = ColumnHeaderStyle.None;
-        }
-
-        _list.EndUpdate();
-    }
 
     // sentFolder is passed in when adding a batch of rows: doing it once instead of for every one of them.
     private ListViewItem MakeItem(Row row, bool sentFolder)
@@ -1275,7 +1116,6 @@ public partial class MainForm : Form
         return (false, next > before ? (int)(next - before) : 0, unseen);
     }
 
-    // Adds whatever has arrived since the folder was opened, without reloading it.
     private async Task AddNewMessagesAsync(FolderTag t)
     {
         // An empty list gives 0, so every message in the folder counts as newer than it.
@@ -1283,14 +1123,6 @@ public partial class MainForm : Form
 
         var fresh = await t.Conn.RunAsync(async imap =>
         {
-            await OpenFolder(t.Folder);
-            // Asks only for uids above the highest one in the list. The filter on the next line
-            // still runs, because a UID range can give back the highest existing message even when
-            // nothing is newer.
-            var uids = await t.Folder.SearchAsync(SearchQuery.Uids(new UniqueIdRange(new UniqueId(highest + 1), UniqueId.MaxValue)));
-            var newer = uids.Where(u => u.Id > highest).ToList();
-            if (newer.Count == 0) return new List<IMessageSummary>();
-            return await t.Folder.FetchAsync(newer, new FetchRequest(ListItems));
         });
 
         // Results for a folder the user has since left are thrown away.

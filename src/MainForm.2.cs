@@ -49,7 +49,7 @@ public partial class MainForm : Form
     private readonly Dictionary<string, MimeKit.MimeMessage> _fullCache = new();
     private readonly Queue<string> _cacheOrder = new();
     private readonly Dictionary<string, string> _lastMoveTarget = new();
-    private readonly Dictionary<string, (uint Uid, int Unread)> _folderState = new();
+    private readonly Dictionary<string, (uint UidNext, int Unread)> _folderState = new();
     private readonly object _filedLock = new();
     private readonly Dictionary<MailConnection, Dictionary<string, string>> _oeNames = new();
     private readonly List<ListViewItem> _hiddenItems = new();

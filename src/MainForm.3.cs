@@ -153,6 +153,31 @@ public partial class MainForm : Form
                 c.Text = HeaderText(name == "Status" ? name : ColumnTitle(name));
     }
 
+    // Either separate columns for status, sender, subject and date, or one column that reads the whole row as a phrase.
+    private void SetUpColumns()
+    {
+        _list.BeginUpdate();
+        _list.Columns.Clear();
+
+        if (_settings.ShowColumnNames)
+        {
+            // Status always comes first; then the columns chosen in View, Columns, or else the ones the help names.
+            if (_settings.MessageColumns.Count == 0) _settings.MessageColumns = ["From", "Subject", "Received", "Size"];
+            _list.Columns.AddRange(
+                [new ColumnHeader { Text = HeaderText("Status"), Tag = "Status", Width = 130 },
+                 .. _settings.MessageColumns.Select(c => new ColumnHeader { Text = HeaderText(c), Tag = c, Width = c == "Subject" ? 420 : 150 })]);
+            // Column names at the top of the list.
+            _list.HeaderStyle = ColumnHeaderStyle.Clickable;
+        }
+        else
+        {
+            _list.Columns.Add(new ColumnHeader { Text = "Message", Width = 2000 });
+            _list.HeaderStyle = ColumnHeaderStyle.None;
+        }
+
+        _list.EndUpdate();
+    }
+
     ListViewItem MakeItem(Row row)
     {
         // The Tag must be set before UpdateItem, which reads it back as the Row.
@@ -373,7 +398,7 @@ public partial class MainForm : Form
     /// </summary>
     static string Plural(int n, string word) => n == 1 ? "1 " + word : $"{n:N0} {word}s";
 
-    void ShowFolderStatus(FolderTag t, int total, bool loading)
+    void ShowFolderStatus(FolderTag t, int total = -1, bool loading = false)
     {
         var rows = AllRows().ToList();
         int unread = rows.Count(r => !r.Seen);
@@ -567,4 +592,147 @@ public partial class MainForm : Form
     {
         "Inbox" => 0, "Sent Items" => 2, "Deleted Items" => 3, "Drafts" => 4, "Junk E-mail" => 5, _ => 10
     };
+
+    private TreeNode? NodeFor(FolderTag t) => (t.IsLocal ? _localNode : AccountNode(t.Conn!))?.Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Tag is FolderTag f && FolderCode(f) == FolderCode(t));
+    private TreeNode? InboxNode(MailConnection conn) => AccountNode(conn)?.Nodes.Cast<TreeNode>()
+        .FirstOrDefault(n => n.Tag is FolderTag t && t.Folder.FullName.Equals("INBOX", StringComparison.OrdinalIgnoreCase));
+
+    private void SetUnread(TreeNode? node, int unread, int? total = null)
+    {
+        if (node?.Tag is not FolderTag t) return;
+        var text = FolderName(t) + (total > 0 ? $" ({total})" : unread > 0 ? $" ({unread} unread)" : "");
+        if (node.Text != text) node.Text = text;
+    }
+
+    private MailConnection? SelectedConnection => _tree.SelectedNode?.Tag switch
+    {
+        MailConnection c => c,
+        FolderTag t => t.Conn,
+        _ => _connections.FirstOrDefault(),
+    };
+
+    // The order folders are listed in: INBOX first, then the special-use folders, then everything else, which falls after them
+    // in alphabetical order.
+    private static int FolderRank(IMailFolder f)
+    {
+        if (f.FullName.Equals("INBOX", StringComparison.OrdinalIgnoreCase)) return 0;
+        var a = f.Attributes;
+        if (a.HasFlag(FolderAttributes.Flagged)) return 1;                                  // Gmail's "Starred"
+        if (a.HasFlag(FolderAttributes.Important)) return 2;                                // Gmail's "Important mail"
+        if (a.HasFlag(FolderAttributes.Drafts)) return 3;
+        if (a.HasFlag(FolderAttributes.Sent)) return 4;
+        if (a.HasFlag(FolderAttributes.All)) return 5;                                      // All Mail
+        if (a.HasFlag(FolderAttributes.Archive)) return 6;
+        if (a.HasFlag(FolderAttributes.Junk)) return 7;                                     // Spam
+        if (a.HasFlag(FolderAttributes.Trash)) return 8;                                    // Bin
+        return 10;
+    }
+
+    private async Task AddAccountNodeAsync(MailConnection conn, bool select = false)
+    {
+        // An existing node for this connection is reused, so reconnecting updates that node in
+        // place instead of adding a second one.
+        var node = AccountNode(conn) ?? _rootNode!.Nodes.Add(conn.Account.Name);
+        node.Tag = conn;
+        node.Text = conn.Account.Name + " (connecting)";
+
+        try
+        {
+            var folders = await conn.RunAsync(async imap =>
+            {
+                // Only the first personal namespace is listed.
+                var list = await imap.GetFoldersAsync(imap.PersonalNamespaces[0]);
+
+                // A server that leaves INBOX out of its listing still gets it, first.
+                if (!list.Any(f => f.FullName.Equals("INBOX", StringComparison.OrdinalIgnoreCase)))
+                    list = new[] { imap.Inbox }.Concat(list).ToList();
+
+                return list
+                    // Folders that don't exist or can't be selected aren't options.
+                    .Where(f => !f.Attributes.HasFlag(FolderAttributes.NonExistent) && !f.Attributes.HasFlag(FolderAttributes.NoSelect))
+                    .OrderBy(FolderRank).ThenBy(MessageText.FolderName, StringComparer.CurrentCultureIgnoreCase)
+                    .ToList();
+            });
+
+            node.Text = conn.Account.Name;
+            node.Nodes.Clear();
+            _oeNames[conn] = OeNamesOf(folders);
+            foreach (var f in folders) { var t = new FolderTag { Conn = conn, Folder = f }; node.Nodes.Add(new TreeNode(FolderName(t)) { Tag = t }); }
+            node.Expand();
+
+            if (select) _tree.SelectedNode = node.Nodes.Count > 0 ? node.Nodes[0] : node;
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "AddAccountNodeAsync");
+            // A sign-in failure gets its own label so that it can be told apart from a network
+            // failure.
+            node.Text = conn.Account.Name + (ex is SignInNeededException or AuthenticationException ? " (needs password)" : " (couldn't connect)");
+            SetStatus($"{conn.Account.Name}: {Friendly(ex)}");
+            if (select) { _tree.SelectedNode = node; ShowError(ex, conn); }
+        }
+    }
+
+    /// <summary>Lists an account's folders again, after one is made, renamed, moved or deleted, and selects the one
+    /// named by its full name, or else the one of this account selected before.</summary>
+    async Task RefreshFoldersAsync(MailConnection conn, string? select = null)
+    {
+        select ??= _tree.SelectedNode?.Tag is FolderTag was && was.Conn == conn ? was.Folder!.FullName : null;
+        await AddAccountNodeAsync(conn);
+        if (FoldersOf(conn).FirstOrDefault(f => f.Folder!.FullName == select) is { } t) _tree.SelectedNode = NodeFor(t);
+    }
+
+    /// <summary>Which of an account's folders are Outlook Express's own (Inbox, Sent Items, Deleted Items, Drafts, Junk
+    /// E-mail), by full name: the one the server marks for that use, or else one with a usual name.</summary>
+    static Dictionary<string, string> OeNamesOf(List<IMailFolder> folders)
+    {
+        var map = new Dictionary<string, string>();
+        foreach (var (oe, use, names) in new[]
+        {
+            ("Inbox", FolderAttributes.Inbox, new[] { "INBOX" }),
+            ("Sent Items", FolderAttributes.Sent, new[] { "Sent", "Sent Items", "Sent Messages", "INBOX.Sent" }),
+            ("Deleted Items", FolderAttributes.Trash, new[] { "Trash", "Deleted Items", "Deleted Messages", "INBOX.Trash" }),
+            ("Drafts", FolderAttributes.Drafts, new[] { "Drafts", "Draft", "INBOX.Drafts" }),
+            ("Junk E-mail", FolderAttributes.Junk, new[] { "Junk", "Junk E-mail", "Spam", "INBOX.Junk" }),
+        })
+            if ((folders.FirstOrDefault(f => f.Attributes.HasFlag(use)) ?? folders.FirstOrDefault(f => names.Any(n =>
+                    n.Equals(f.FullName, StringComparison.OrdinalIgnoreCase) || n.Equals(f.Name, StringComparison.OrdinalIgnoreCase)))) is { } found)
+                map[found.FullName] = oe;
+        return map;
+    }
+
+    /// <summary>An account's folders as the folder list shows them (none while it isn't connected).</summary>
+    List<FolderTag> FoldersOf(MailConnection conn) => AccountNode(conn)?.Nodes.Cast<TreeNode>().Select(n => n.Tag).OfType<FolderTag>().ToList() ?? [];
+
+    List<FolderTag> LocalFolderTags() => _localNode?.Nodes.Cast<TreeNode>().Select(n => n.Tag).OfType<FolderTag>().ToList() ?? [];
+
+    /// <summary>Every folder in the folder list, Local Folders first, each with the label lists show it by.</summary>
+    List<(FolderTag Folder, string Label)> AllFolders() => LocalFolderTags().Concat(AccountNodes().SelectMany(n => FoldersOf((MailConnection)n.Tag)))
+        .Select(t => (t, (t.IsLocal ? "Local Folders" : t.Conn!.Account.Name) + ": " + FolderName(t))).ToList();
+
+    /// <summary>How rules and settings name a folder: "local:" and its name, or "imap:", the account id, ":" and its full name.</summary>
+    static string FolderCode(FolderTag t) => t.IsLocal ? "local:" + t.Local : "imap:" + t.AccountId + ":" + t.Folder!.FullName;
+
+    FolderTag? FolderByCode(string code) => AllFolders().Select(f => f.Folder).FirstOrDefault(t => FolderCode(t) == code);
+
+    /// <summary>The folders a rule can name, by code and label.</summary>
+    List<(string, string)> FolderChoices() => AllFolders().Select(f => (FolderCode(f.Folder), f.Label)).ToList();
+
+    /// <summary>The unread count SetUnread put in a folder's name.</summary>
+    static int UnreadIn(TreeNode node) => int.TryParse(System.Text.RegularExpressions.Regex.Match(node.Text, @"\((\d+) unread\)$").Groups[1].Value, out var n) ? n : 0;
+
+    /// <summary>TalkMail's own folders: Local Folders' built-in ones, and an account's Inbox, Sent Items, Deleted Items,
+    /// Drafts and Junk E-mail.</summary>
+    bool IsBuiltIn(FolderTag t) => t.IsLocal ? LocalStore.IsBuiltIn(t.Local!) : OeName(t).Length > 0;
+
+    FolderTag? SelectedFolderTag() => _tree.SelectedNode?.Tag as FolderTag;
+
+    /// <summary>Where TalkMail opens: the Inbox when the settings ask for it, otherwise the start page.</summary>
+    void SelectStartNode()
+    {
+        if (_settings.StartInInbox) { GoToInbox(); return; }
+        _tree.SelectedNode = _rootNode;
+        ShowStartPage();
+        _tree.Focus();
+    }
 }

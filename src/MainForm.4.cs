@@ -164,6 +164,27 @@ public partial class MainForm
         return list;
     }
 
+    /// <summary>One of an account's folders by its full name, from the folder list, for work already inside the
+    /// account's RunAsync.</summary>
+    private Task<IMailFolder> OpenImapFolderAsync(MailConnection conn, string fullName) =>
+        Task.FromResult(FoldersOf(conn).FirstOrDefault(f => f.Folder!.FullName == fullName)?.Folder
+            ?? throw new InvalidOperationException(fullName + " isn't among " + conn.Account.Name + "'s folders."));
+
+    private static async Task CloseImapFolderAsync(IMailFolder? folder)
+    {
+        if (folder is { IsOpen: true }) await folder.CloseAsync();
+    }
+
+    /// <summary>The fix for mail in a rule's folder that no rule would put there: back to the Inbox.</summary>
+    private static Task MoveBackToInboxAsync(MailConnection conn, string fullName, List<UniqueId> bad) =>
+        conn.RunAsync(async imap =>
+        {
+            IMailFolder f = await imap.GetFolderAsync(fullName);
+            // Moving needs write access, unlike the read-only search.
+            await f.OpenAsync(FolderAccess.ReadWrite);
+            await f.MoveToAsync((IList<UniqueId>)bad, imap.Inbox);
+        });
+
     private async Task MessageRulesAsync(MailRule? start = null)
     {
         List<MailRule>? apply;

@@ -349,4 +349,44 @@ public partial class MainForm : Form
         menu.Items.AddRange(new ToolStripItem[] { file, edit, view, tools, message, help });
         return menu;
     }
+
+    private ContextMenuStrip BuildMessageContextMenu()
+    {
+        var menu = new ContextMenuStrip();
+        void Item(string text, string keys, Func<Task> action)
+        {
+            var item = new ToolStripMenuItem(text) { ShortcutKeyDisplayString = keys };
+            item.Click += async (_, _) => { try { await action(); } catch (Exception ex) { ShowError(ex); } };
+            menu.Items.Add(item);
+        }
+
+        Item("&Reply", "Ctrl+R", () => ReplyAsync("reply"));
+        Item("Reply &all", "Ctrl+Shift+R", () => ReplyAsync("replyall"));
+        Item("&Forward", "Ctrl+F", () => ReplyAsync("forward"));
+        Item("A&ttachments...", "Ctrl+S", ShowAttachmentsAsync);
+        Item("Add the sender to &contacts", "", () => { AddSenderToContacts(); return Task.CompletedTask; });
+        Item("Mark as r&ead", "Ctrl+Q", () => MarkAsync(true));
+        Item("Mark as &unread", "Ctrl+U", () => MarkAsync(false));
+        Item("&Delete", "Delete", DeleteAsync);
+        return menu;
+    }
+
+    /// <summary>The folder list's own menu (the Applications key): File, Folder's commands, for the folder selected.</summary>
+    private ContextMenuStrip BuildFolderContextMenu()
+    {
+        var menu = new ContextMenuStrip();
+        menu.Items.AddRange(new ToolStripItem[]
+        {
+            Sync("&Open", Keys.None, () => _list.Focus(), "Enter"),
+            Item("&New Folder...", Keys.None, () => NewFolderAsync(this), "Ctrl+Shift+E"),
+            Item("&Move...", Keys.None, () => MoveOrCopyFolderAsync(false)),
+            Item("&Copy...", Keys.None, () => MoveOrCopyFolderAsync(true)),
+            Item("&Rename...", Keys.None, RenameFolderAsync, "F2"),
+            Item("&Delete", Keys.None, DeleteFolderAsync, "Delete"),
+            Sep(),
+            Item("Com&pact", Keys.None, () => CompactAsync(false)),
+            Item("P&roperties", Keys.None, PropertiesAsync, "Alt+Enter"),
+        });
+        return menu;
+    }
 }

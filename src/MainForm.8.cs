@@ -34,7 +34,7 @@ public partial class MainForm : Form
         var node = NodeFor(t);
         int unread = AllRows().Count(r => !r.Seen);
         SetUnread(node, unread, t.Local == "Outbox" ? LocalStore.Count("Outbox") : null);
-        ShowFolderStatus(t, -1, focusList: false);
+        ShowFolderStatus(t, -1, false);
     }
 
     private MailboxAddress? SelectedSender()

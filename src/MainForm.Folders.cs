@@ -4,6 +4,35 @@ public partial class MainForm
 {
     #region Folder commands (New, Rename, Delete, Move, Copy)
 
+    /// <summary>
+    /// File, New, Folder: asks for the name and where the folder goes — the top of Local Folders or of an account, or
+    /// inside a folder (the one selected, to start with) — makes it, and gives it back, or null when you cancel.
+    /// </summary>
+    private async Task<FolderTag?> NewFolderAsync(IWin32Window owner)
+    {
+        var name = InputDialog.Ask(owner, "New Folder", "Folder &name:")?.Trim() ?? "";
+        if (name.Length == 0) return null;
+        var places = new List<(object? Tag, string Label)> { (null, "Local Folders (the top)") };
+        places.AddRange(AccountNodes().Select(n => (n.Tag, ((MailConnection)n.Tag).Account.Name + " (the top)")));
+        places.AddRange(AllFolders().Select(f => ((object?)f.Folder, f.Label)));
+        var at = PickDialog.Pick(owner, "New Folder", "Make " + name + " &inside:", places.Select(p => p.Label).ToList(),
+            Math.Max(0, places.FindIndex(p => p.Tag != null && p.Tag == _tree.SelectedNode?.Tag)));
+        if (at < 0) return null;
+        var inside = places[at].Tag as FolderTag;
+        var conn = places[at].Tag as MailConnection ?? inside?.Conn;
+        if (conn == null)
+        {
+            var local = inside == null ? name : Path.Combine(inside.Local!, name);
+            LocalStore.CreateFolder(local);
+            FillLocalNode();
+            return LocalNode(local)?.Tag as FolderTag;
+        }
+        var made = await conn.RunAsync(async imap =>
+            (await (inside?.Folder ?? imap.GetFolder(imap.PersonalNamespaces[0])).CreateAsync(name, true)).FullName);
+        await RefreshFoldersAsync(conn);
+        return FoldersOf(conn).FirstOrDefault(f => f.Folder!.FullName == made);
+    }
+
     private async Task RenameFolderAsync()
     {
         var tag = SelectedFolderTag();

@@ -27,9 +27,9 @@ public partial class MainForm : Form
         "Content-Type", "Content-Transfer-Encoding", "Content-ID", "Received"
     };
     /// <summary>
-    /// Flags, date, size and labels for the list come back with each summary, with no message body.
+    /// The envelope, body structure, flags, date, size and labels for the list come back with each summary, with no message body.
     /// </summary>
-    private static readonly MessageSummaryItems ListItems = MessageSummaryItems.UniqueId | MessageSummaryItems.Flags |
+    private static readonly MessageSummaryItems ListItems = MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.BodyStructure | MessageSummaryItems.Flags |
                                                             MessageSummaryItems.InternalDate | MessageSummaryItems.Size |
                                                             MessageSummaryItems.GMailLabels;
     private bool _webStale;
@@ -53,11 +53,11 @@ public partial class MainForm : Form
     private Font _boldFont = null!;
     private string? _findDescription;
     private Encoding? _encoding;
-    private static readonly float[] TextSizes;
-    public static readonly string[] AllColumns;
+    private static readonly float[] TextSizes = { 8f, 9f, 10f, 12f, 14f };
+    public static readonly string[] AllColumns = { "From", "To", "Subject", "Received", "Sent", "Size", "Account" };
     private TreeNode? _rootNode;
     private TreeNode? _localNode;
-    private static readonly string[] NotWatchedNames;
+    private static readonly string[] NotWatchedNames = { "sent", "sent items", "sent messages", "sent mail", "drafts", "trash", "deleted items", "deleted messages", "bin", "junk", "junk e-mail", "spam", "outbox", "archive", "all mail" };
     private Dictionary<string, int> _filedNew;
     private bool _checkingForUpdates;
     private UpdateInfo? _pendingUpdate;
@@ -114,7 +114,7 @@ public partial class MainForm : Form
     private bool _scheduleBusy;
     private bool _sendingBeforeExit;
     private string? _undoFile;
-    private static readonly HttpClient UnsubscribeHttp;
+    private static readonly HttpClient UnsubscribeHttp = new();
     private const int WM_KEYDOWN = 0x0100;
     private const int WM_SYSKEYDOWN = 0x0104;
     private WebKeyFilter? _webKeyFilter;

@@ -317,28 +317,27 @@ namespace TalkMail
             var items = SelectedItems();
             if (t == null || items.Count == 0) { ScreenReader.Speak(this, "Choose a message first.", true); return; }
 
-            var all = AllFolders().Where(f => f.t.IsLocal! || f.t.CanSendFrom).ToList();
-            var names = all.Select(f => f.name).ToList();
+            var all = AllFolders().Where(f => f.Folder.IsLocal! || f.Folder.CanSendFrom).ToList();
+            var names = all.Select(f => f.Label).ToList();
             var accountId = t.AccountId;
             var last = _lastMoveTarget.GetValueOrDefault(accountId);
             // The last target used for this account is preselected. An unknown one gives FindIndex
             // -1, which Math.Max turns into 0.
-            var start = last == null ? 0 : Math.Max(0, all.FindIndex(x => FolderCode(x.t) == last));
+            var start = last == null ? 0 : Math.Max(0, all.FindIndex(x => FolderCode(x.Folder) == last));
             var what = items.Count == 1 ? "the message" : $"the {items.Count} messages";
             var chosen = PickDialog.PickWithNew(this, copy ? "Copy" : "Move", $"&{(copy ? "Copy" : "Move")} {what} to the selected folder:", names, start, "OK",
                 async owner =>
                 {
                     var made = await NewFolderAsync(owner);
                     if (made == null) return null;
-                    await ReloadAsync();
                     // After a new folder is created, the tree is reloaded and the folder is found
                     // by its code. It is offered only if it passes the same target filter.
-                    var match = AllFolders().FirstOrDefault(f => FolderCode(f.t) == FolderCode(made));
-                    return (match.t != null && (match.t.IsLocal! || match.t.CanSendFrom)) ? match.name : null;
+                    var match = AllFolders().FirstOrDefault(f => FolderCode(f.Folder) == FolderCode(made));
+                    return (match.Folder != null && (match.Folder.IsLocal! || match.Folder.CanSendFrom)) ? match.Label : null;
                 });
             if (chosen == null) { _list.Focus(); return; }
             // The folder is found by display name, and the first folder with that name wins.
-            var target = AllFolders().FirstOrDefault(f => f.name == chosen).t;
+            var target = AllFolders().FirstOrDefault(f => f.Label == chosen).Folder;
             if (target == null) return;
             _lastMoveTarget[accountId] = FolderCode(target);
             await TransferAsync(t, items, target, copy);
