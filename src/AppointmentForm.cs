@@ -21,19 +21,19 @@ public class AppointmentForm : FieldDialog
 
     public Appointment Result { get; private set; } = null!;
 
-    public AppointmentForm(MainForm main, DateTime? day, Appointment? existing)
-        : base(existing == null ? (main.Meeting ? "New Meeting Request" : "New Appointment")
+    public AppointmentForm(MainForm main, Settings settings, Appointment? existing, bool meeting, DateTime? day)
+        : base(existing == null ? (meeting ? "New Meeting Request" : "New Appointment")
                                 : (existing.Repeat != Repeat.None ? "Open Recurring Item" : "Open Appointment"),
               existing != null && existing.Repeat != Repeat.None)
     {
-        _settings = main.Settings;
+        _settings = settings;
         _existing = existing;
-        _meeting = existing?.IsMeeting ?? main.Meeting;
+        _meeting = existing?.IsMeeting ?? meeting;
         // An item with an organizer who isn't this user can't be edited here.
-        _readOnly = ReadOnly || (existing != null && existing.OrganizerEmail.Length > 0 && !MainForm.IsMine(existing));
+        _readOnly = ReadOnly || (existing != null && existing.OrganizerEmail.Length > 0 && !existing.IAmOrganizer);
         var a = existing ?? NewDefault(day ?? DateTime.Today);
         _length = a.End - a.Start;
-        _accounts = main.Store.Accounts.ToList();
+        _accounts = settings.Accounts.ToList();
 
         var t = Tab("Appointme&nt");
         if (_meeting)

@@ -135,7 +135,7 @@ public class CalendarForm : Form
             new ToolStripSeparator(),
             Item("&Mail", Keys.Control | Keys.D1, () => _main.ShowMail()),
             Item("&Calendar", Keys.Control | Keys.D2, () => _list.Focus()),
-            Item("C&ontacts", Keys.Control | Keys.D3, () => _main.OpenContacts(reading: false))));
+            Item("C&ontacts", Keys.Control | Keys.D3, () => _main.OpenContacts())));
 
         bar.Items.Add(Menu("&Help",
             Item("Calendar &Keys", Keys.F1, () => MessageBox.Show(this,
@@ -371,7 +371,7 @@ public class CalendarForm : Form
         Appointment value = System.Text.Json.JsonSerializer.Deserialize<Appointment>(before)!;
         using var form = new AppointmentForm(_main, _settings, original, original.IsMeeting, o.Start.Date);
         if (form.ShowDialog(this) != DialogResult.OK || form.Result == null) return;
-        _main.SaveAppointmentAsync(form.Result, baseline: value, owner: this);
+        _main.SaveAppointmentAsync(form.Result, before: value, owner: this);
     }
 
     private void DeleteSelected()

@@ -165,7 +165,7 @@ public class ComposeForm : Form
                 Item("Save &As...", Keys.None, SaveAs),
                 new ToolStripSeparator(),
                 Item("&Print...", Keys.Control | Keys.P, () =>
-                    Printing.Print(this, Text, [MessageText.ForReading(PreviewView(), includeHeaders: true)])),
+                    Printing.Print(this, Text, [MessageText.ForReading(PreviewView(), true, false)])),
                 new ToolStripSeparator(),
                 Item("P&roperties", Keys.Alt | Keys.Enter, ShowProperties),
                 new ToolStripSeparator(),
@@ -582,7 +582,7 @@ public class ComposeForm : Form
         {
             // Wait first, send after: the window to take it back.
             var seconds = _settings.UndoSendSeconds;
-            _main.QueueSend(conn, message, DateTime.Now.AddSeconds(seconds), keep: true);
+            _main.QueueSend(conn, message, DateTime.Now.AddSeconds(seconds), undo: true);
             await Finished(sent: true);
             ScreenReader.Speak(_main, $"Sending in {seconds} seconds. Press Ctrl+Z to undo.", true);
             return;
@@ -658,9 +658,9 @@ public class ComposeForm : Form
         if (message is null) return;
         // The message is built and checked before the time is asked for, so address problems come
         // up first.
-        var when = WhenDialog.Ask(this, "Send At", "&Send Then", weekly: false);
+        var when = WhenDialog.Ask(this, "Send At", "&Send Then", reminder: false);
         if (when is null) return;
-        _main.QueueSend(Conn, message, when.Value, keep: false);
+        _main.QueueSend(Conn, message, when.Value, undo: false);
         Finished(sent: false);
         ScreenReader.Speak(_main, "Your message will be sent " + WhenDialog.Describe(when.Value) +
             ". It waits in the Outbox; TalkMail needs to be running then, even in the tray.", true);
@@ -746,7 +746,7 @@ public class ComposeForm : Form
         {
             // FilterIndex starts at 1, so 2 is the text filter. It writes the readable view
             // instead of the MIME message.
-            if (dialog.FilterIndex == 2) File.WriteAllText(dialog.FileName, MessageText.ForReading(PreviewView(), includeHeaders: true));
+            if (dialog.FilterIndex == 2) File.WriteAllText(dialog.FileName, MessageText.ForReading(PreviewView(), true, false));
             else message.WriteTo(dialog.FileName);
             ScreenReader.Speak(this, "Saved.", true);
         }
@@ -761,7 +761,7 @@ public class ComposeForm : Form
                    $"Read receipt: {(_receipt.Checked ? "requested" : "not requested")}\r\n" +
                    $"Attachments: {(_files.Count == 0 ? "none" : string.Join(", ", _files.Select(f => f.name)))}\r\n" +
                    $"Length: {_body.TextLength:N0} characters";
-        PropertiesDialog.Show(this, "Properties", text);
+        PropertiesDialog.Show(this, "Properties", text, "");
     }
 
     private void Problem(Control field, string message)

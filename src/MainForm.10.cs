@@ -15,7 +15,7 @@ public partial class MainForm : Form
 
         // Only targets in angle brackets count. A missing header gives an empty list.
         var links = Regex.Matches(msg.Headers["List-Unsubscribe"] ?? "", @"<([^>]+)>")
-                         .Select(x => x.Groups[1].Value.Trim()).ToList();
+                         .Cast<Match>().Select(x => x.Groups[1].Value.Trim()).ToList();
         // https is preferred over http when both are listed.
         var web = links.FirstOrDefault(l => l.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                   ?? links.FirstOrDefault(l => l.StartsWith("http://", StringComparison.OrdinalIgnoreCase));
@@ -340,7 +340,7 @@ public partial class MainForm : Form
         if (key == Keys.Escape && !ctrl && !alt)
         {
             // Focus moves after the filter returns and the key has been swallowed.
-            BeginInvoke(delegate
+            BeginInvoke((Action)delegate
             {
                 _list.Focus();
             });
@@ -348,7 +348,7 @@ public partial class MainForm : Form
         }
         if (key == Keys.F6 && !ctrl && !alt)
         {
-            BeginInvoke(delegate
+            BeginInvoke((Action)delegate
             {
                 // F6 goes to the folder tree only when the folder list is shown. Otherwise it goes
                 // to the message list.
@@ -386,7 +386,7 @@ public partial class MainForm : Form
                 {
                     continue;
                 }
-                BeginInvoke(delegate
+                BeginInvoke((Action)delegate
                 {
                     MainMenuStrip?.Focus();
                     item.Select();

@@ -187,7 +187,7 @@ public partial class MainForm : Form
         }
     }
 
-    private async Task SaveAppointmentAsync(Appointment a, Appointment before, IWin32Window owner)
+    internal async Task SaveAppointmentAsync(Appointment a, Appointment before, IWin32Window owner)
     {
         // Meetings the user doesn't organise, or that have no attendees, are only saved locally
         // and send no mail.

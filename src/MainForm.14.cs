@@ -11,13 +11,11 @@ public partial class MainForm : Form
         // during the first ten seconds.
         await Task.Delay(TimeSpan.FromSeconds(10));
         ApplyUpdateInterval();
-        _updateTimer.Tick += (a, b) => LaunchUpdateCheckBackgroundWithPromptAsync();
+        _updateTimer.Tick += OnCheckForUpdates;
         _updateTimer.Start();
         Activated += (a, b) =>
         {
-            if (autoUpdate && !QuietNoUpdateAvailable())
-                LaunchUpdateCheckBackgroundWithPromptAsync();
-            MaybeNudgeStaleRegistration();
+            OnOfferPendingUpdate(a, b);
         };
         await QuietUpdateCheckAsync();
     }

@@ -251,7 +251,7 @@ public partial class MainForm : Form
                 }
             }
         };
-        _checkTimer.Tick += async (_, _) => await CheckMailAsync(background: false, selectFirst: true);
+        _checkTimer.Tick += async (_, _) => await CheckMailAsync(false, send: true);
         UpdateOnlineLabel();
         StartWebKeyFilter();
     }
@@ -399,7 +399,7 @@ public partial class MainForm : Form
     private bool RunMenuShortcut(Keys keys)
     {
         if (MainMenuStrip == null) return false;
-        ToolStripMenuItem? hit = FindByShortcut(MainMenuStrip.Items, keys);
+        ToolStripMenuItem? hit = FindShortcut(MainMenuStrip.Items, keys);
         if (hit == null) return false;
         hit.PerformClick();
         return true;
@@ -479,7 +479,7 @@ public partial class MainForm : Form
             _settings.AskedAboutUpdates = true;
             _settings.Save();
         }
-        if (_settings.CheckForUpdates) StartupUpdateCheckAsync();
+        if (_settings.CheckForUpdates) _ = ScheduleUpdateChecksAsync();
         StartWithWindows.KeepPathCurrent();
         BuildTree();
 
@@ -499,10 +499,10 @@ public partial class MainForm : Form
         // The rules run after OnShown has gone on. Their errors are logged, not shown.
         BeginInvoke(new Action(async () =>
         {
-            try { await CheckRules(); } catch (Exception ex) { Log.Error(ex, "OnShown"); }
+            try { await CheckRules(true); } catch (Exception ex) { Log.Error(ex, "OnShown"); }
         }));
         if (_settings.SendReceiveAtStartup)
-            await CheckMailAsync(background: false, selectFirst: true);
+            await CheckMailAsync(false, send: true);
     }
 
     private void SetReaderText(string text)

@@ -125,7 +125,7 @@ public partial class MainForm
                     // An empty result also means no problem is reported for this folder.
                     if (ids.Count == 0) return new List<UniqueId>();
                     var sums = (await src.FetchAsync(ids,
-                        MessageSummaryItems.Envelope | MessageSummaryItems.Internaldate | MessageSummaryItems.Size)).ToList();
+                        MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate | MessageSummaryItems.Size)).ToList();
                     var source = await RuleDoctor.SourceMessageAsync(src, sums, conn.Account, _settings);
                     var hits = new List<UniqueId>();
                     foreach (var s in sums)
@@ -286,34 +286,23 @@ public partial class MainForm
 
     private async Task WelcomeAsync()
     {
-        var gmailButton = new TaskDialogCommandLinkButton("Add a &Gmail account",
-            "Your Gmail address and an app password from Google. TalkMail shows you how to make one.",
-            enabled: true, allowCloseDialog: true);
-        var icloudButton = new TaskDialogCommandLinkButton("Add an &iCloud account",
-            "Your iCloud email address and an app-specific password from Apple.",
-            enabled: true, allowCloseDialog: true);
-        var microsoftButton = new TaskDialogCommandLinkButton("Add a &Microsoft account",
+        var gmailButton = "Add a Gmail account: " +
+            "Your Gmail address and an app password from Google. TalkMail shows you how to make one.";
+        var icloudButton = "Add an iCloud account: " +
+            "Your iCloud email address and an app-specific password from Apple.";
+        var microsoftButton = "Add a Microsoft account: " +
             "Outlook.com, Hotmail, Live, MSN, or a work or school account on Microsoft 365. " +
-            "You sign in with Microsoft; no app password needed.",
-            enabled: true, allowCloseDialog: true);
-        var otherButton = new TaskDialogCommandLinkButton("Add an &other email account",
-            "For example sam@mail.example, with its server name and password (IMAP or POP3).",
-            enabled: true, allowCloseDialog: true);
-        var page = new TaskDialogPage
-        {
-            Caption = "TalkMail",
-            Heading = "Welcome to TalkMail",
-            Text = "Add your first email account. You can add more later from Tools, Accounts.",
-        };
-        page.Buttons.Add(gmailButton);
-        page.Buttons.Add(icloudButton);
-        page.Buttons.Add(otherButton);
-        page.Buttons.Add(TaskDialogButton.Cancel);
+            "You sign in with Microsoft; no app password needed.";
+        var otherButton = "Add an other email account: " +
+            "For example sam@mail.example, with its server name and password (IMAP or POP3).";
+        var buttons = new List<string> { gmailButton, icloudButton, otherButton };
         // Inserted after Gmail and iCloud, and only when Microsoft sign-in is available; otherwise
         // chosen can never be this button.
-        if (MicrosoftAuth.Ready) page.Buttons.Insert(2, microsoftButton);
+        if (MicrosoftAuth.Ready) buttons.Insert(2, microsoftButton);
         // Cancel or closing the dialog matches no branch, and nothing is added.
-        var chosen = TaskDialog.ShowDialog(this, page, TaskDialogStartupLocation.CenterOwner);
+        int pick = PickDialog.Pick(this, "Welcome to TalkMail",
+            "&Add your first email account. You can add more later from Tools, Accounts.", buttons);
+        var chosen = pick < 0 ? null : buttons[pick];
         if (chosen == gmailButton) await AddAccountAsync(Account.ForGmail());
         else if (chosen == icloudButton) await AddAccountAsync(Account.ForICloud());
         else if (chosen == microsoftButton) await AddAccountAsync(Account.ForMicrosoft());

@@ -24,7 +24,6 @@ namespace TalkMail
             using var pick = new FolderBrowserDialog
             {
                 Description = "Choose where to save the messages of " + FolderName(folder),
-                UseDescriptionForTitle = true,
             };
             if (pick.ShowDialog(this) != DialogResult.OK)
                 return;

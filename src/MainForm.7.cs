@@ -24,9 +24,6 @@ public partial class MainForm : Form
         if (code is null) return null;
         try
         {
-            // Code-page encodings are only available to Encoding.GetEncoding once this provider is
-            // registered.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             return Encoding.GetEncoding(code);
         }
         catch { return null; }
@@ -67,7 +64,8 @@ public partial class MainForm : Form
     {
         using var dialog = new NewContactDialog(null);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        Contacts.Add(dialog.ContactName, dialog.ContactEmail);
+        Contacts.All.Add(new() { Name = dialog.ContactName, Email = dialog.ContactEmail, Phone = dialog.ContactPhone, Notes = dialog.ContactNotes });
+        Contacts.Save();
         ScreenReader.Speak(this, "Contact added.", true);
     }
 
@@ -425,7 +423,7 @@ public partial class MainForm : Form
     {
         if (char.IsControl(c) || _list.Items.Count == 0) return false;
 
-        var now = Environment.TickCount64;
+        var now = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
         // A pause of more than one second starts a new search.
         var fresh = now - _typedAt > 1000;
         _typedAt = now;

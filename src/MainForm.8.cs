@@ -195,7 +195,7 @@ public partial class MainForm : Form
         var pages = new List<string>();
         foreach (var r in items.Select(i => (Row)i.Tag!))
             if (await GetFullAsync(r) is { } full)
-                pages.Add(MessageText.ForReading(MessageView.From(full), details: true, plainText: false));
+                pages.Add(MessageText.ForReading(MessageView.From(full), true, false));
         if (pages.Count > 0) Printing.Print(this, WindowTitle((Row)items[0].Tag!), pages);
     }
 
@@ -223,7 +223,7 @@ public partial class MainForm : Form
             // Text is written when the text filter is chosen or the name ends in .txt; anything
             // else is written as MIME.
             if (dialog.FilterIndex == 2 || dialog.FileName.EndsWith(".txt", StringComparison.OrdinalIgnoreCase))
-                File.WriteAllText(dialog.FileName, MessageText.ForReading(MessageView.From(message), details: true, plainText: false));
+                File.WriteAllText(dialog.FileName, MessageText.ForReading(MessageView.From(message), true, false));
             else
                 message.WriteTo(dialog.FileName);
             ScreenReader.Speak(this, "Saved.", force: true);

@@ -468,7 +468,7 @@ public partial class MainForm
                     if (newUids.Count > 0)
                     {
                         var left = await ApplyRulesImapAsync(conn, null, newUids,
-                            _settings.Rules.Where(r => r.Enabled).ToList(), serversOnly: true);
+                            _settings.Rules.Where(r => r.Enabled).ToList(), blocked: true);
                         // Rules moved some of the new messages away, so the unread count is read
                         // again to leave those out.
                         if (left.Count != newUids.Count) (_, _, unread) = await CheckInboxAsync(conn);
@@ -516,7 +516,7 @@ public partial class MainForm
 
             if (total > 0 || grown.Count > 0)
             {
-                Sounds.Play(grown.Count > 0 ? SoundEvent.MailInAnyFolder : SoundEvent.NewMail, _settings);
+                Sounds.Play(grown.Count > 0 ? SoundEvent.FolderMail : SoundEvent.NewMail, _settings);
                 var detail = new List<string> { "New mail." };
                 detail.AddRange(news.Select(n => n + "."));
                 detail.AddRange(grown.Select(f => Plural(f.Item3, "new message") + " in " + f.Item2 + "."));

@@ -118,49 +118,8 @@ public partial class MainForm {
         List<(MailRule Rule, List<(UniqueId Uid, MimeMessage Mm)> Messages)> later = [];
         // Messages that hit a "stop processing" rule stay in the folder but skip every later rule.
         HashSet<UniqueId> stopped = [];
-        List<string> watch = [], ignore = [];
-        await conn.RunAsync( async imap => {
-            await source.OpenAsync( FolderAccess.ReadWrite );
-            foreach ( MailRule rule in rules ) {
-                // Worked out again for each rule, because the rule before may have moved, deleted
-                // or stopped messages.
-                List<UniqueId> left = remaining.Except( stopped ).ToList();
-                if ( left.Count == 0 ) { break; }
-                List<(UniqueId Uid, MimeMessage Mm)> done = [];
-                foreach ( UniqueId uid in left ) {
-                    // Fetched again for each rule that still has messages to check.
-                    MimeMessage message = await source.GetMessageAsync( uid );
-                    if ( !rule.Matches( message, conn.Account.Id ) ) { continue; }
-                    Sounds.Play( SoundEvent.MailFilterApplied, _settings );
-                    if ( rule.MarkRead ) { await source.AddFlagsAsync( uid, MessageFlags.Seen, true ); }
-                    if ( rule.Flag ) { await source.AddFlagsAsync( uid, MessageFlags.Flagged, true ); }
-                    if ( rule.Watch ) { watch.Add( MessageText.ConversationKey( message.Subject ) ); }
-                    if ( rule.Ignore ) { ignore.Add( MessageText.ConversationKey( message.Subject ) ); }
-                    if ( rule.StopProcessing ) { stopped.Add( uid ); }
-                    done.Add( (uid, message) );
-                }
-                if ( done.Count == 0 ) { continue; }
-                later.Add( (rule, done) );          //  Copies and forwards to other places follow, even for messages deleted here.
-                List<UniqueId> hits = done.Select( d => d.Uid ).ToList();
-                // A copy to a folder on this account is done on the server. Local folders and
-                // other accounts wait for the second pass.
-                if ( rule.CopyTo.Length > 0 && !OtherPlace( rule.CopyTo, conn ) &&
-                     await SameAccountFolder( imap, rule.CopyTo ) is IMailFolder copyTo ) {
-                    await source.CopyToAsync( hits, copyTo );
-                    if ( blocked ) { NoteFiled( rule.CopyTo, hits.Count ); }
-                }
-                if ( rule.Delete ) {
-                    await source.AddFlagsAsync( hits, MessageFlags.Deleted, true );
-                    await source.ExpungeAsync();
-                    remaining.ExceptWith( hits );
-                } else if ( rule.MoveTo.Length > 0 && !OtherPlace( rule.MoveTo, conn ) &&
-                            await SameAccountFolder( imap, rule.MoveTo ) is IMailFolder moveTo && moveTo.FullName != source.FullName ) {
-                    await source.MoveToAsync( hits, moveTo );
-                    remaining.ExceptWith( hits );
-                    if ( blocked ) { NoteFiled( rule.MoveTo, hits.Count ); }
-                }
-            }
-        } );
+        HashSet<string> watch = [], ignore = [];
+        await conn.RunAsync( async imap => await ApplyRulesInFolderAsync( imap, source, blocked, rules, conn, remaining, stopped, watch, ignore, later ) );
         // Settings are saved once after the pass, and conversations already on a list aren't added
         // twice.
         if ( watch.Count + ignore.Count > 0 ) {
@@ -182,7 +141,7 @@ public partial class MainForm {
             }
             if ( blocked && copied.Count > 0 ) { NoteFiled( rule.MoveTo, copied.Count ); }
             if ( copied.Count > 0 ) {
-                await conn.RunAsync( async imap => { await source.AddFlagsAsync( copied, MessageFlags.Deleted, true ); await source.ExpungeAsync(); } );
+                await conn.RunAsync( async imap => await DeleteCopiedAsync( imap, source, copied ) );
                 remaining.ExceptWith( copied );
             }
             // Forwards use the messages fetched earlier, so they still go out after a delete or

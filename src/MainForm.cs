@@ -193,6 +193,11 @@ public partial class MainForm : Form
             BeginInvoke(new Action(() => HideToTray(false)));
     }
 
+    // The tray menu's commands, and the scheduled sends its timer makes.
+    private void CheckMail() => Run(() => CheckMailAsync(true, true, true));
+    private void NewMessage() => Compose();
+    private void SendScheduledDue() => _ = ScheduleTickAsync();
+
     // ---- hiding TalkMail in the system tray ---------------------------------
 
     private void HideToTray(bool speak = true)

@@ -14,7 +14,7 @@ namespace TalkMail
 {
     public partial class MainForm
     {
-        internal void Compose(string kind, MimeMessage? original, string? to = null, DraftSource? draft = null)
+        internal void Compose(string? kind = null, MimeMessage? original = null, string? to = null, DraftSource? draft = null)
         {
             // Compose calls less than 700 ms after the previous one are dropped. EditDraftAsync
             // resets _lastCompose first so its call always passes.
@@ -172,8 +172,7 @@ namespace TalkMail
 
         private async Task SetFlagAsync(FolderTag t, List<ListViewItem> items, MessageFlags flag, bool on)
         {
-            var uids = items.Select(i => ((Row)i.Tag).Uid).ToList();
-            await t.Conn!.RunAsync(async imap => { await OpenFolder(t.Folder); await t.Folder.AddFlagsAsync(uids, flag, on); });
+            await SetFlagsAsync(t, items, flag, on);
         }
 
         private Task MarkConversationReadAsync()

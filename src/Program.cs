@@ -92,7 +92,7 @@ static class Program
             Identities.AskAtStart = false;
             if (Identities.All().Count > 1)
             {
-                using var who = new IdentitiesDialog(morning: true);
+                using var who = new IdentitiesDialog(choosing: true);
                 who.ShowDialog();
                 string? chosen = who.SwitchTo;
                 // Null means the dialog was left without a choice, so the current identity stays.
