@@ -3,6 +3,7 @@ using TalkMail;
 
 namespace TalkMail.Tests;
 
+[Collection("data")]
 public class OptionsTests
 {
 	[Fact]

@@ -3,6 +3,7 @@ using TalkMail;
 
 namespace TalkMail.Tests;
 
+[Collection("data")]
 public class ScreenReaderTests
 {
 	// Mono's Windows Forms lacks the UIA call: an announcement must not throw at its caller.
