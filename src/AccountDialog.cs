@@ -276,6 +276,8 @@ public class AccountDialog : FieldDialog
         Account.Organization = _organization.Text.Trim();
         // Setting DialogResult on a modal form closes it again; the tag lets that second
         // OnFormClosing through without another check.
+        // Yielding first leaves this closing, which would otherwise refuse the close.
+        await Task.Yield();
         Tag = "checked";
         DialogResult = DialogResult.OK;
     }

@@ -79,7 +79,7 @@ public partial class MainForm {
             await inbox.OpenAsync( FolderAccess.ReadOnly );
             // A missing UidNext counts as 0. With before = 120, the search covers UIDs 120 up to
             // the highest possible.
-            return (inbox.UidNext?.Id ?? 0, inbox.Unread,
+            return (inbox.UidNext?.Id ?? 0, ( await inbox.SearchAsync( SearchQuery.NotSeen ) ).Count,
                     known ? ( await inbox.SearchAsync( SearchQuery.Uids( new UniqueIdRange( new UniqueId( before ), UniqueId.MaxValue ) ) ) ).ToList() : []);
         } );
         if ( !known ) {
