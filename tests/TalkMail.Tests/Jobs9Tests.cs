@@ -1,0 +1,170 @@
+using MailKit;
+using MailKit.Search;
+using TalkMail;
+using static TalkMail.Tests.MainFormTests;
+
+namespace TalkMail.Tests;
+
+/// <summary>Jobs J5 (compose and send), J6 (voice message) and J7 (working with messages), through the menus.</summary>
+[Collection("data")]
+public class Jobs9Tests
+{
+	static ToolStripMenuItem Item(ToolStrip menu, params string[] path)
+	{
+		var items = menu.Items;
+		ToolStripMenuItem it = null!;
+		foreach (var name in path)
+		{
+			it = items.OfType<ToolStripMenuItem>().First(i => i.Text.Replace("&", "") == name);
+			items = it.DropDownItems;
+		}
+		return it;
+	}
+
+	static ComposeForm OpenCompose() { Pump(() => Application.OpenForms.OfType<ComposeForm>().Any()); return Application.OpenForms.OfType<ComposeForm>().Last(); }
+
+	// One connection a user: the server takes ten at a time.
+	static readonly Dictionary<string, MailConnection> Servers = [];
+	static MailConnection Server(string user) => Servers.TryGetValue(user, out var c) ? c : Servers[user] = new MailConnection(MailServerTests.LocalAccount(user), new Settings());
+
+	static async Task<int> Count(string user, string folder, string subject)
+	{
+		return await Server(user).RunAsync(async imap =>
+		{
+			var f = folder == "INBOX" ? imap.Inbox : await imap.GetFolderAsync(folder);
+			await f.OpenAsync(FolderAccess.ReadOnly);
+			return (await f.SearchAsync(SearchQuery.SubjectContains(subject))).Count;
+		});
+	}
+
+	static async Task<MessageFlags> Flags(string user, string folder, string subject)
+	{
+		return await Server(user).RunAsync(async imap =>
+		{
+			var f = folder == "INBOX" ? imap.Inbox : await imap.GetFolderAsync(folder);
+			await f.OpenAsync(FolderAccess.ReadOnly);
+			var uids = await f.SearchAsync(SearchQuery.SubjectContains(subject));
+			return (await f.FetchAsync(uids, MessageSummaryItems.Flags)).Single().Flags!.Value;
+		});
+	}
+
+	/// <summary>Bob sends alice a message.</summary>
+	static void FromBob(string subject) =>
+		Task.Run(() => Server("bob").SendAsync(new MimeKit.MimeMessage(new[] { MimeKit.MailboxAddress.Parse("bob@localhost") },
+				new[] { MimeKit.MailboxAddress.Parse("alice@localhost") }, subject, new MimeKit.TextPart("plain") { Text = "Hello Alice" }), default, false)).Wait();
+
+	static ListView Select(MainForm form, string folder, string subject)
+	{
+		var tree = Field<TreeView>(form, "_tree");
+		var account = tree.Nodes[0].Nodes[1];
+		Pump(() => account.Nodes.Count > 0);
+		tree.SelectedNode = account.Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith(folder));
+		var list = Field<ListView>(form, "_list");
+		ListViewItem? item = null;
+		Pump(() => (item = list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text.Contains(subject)))) != null);
+		list.SelectedItems.Clear();
+		item!.Selected = item.Focused = true;
+		return list;
+	}
+
+	static int Wait(Func<Task<int>> count)
+	{
+		var n = 0;
+		Pump(() => (n = Task.Run(count).GetAwaiter().GetResult()) > 0, 40);
+		return n;
+	}
+
+	[Fact]
+	public void NewMessageIsSentAfterTheUndoWindowWithACopyInSentAndUndoSendBringsItBack()
+	{
+		using var form = Start(s => { s.UndoSendSeconds = 1; s.Signature = "Alice"; });
+		var subject = "J5 " + Guid.NewGuid().ToString("N");
+		Item(form.MainMenuStrip!, "File", "New", "Mail Message").PerformClick();
+		var compose = OpenCompose();
+		Assert.EndsWith("-- \r\nAlice", Field<TextBox>(compose, "_body").Text);
+		Field<TextBox>(compose, "_to").Text = "bob@localhost";
+		Field<TextBox>(compose, "_subject").Text = subject;
+		Field<FlowLayoutPanel>(compose, "_toolbar").Controls.OfType<Button>().First(b => b.Text == "&Send").PerformClick();
+		Pump(() => compose.IsDisposed);
+		Assert.Equal(1, Wait(() => Count("bob", "INBOX", subject)));
+		Assert.Equal(1, Wait(() => Count("alice", "Sent", subject)));
+
+		// Sent again and taken back with Edit, Undo Send before its second is up: it opens again and never leaves.
+		Thread.Sleep(800);
+		Item(form.MainMenuStrip!, "File", "New", "Mail Message").PerformClick();
+		compose = OpenCompose();
+		Field<TextBox>(compose, "_to").Text = "bob@localhost";
+		Field<TextBox>(compose, "_subject").Text = subject + " undone";
+		Field<FlowLayoutPanel>(compose, "_toolbar").Controls.OfType<Button>().First(b => b.Text == "&Send").PerformClick();
+		Pump(() => compose.IsDisposed);
+		Item(form.MainMenuStrip!, "Edit", "Undo Send").PerformClick();
+		var again = OpenCompose();
+		Assert.Equal(subject + " undone", Field<TextBox>(again, "_subject").Text);
+		Assert.Empty(LocalStore.List("Outbox"));
+		again.Dispose();
+	}
+
+	[Fact]
+	public void DraftIsSavedOpenedAgainAndSentLaterFromTheOutbox()
+	{
+		using var form = Start(s => s.MarkRead = MarkReadMode.Never);
+		var subject = "J5d " + Guid.NewGuid().ToString("N");
+		Item(form.MainMenuStrip!, "File", "New", "Mail Message").PerformClick();
+		var compose = OpenCompose();
+		Field<TextBox>(compose, "_to").Text = "bob@localhost";
+		Field<TextBox>(compose, "_subject").Text = subject;
+		Item(compose.MainMenuStrip!, "File", "Save").PerformClick();
+		Assert.Equal(1, Wait(() => Count("alice", "Drafts", subject)));
+		Pump(() => !compose.HasChanges);
+		compose.Close();
+		Select(form, "Drafts", subject);
+		Item(form.MainMenuStrip!, "File", "Open").PerformClick();
+		compose = OpenCompose();
+		Assert.Equal(subject, Field<TextBox>(compose, "_subject").Text);
+		Item(compose.MainMenuStrip!, "File", "Send Later").PerformClick();
+		Assert.Single(LocalStore.List("Outbox"));
+		Pump(() => Task.Run(() => Count("alice", "Drafts", subject)).Result == 0);
+		Item(form.MainMenuStrip!, "Tools", "Send and Receive", "Send All").PerformClick();
+		Assert.Equal(1, Wait(() => Count("bob", "INBOX", subject)));
+		Pump(() => LocalStore.List("Outbox").Count == 0);
+	}
+
+	[Fact]
+	public void ReplyGoesBackToTheSenderAndMarksTheOriginalAnswered()
+	{
+		var subject = "J5r " + Guid.NewGuid().ToString("N");
+		FromBob(subject);
+		using var form = Start(s => { s.UndoSendSeconds = 0; s.MarkRead = MarkReadMode.Never; });
+		Select(form, "Inbox", subject);
+		Item(form.MainMenuStrip!, "Message", "Reply to Sender").PerformClick();
+		var compose = OpenCompose();
+		Assert.Equal("Re: " + subject, Field<TextBox>(compose, "_subject").Text);
+		Assert.Contains("bob@localhost", Field<TextBox>(compose, "_to").Text);
+		Field<FlowLayoutPanel>(compose, "_toolbar").Controls.OfType<Button>().First(b => b.Text == "&Send").PerformClick();
+		Pump(() => compose.IsDisposed);
+		Assert.Equal(1, Wait(() => Count("bob", "INBOX", "Re: " + subject)));
+		Pump(() => Task.Run(() => Flags("alice", "INBOX", subject)).Result.HasFlag(MessageFlags.Answered));
+	}
+
+	[Fact]
+	public void MarkFlagAndDeleteReachTheServer()
+	{
+		var subject = "J7 " + Guid.NewGuid().ToString("N");
+		FromBob(subject);
+		using var form = Start(s => s.MarkRead = MarkReadMode.Never);
+		var list = Select(form, "Inbox", subject);
+		MessageFlags Now() => Task.Run(() => Flags("alice", "INBOX", subject)).Result;
+		Item(form.MainMenuStrip!, "Edit", "Mark as Read").PerformClick();
+		Pump(() => Now().HasFlag(MessageFlags.Seen));
+		Item(form.MainMenuStrip!, "Message", "Flag Message").PerformClick();
+		Pump(() => Now().HasFlag(MessageFlags.Flagged));
+		Item(form.MainMenuStrip!, "Message", "Flag Message").PerformClick();
+		Pump(() => !Now().HasFlag(MessageFlags.Flagged));
+		Item(form.MainMenuStrip!, "Edit", "Mark as Unread").PerformClick();
+		Pump(() => !Now().HasFlag(MessageFlags.Seen));
+		list.Focus();
+		Item(form.MainMenuStrip!, "Edit", "Delete").PerformClick();
+		Assert.Equal(1, Wait(() => Count("alice", "Trash", subject)));
+		Assert.Equal(0, Task.Run(() => Count("alice", "INBOX", subject)).Result);
+	}
+}
