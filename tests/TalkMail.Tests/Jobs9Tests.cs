@@ -167,4 +167,33 @@ public class Jobs9Tests
 		Assert.Equal(1, Wait(() => Count("alice", "Trash", subject)));
 		Assert.Equal(0, Task.Run(() => Count("alice", "INBOX", subject)).Result);
 	}
+
+	/// <summary>Clicks the menu item, and in the PickDialog it opens chooses the entry holding <paramref name="entry"/>.</summary>
+	static void PickAfter(ToolStripMenuItem item, string entry)
+	{
+		var timer = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
+		timer.Tick += (_, _) =>
+		{
+			if (Application.OpenForms.OfType<PickDialog>().FirstOrDefault() is not { } pick) return;
+			timer.Dispose();
+			var list = Field<ListBox>(pick, "_list");
+			list.SelectedItem = list.Items.Cast<string>().First(i => i.Contains(entry));
+			pick.DialogResult = DialogResult.OK;
+		};
+		item.PerformClick();
+	}
+
+	[Fact]
+	public void CopyAndMoveToAFolderReachTheServer()
+	{
+		var subject = "J7m " + Guid.NewGuid().ToString("N");
+		FromBob(subject);
+		using var form = Start(s => s.MarkRead = MarkReadMode.Never);
+		var list = Select(form, "Inbox", subject);
+		PickAfter(Item(form.MainMenuStrip!, "Edit", "Copy to Folder..."), "Junk");
+		Assert.Equal(1, Wait(() => Count("alice", "Junk", subject)));
+		PickAfter(Item(form.MainMenuStrip!, "Edit", "Move to Folder..."), "Junk");
+		Pump(() => Task.Run(() => Count("alice", "Junk", subject)).Result == 2);
+		Assert.Equal(0, Task.Run(() => Count("alice", "INBOX", subject)).Result);
+	}
 }
