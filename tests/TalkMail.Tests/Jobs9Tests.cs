@@ -169,16 +169,22 @@ public class Jobs9Tests
 	}
 
 	/// <summary>Clicks the menu item, and in the PickDialog it opens chooses the entry holding <paramref name="entry"/>.</summary>
-	static void PickAfter(ToolStripMenuItem item, string entry)
+	static void PickAfter(ToolStripMenuItem item, string entry) => OnDialog<PickDialog>(item, pick =>
+	{
+		var list = Field<ListBox>(pick, "_list");
+		list.SelectedItem = list.Items.Cast<string>().First(i => i.Contains(entry));
+		pick.DialogResult = DialogResult.OK;
+	});
+
+	/// <summary>Clicks the menu item, and works the modal dialog of type T it opens.</summary>
+	static void OnDialog<T>(ToolStripMenuItem item, Action<T> work) where T : Form
 	{
 		var timer = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
 		timer.Tick += (_, _) =>
 		{
-			if (Application.OpenForms.OfType<PickDialog>().FirstOrDefault() is not { } pick) return;
+			if (Application.OpenForms.OfType<T>().FirstOrDefault() is not { } dialog) return;
 			timer.Dispose();
-			var list = Field<ListBox>(pick, "_list");
-			list.SelectedItem = list.Items.Cast<string>().First(i => i.Contains(entry));
-			pick.DialogResult = DialogResult.OK;
+			work(dialog);
 		};
 		item.PerformClick();
 	}
@@ -195,5 +201,30 @@ public class Jobs9Tests
 		PickAfter(Item(form.MainMenuStrip!, "Edit", "Move to Folder..."), "Junk");
 		Pump(() => Task.Run(() => Count("alice", "Junk", subject)).Result == 2);
 		Assert.Equal(0, Task.Run(() => Count("alice", "INBOX", subject)).Result);
+	}
+
+	[Fact]
+	public void ReminderIsListedAndComingDueMarksTheMessageUnread()
+	{
+		var subject = "J7r " + Guid.NewGuid().ToString("N");
+		FromBob(subject);
+		using var form = Start(s => s.MarkRead = MarkReadMode.Never);
+		Select(form, "Inbox", subject);
+		MessageFlags Now() => Task.Run(() => Flags("alice", "INBOX", subject)).Result;
+		Item(form.MainMenuStrip!, "Edit", "Mark as Read").PerformClick();
+		Pump(() => Now().HasFlag(MessageFlags.Seen));
+		OnDialog<WhenDialog>(Item(form.MainMenuStrip!, "Message", "Remind Me Later About This Message..."), when => ((Button)when.AcceptButton!).PerformClick());
+		var reminders = Field<Settings>(form, "_settings").MessageReminders;
+		Pump(() => reminders.Count == 1);
+		var listed = false;
+		OnDialog<MessageRemindersDialog>(Item(form.MainMenuStrip!, "View", "Message Reminders..."), dialog =>
+		{
+			listed = Field<ListBox>(dialog, "_list").Items.Cast<object>().Any(i => i.ToString()!.Contains(subject));
+			dialog.Close();
+		});
+		Assert.True(listed);
+		reminders[0].Due = DateTime.Now;
+		Pump(() => !Now().HasFlag(MessageFlags.Seen));
+		Assert.Empty(reminders);
 	}
 }
