@@ -157,7 +157,7 @@ public class Jobs9Tests
 		Item(form.MainMenuStrip!, "Edit", "Mark as Read").PerformClick();
 		Pump(() => Now().HasFlag(MessageFlags.Seen));
 		Item(form.MainMenuStrip!, "Message", "Flag Message").PerformClick();
-		Pump(() => Now().HasFlag(MessageFlags.Flagged));
+		Pump(() => Now().HasFlag(MessageFlags.Flagged) && list.SelectedItems[0].Text.Contains("Flagged"));
 		Item(form.MainMenuStrip!, "Message", "Flag Message").PerformClick();
 		Pump(() => !Now().HasFlag(MessageFlags.Flagged));
 		Item(form.MainMenuStrip!, "Edit", "Mark as Unread").PerformClick();
@@ -226,5 +226,40 @@ public class Jobs9Tests
 		reminders[0].Due = DateTime.Now;
 		Pump(() => !Now().HasFlag(MessageFlags.Seen));
 		Assert.Empty(reminders);
+	}
+
+	[Fact]
+	public void ReadReceiptIsAskedForAndAnswered()
+	{
+		using var form = Start(s => { s.UndoSendSeconds = 0; s.RequestReadReceipt = true; s.ReceiptResponse = ReceiptMode.Always; s.MarkRead = MarkReadMode.Never; });
+		var subject = "J5rr " + Guid.NewGuid().ToString("N");
+		Item(form.MainMenuStrip!, "File", "New", "Mail Message").PerformClick();
+		var compose = OpenCompose();
+		Field<TextBox>(compose, "_to").Text = "alice@localhost";
+		Field<TextBox>(compose, "_subject").Text = subject;
+		Field<FlowLayoutPanel>(compose, "_toolbar").Controls.OfType<Button>().First(b => b.Text == "&Send").PerformClick();
+		Wait(() => Count("alice", "INBOX", subject));
+		Select(form, "Inbox", subject);
+		Pump(() => Field<TextBox>(form, "_reader").Text.Contains(subject));
+		Item(form.MainMenuStrip!, "File", "Open").PerformClick();
+		Assert.Equal(1, Wait(() => Count("alice", "INBOX", "Read: " + subject)));
+		foreach (var read in Application.OpenForms.OfType<ReadForm>().ToList()) read.Dispose();
+	}
+
+	[Fact]
+	public void VoiceRecorderOpensFromComposeAndWithoutAMicrophoneAttachesNothing()
+	{
+		using var form = Start();
+		Item(form.MainMenuStrip!, "File", "New", "Mail Message").PerformClick();
+		var compose = OpenCompose();
+		var offered = false;
+		OnDialog<VoiceRecorderDialog>(Item(compose.MainMenuStrip!, "Insert", "Voice Message..."), dialog =>
+		{
+			offered = Field<Button>(dialog, "_record").Enabled && !Field<Button>(dialog, "_attach").Enabled;
+			dialog.Close();
+		});
+		Assert.True(offered);
+		Assert.Empty(Field<ListBox>(compose, "_attachments").Items);
+		compose.Dispose();
 	}
 }
