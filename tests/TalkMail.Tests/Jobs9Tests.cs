@@ -130,7 +130,7 @@ public class Jobs9Tests
 	}
 
 	[Fact]
-	public void ReplyGoesBackToTheSenderAndMarksTheOriginalAnswered()
+	public void ReplyGoesBackToTheSenderMarksTheOriginalAnsweredAndForwardAsAttachmentCarriesIt()
 	{
 		var subject = "J5r " + Guid.NewGuid().ToString("N");
 		FromBob(subject);
@@ -144,6 +144,22 @@ public class Jobs9Tests
 		Pump(() => compose.IsDisposed);
 		Assert.Equal(1, Wait(() => Count("bob", "INBOX", "Re: " + subject)));
 		Pump(() => Task.Run(() => Flags("alice", "INBOX", subject)).Result.HasFlag(MessageFlags.Answered));
+
+		// Forwarded as an attachment, the original travels whole.
+		Thread.Sleep(800);
+		Item(form.MainMenuStrip!, "Message", "Forward As Attachment").PerformClick();
+		compose = OpenCompose();
+		Assert.Equal("Fw: " + subject, Field<TextBox>(compose, "_subject").Text);
+		Assert.Single(Field<ListBox>(compose, "_attachments").Items);
+		Field<TextBox>(compose, "_to").Text = "carol@localhost";
+		Field<FlowLayoutPanel>(compose, "_toolbar").Controls.OfType<Button>().First(b => b.Text == "&Send").PerformClick();
+		Assert.Equal(1, Wait(() => Count("carol", "INBOX", "Fw: " + subject)));
+		var got = Task.Run(() => Server("carol").RunAsync(async imap =>
+		{
+			await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
+			return await imap.Inbox.GetMessageAsync((await imap.Inbox.SearchAsync(SearchQuery.SubjectContains("Fw: " + subject)))[0]);
+		})).Result;
+		Assert.Contains(got.BodyParts.OfType<MimeKit.MessagePart>(), p => p.Message.Subject == subject);
 	}
 
 	[Fact]
