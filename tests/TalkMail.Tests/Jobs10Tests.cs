@@ -189,6 +189,66 @@ public class Jobs10Tests
 		Assert.Contains(LocalStore.List("Sent Items"), i => LocalStore.Load("Sent Items", i.File).Subject == "Move " + s);
 	}
 
+	static MimeMessage Mail(string from, string subject) =>
+		new(new[] { MailboxAddress.Parse(from) }, new[] { MailboxAddress.Parse("alice@localhost") }, subject, new TextPart("plain") { Text = "Hello" });
+
+	[Fact]
+	public void BlockedSendersAndRulesAppliedToTheOpenFolderNow()
+	{
+		string s = Guid.NewGuid().ToString("N");
+		using var form = Start();
+		Run(form, "CheckMailAsync", true, true, true, null!);
+		// Block Sender on a message in Drafts, then Apply Now a new rule to Drafts.
+		LocalStore.Save("Drafts", Mail("carol@localhost", "Apply " + s), MessageFlags.None);
+		Select(form, "Drafts");
+		Run(form, "OpenSelectedFolderAsync");
+		var item = MainFormTests.Field<ListView>(form, "_list").Items.Cast<ListViewItem>().First(i => i.Text.Contains(s));
+		item.Selected = item.Focused = true;
+		Answer(f => f.DialogResult = DialogResult.No);
+		Run(form, "BlockSenderAsync");
+		Assert.Contains("carol@localhost", MainFormTests.Field<Settings>(form, "_settings").BlockedSenders);
+		Answer(f => f.BeginInvoke(() =>
+		{
+			Answer(e => { Set<TextBox>((RuleEditor)e, "_subject", t => t.Text = "Apply " + s); Set<ComboBox>((RuleEditor)e, "_move", Choose("Local Folders: Sent Items"));
+				All(e).OfType<Button>().First(b => b.Text == "OK").PerformClick(); });
+			All(f).OfType<Button>().First(b => b.Text == "&New...").PerformClick();
+			All(f).OfType<Button>().First(b => b.Text.StartsWith("&Apply Now")).PerformClick();
+		}));
+		Run(form, "MessageRulesAsync", new object?[] { null });
+		Assert.Contains(LocalStore.List("Sent Items"), i => LocalStore.Load("Sent Items", i.File).Subject == "Apply " + s);
+		Assert.DoesNotContain(LocalStore.List("Drafts"), i => LocalStore.Load("Drafts", i.File).Subject == "Apply " + s);
+		// The blocked sender's next mail goes to Trash on the next Send and Receive.
+		using (var carol = new MailConnection(MailServerTests.LocalAccount("carol"), new Settings()))
+			Off(async () => { await carol.SendAsync(Mail("carol@localhost", "Blocked " + s)); return 0; });
+		Run(form, "CheckMailAsync", true, true, true, null!);
+		Assert.Empty(Search("alice", "INBOX", "Blocked " + s));
+		Assert.Single(Search("alice", "Trash", "Blocked " + s));
+	}
+
+	[Fact]
+	public void RuleDoctorFindsARuleThatCantWorkAndMisfiledMailAndFixesThem()
+	{
+		string s = Guid.NewGuid().ToString("N"), folder = "Doc" + s[..8];
+		using (var conn = new MailConnection(MailServerTests.LocalAccount("alice"), new Settings()))
+			conn.RunAsync(async imap => await (await imap.GetFolder(imap.PersonalNamespaces[0]).CreateAsync(folder, true)).AppendAsync(Mail("carol@localhost", "Misfiled " + s))).Wait();
+		using var form = Start(settings => settings.Rules.AddRange(new[]
+		{
+			new MailRule { Name = "Everything", SubjectContains = "re", Delete = true },
+			new MailRule { Name = "Doc", FromContains = "nobody" + s, MoveTo = "imap:" + settings.Accounts[0].Id + ":" + folder },
+		}));
+		MainFormTests.Pump(() => All(MainFormTests.Field<TreeView>(form, "_tree").Nodes.Cast<TreeNode>()).Any(n => n.Text.Contains(folder)));
+		var found = new List<string>();
+		Answer(f => { found.AddRange(All(f).OfType<CheckedListBox>().Single().Items.Cast<string>()); All(f).OfType<Button>().First(b => b.Text == "&Fix the Checked Ones").PerformClick(); });
+		Run(form, "CheckRules", false);
+		Assert.Contains(found, p => p.Contains("\"Everything\""));
+		Assert.Contains(found, p => p.Contains("1 message") && p.Contains("\"Doc\""));
+		Assert.False(MainFormTests.Field<Settings>(form, "_settings").Rules[0].Enabled);
+		Assert.Single(Search("alice", "INBOX", "Misfiled " + s));
+		Assert.Empty(Search("alice", folder, "Misfiled " + s));
+		using var c = new MailConnection(MailServerTests.LocalAccount("alice"), new Settings());
+		Off(() => c.RunAsync(async imap => { await (await imap.GetFolderAsync(folder)).DeleteAsync(); return 0; }));
+	}
+
 	static MainForm Start(Action<Settings>? setUp = null)
 	{
 		var form = MainFormTests.Start(setUp);
