@@ -70,6 +70,7 @@ public class FieldDialog : Form
     {
         ReadOnly = readOnly;
         _tabs = AddRow(new TabControl { Width = 660, Height = 420 });
+        Grid.SetColumnSpan(_tabs, 1);
         OKButton = AddButtons();
     }
 

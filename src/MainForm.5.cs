@@ -95,7 +95,7 @@ namespace TalkMail
 
             Contacts.Export(dialog.FileName,
                 dialog.FilterIndex == 2 || dialog.FileName.EndsWith(".vcf", StringComparison.OrdinalIgnoreCase));
-            MessageBox.Show(this, Plural(Contacts.All.Count, "contact") + " exported.", "Export Address Book");
+            MessageBox.Show(this, Plural(Contacts.All.Count(c => !c.IsGroup), "contact") + " exported.", "Export Address Book");
         }
 
         private void ApplyUpdateInterval()

@@ -31,7 +31,7 @@ public record MessageView(
             m.Date.ToLocalTime().ToString("f"),
             m.Subject ?? "",
             MessageText.AttachmentsOf(m).Select(MessageText.AttachmentName).ToList(),
-            MessageText.Body(m)) { Html = m.HtmlBody };
+            (Calendar.NoteFor(m) is { } note ? note + "\r\n\r\n" : "") + MessageText.Body(m)) { Html = m.HtmlBody };
     }
 
     /// <summary>
