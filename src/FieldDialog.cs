@@ -57,7 +57,8 @@ public class FieldDialog : Form
         Controls.Add(root);
     }
 
-    /// <summary>Set by the (title, readOnly) constructor: the item is there to read, not to change.</summary>
+    /// <summary>The item is there to read, not to change. AppointmentForm's second argument only says the item
+    /// repeats, and a repeating item is edited (and deleted) as a whole series, so the constructor leaves this off.</summary>
     protected bool ReadOnly { get; }
 
     /// <summary>The OK button of a dialog laid out in tabs.</summary>
@@ -68,7 +69,6 @@ public class FieldDialog : Form
     /// <summary>A dialog laid out in tabs (Tab, then Add for each row), with OK and Cancel already in.</summary>
     protected FieldDialog(string title, bool readOnly) : this(title)
     {
-        ReadOnly = readOnly;
         _tabs = AddRow(new TabControl { Width = 660, Height = 420 });
         Grid.SetColumnSpan(_tabs, 1);
         OKButton = AddButtons();

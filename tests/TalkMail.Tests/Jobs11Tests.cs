@@ -1,0 +1,198 @@
+using System.Reflection;
+using MailKit;
+using MailKit.Search;
+using TalkMail;
+
+namespace TalkMail.Tests;
+
+/// <summary>J10 (contacts) and J11 (calendar), run from MainForm's own menu items and methods.</summary>
+[Collection("data")]
+public class Jobs11Tests
+{
+	// The address book and the calendar are read once a process; each test has its own data folder.
+	private static MainForm Start(Action<Settings>? setUp = null)
+	{
+		foreach (var t in new[] { typeof(Contacts), typeof(Calendar) })
+			t.GetField("_all", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
+		return MainFormTests.Start(setUp);
+	}
+
+	private static ToolStripMenuItem Menu(Form form, params string[] path)
+	{
+		var items = form.MainMenuStrip!.Items;
+		ToolStripMenuItem item = null!;
+		foreach (var name in path) items = (item = items.OfType<ToolStripMenuItem>().First(i => i.Text.Replace("&", "") == name)).DropDownItems;
+		return item;
+	}
+
+	/// <summary>Runs <paramref name="act"/> on the first shown form of type T, once it is up.</summary>
+	private static void WhenShown<T>(Action<T> act) where T : Form
+	{
+		var timer = new System.Windows.Forms.Timer { Interval = 100 };
+		timer.Tick += (_, _) =>
+		{
+			if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible) is not { } f) return;
+			timer.Stop();
+			act(f);
+		};
+		timer.Start();
+	}
+
+	private static Button ButtonOf(Form f, string text) =>
+		Controls(f).OfType<Button>().First(b => b.Text.Replace("&", "") == text);
+
+	private static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Controls(x)));
+
+	[Fact]
+	public void AddressBookAddsFindsEditsAndWritesToAContact()
+	{
+		using var form = Start();
+		WhenShown<ContactsDialog>(book =>
+		{
+			WhenShown<NewContactDialog>(d =>
+			{
+				var boxes = Controls(d).OfType<TextBox>().ToList();
+				(boxes[0].Text, boxes[1].Text, boxes[2].Text, boxes[3].Text) = ("Bob Builder", "bob@localhost", "555-0100", "Met at the fair");
+				ButtonOf(d, "Add contact").PerformClick();
+			});
+			ButtonOf(book, "New contact...").PerformClick();
+			ButtonOf(book, "Write a message").PerformClick();
+		});
+		Menu(form, "Tools", "Address Book...").PerformClick();
+
+		var c = Contacts.All.Single();
+		Assert.Equal(("Bob Builder", "bob@localhost", "555-0100", "Met at the fair"), (c.Name, c.Email, c.Phone, c.Notes));
+		MainFormTests.Pump(() => Application.OpenForms.OfType<ComposeForm>().Any());
+		using var compose = Application.OpenForms.OfType<ComposeForm>().Single();
+		Assert.Contains("bob@localhost", MainFormTests.Field<TextBox>(compose, "_to").Text);
+
+		// Edit › Find › People opens the book on its Find box: what is typed there narrows the list.
+		WhenShown<ContactsDialog>(book =>
+		{
+			MainFormTests.Field<TextBox>(book, "_find").Text = "nobody";
+			Assert.Equal("(nobody matches)", MainFormTests.Field<ListBox>(book, "_list").Items[0]);
+			MainFormTests.Field<TextBox>(book, "_find").Text = "build";
+			Assert.Same(c, MainFormTests.Field<ListBox>(book, "_list").Items[0]);
+			book.Close();
+		});
+		Menu(form, "Edit", "Find", "People...").PerformClick();
+	}
+
+	[Fact]
+	public void AddressBookExportsAndImportsBackEveryField()
+	{
+		using var form = Start();
+		Contacts.All.Add(new Contact { Name = "Builder, Bob", Email = "bob@localhost", Phone = "555-0100", Notes = "Says \"hi\"" });
+		Contacts.All.Add(new Contact { Name = "Team", Members = { "bob@localhost" } });
+		string file = Path.Combine(Settings.Dir, "book.csv");
+		Contacts.Export(file, vcard: false);
+		Contacts.All.Clear();
+		Assert.Equal(1, Contacts.Import(file));
+		var c = Contacts.All.Single();
+		Assert.Equal(("Builder, Bob", "bob@localhost", "555-0100", "Says \"hi\""), (c.Name, c.Email, c.Phone, c.Notes));
+		Assert.Equal(0, Contacts.Import(file));   // an address already in the book is not added twice
+	}
+
+	[Fact]
+	public void MeetingRequestIsAcceptedByTheAttendeeAndTheAnswerReachesTheOrganizer()
+	{
+		string title = "Meeting " + Guid.NewGuid().ToString("N");
+		var a = new Appointment
+		{
+			Title = title, Start = DateTime.Today.AddDays(1).AddHours(10), End = DateTime.Today.AddDays(1).AddHours(11),
+			Repeat = Repeat.Weekly, IAmOrganizer = true, Attendees = { new Attendee { Name = "Bob", Email = "bob@localhost" } },
+		};
+		string aliceData;
+		// The sends' awaits come back through this thread's message loop (an earlier test may have left another context here).
+		SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+		using var alice = Start();
+		{
+			aliceData = Settings.Dir;
+			a.AccountId = MainFormTests.Field<Settings>(alice, "_settings").Accounts[0].Id;
+			var sent = alice.SaveAppointmentAsync(a, null!, alice);
+			MainFormTests.Pump(() => sent.IsCompleted, 30);
+			Assert.Equal(title, Calendar.Find(a.Uid)!.Title);
+		}
+
+		// Bob's own TalkMail, in its own data folder: the invitation in his Inbox, then Message › Meeting Request › Accept.
+		using (var bob = Start(s => { s.Accounts.Clear(); s.Accounts.Add(MailServerTests.LocalAccount("bob")); }))
+		{
+			var tree = MainFormTests.Field<TreeView>(bob, "_tree");
+			MainFormTests.Pump(() => tree.Nodes[0].Nodes[1].Nodes.Count > 0);
+			tree.SelectedNode = tree.Nodes[0].Nodes[1].Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith("Inbox"));
+			var list = MainFormTests.Field<ListView>(bob, "_list");
+			ListViewItem? Invite() => list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text.Contains("Invitation: " + title));
+			MainFormTests.Pump(() => Invite() != null, 30);
+			Invite()!.Selected = true;
+			Menu(bob, "Message", "Meeting Request", "Accept").PerformClick();
+			MainFormTests.Pump(() => Calendar.Find(a.Uid)?.MyResponse == "ACCEPTED", 30);
+			Assert.Equal((title, Repeat.Weekly, false), (Calendar.Find(a.Uid)!.Title, Calendar.Find(a.Uid)!.Repeat, Calendar.Find(a.Uid)!.IAmOrganizer));
+		}
+
+		// Back as Alice, on her open connection: her reader's view of Bob's answer updates her calendar.
+		Environment.SetEnvironmentVariable("TALKMAIL_DATA", aliceData);
+		typeof(Calendar).GetField("_all", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
+		var conn = MainFormTests.Field<List<MailConnection>>(alice, "_connections")[0];
+		var reply = Task.Run(() => conn.RunAsync(async imap =>
+		{
+			await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
+			var uids = await imap.Inbox.SearchAsync(SearchQuery.SubjectContains("Accepted: " + title));
+			return await imap.Inbox.GetMessageAsync(uids.Single());
+		})).Result;
+		Assert.StartsWith("Meeting answer: bob@localhost accepted", MessageView.From(reply).Text);
+		Assert.Equal("ACCEPTED", Calendar.Find(a.Uid)!.Attendees.Single().Status);
+	}
+
+	[Fact]
+	public void CalendarAddsAndEditsARepeatingAppointmentAndShowsItsWeek()
+	{
+		using var form = Start();
+		Menu(form, "View", "Calendar").PerformClick();
+		var cal = Application.OpenForms.OfType<CalendarForm>().Single();
+		var list = MainFormTests.Field<ListView>(cal, "_list");
+		WhenShown<AppointmentForm>(f =>
+		{
+			MainFormTests.Field<TextBox>(f, "_title").Text = "Standup";
+			MainFormTests.Field<TextBox>(f, "_startTime").Text = "9:00 AM";
+			MainFormTests.Field<TextBox>(f, "_endTime").Text = "9:15 AM";
+			MainFormTests.Field<ComboBox>(f, "_repeat").SelectedIndex = 1;   // every day
+			ButtonOf(f, "OK").PerformClick();
+		});
+		Menu(cal, "File", "New Appointment").PerformClick();
+		MainFormTests.Pump(() => list.Items.Count == 1 && list.Items[0].Text.Contains("Standup"));
+		Menu(cal, "View", "Week").PerformClick();
+		// Weeks run Sunday to Saturday; it repeats every day from today on.
+		Assert.Equal(7 - (int)DateTime.Today.DayOfWeek, list.Items.Cast<ListViewItem>().Count(i => i.Text.Contains("9:00 AM to 9:15 AM, Standup")));
+
+		WhenShown<AppointmentForm>(f => { MainFormTests.Field<TextBox>(f, "_title").Text = "Team standup"; ButtonOf(f, "OK").PerformClick(); });
+		list.Items[0].Selected = true;
+		Menu(cal, "File", "Open").PerformClick();
+		MainFormTests.Pump(() => Calendar.All.Single().Title == "Team standup");
+		Assert.Equal((Repeat.Daily, new TimeSpan(9, 0, 0)), (Calendar.All.Single().Repeat, Calendar.All.Single().Start.TimeOfDay));
+		cal.Close();
+	}
+
+	[Fact]
+	public void RemindersComeDueAndAreSnoozedOrDismissed()
+	{
+		using var form = Start();
+		var dentist = new Appointment { Title = "Dentist", Start = DateTime.Now.AddMinutes(10), End = DateTime.Now.AddMinutes(40), ReminderMinutes = 15 };
+		var call = new Appointment { Title = "Call", Start = DateTime.Now.AddMinutes(20), End = DateTime.Now.AddMinutes(30), ReminderMinutes = 30 };
+		Calendar.Save(dentist);
+		Calendar.Save(call);
+		MainFormTests.Pump(() => Application.OpenForms.OfType<ReminderForm>().Any(f => f.Visible), 30);
+		var reminders = Application.OpenForms.OfType<ReminderForm>().Single();
+		var list = MainFormTests.Field<ListBox>(reminders, "_list");
+		MainFormTests.Pump(() => list.Items.Count == 2);
+
+		list.SelectedIndex = list.Items.Cast<string>().ToList().FindIndex(l => l.StartsWith("Dentist"));
+		ButtonOf(reminders, "Snooze").PerformClick();
+		Assert.True(Calendar.Find(dentist.Uid)!.SnoozeUntil > DateTime.Now);
+		Assert.StartsWith("Call", list.Items.Cast<string>().Single());
+		list.SelectedIndex = 0;
+		ButtonOf(reminders, "Dismiss").PerformClick();
+		Assert.False(reminders.Visible);
+		Assert.Empty(Calendar.DueReminders(DateTime.Now));
+		Assert.Equal(new[] { "Dentist" }, Calendar.DueReminders(DateTime.Now.AddMinutes(6)).Select(o => o.Item.Title));
+	}
+}
