@@ -10,7 +10,7 @@ public static class Backup
 
     private static bool Skip(string relative)
     {
-        string[] parts = relative.Split('\\');
+        string[] parts = relative.Split('\\', '/');
         if (parts.Any(p => p.Equals("logs", StringComparison.OrdinalIgnoreCase))) return true;
         string name = parts[^1];
         if (name.Equals("msal-cache.bin", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) return true;

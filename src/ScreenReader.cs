@@ -34,6 +34,7 @@ public static class ScreenReader
     public static void Speak(Control target, string text, bool interrupt = false, bool force = false)
     {
         if (string.IsNullOrWhiteSpace(text)) return;
+        OnScreen.Show(text);
         interrupt |= force;     // force: the name some callers give interrupt
         if (!AppInFront())
         {

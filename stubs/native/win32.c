@@ -278,3 +278,69 @@ BOOL UnregisterHotKey(intptr_t hwnd, int id)
 	errno = 1419;   /* ERROR_HOTKEY_NOT_REGISTERED */
 	return 0;
 }
+
+/* ---- winmm: PlaySound and the waveOut calls NAudio's WaveOutEvent makes. There are no speakers here, so each sound is
+   written down, a line a sound, in ~/.TalkMail-sounds.log (PlaySound: the sound's name; waveOut: its format and how
+   many bytes were played), where a person or a test can read it. */
+static void sound_log(const char *line)
+{
+	char p[4096];
+	const char *home = getenv("HOME");
+	snprintf(p, sizeof p, "%s/.TalkMail-sounds.log", home ? home : ".");
+	FILE *f = fopen(p, "a");
+	if (f) { fputs(line, f); fclose(f); }
+}
+
+BOOL PlaySound(const WCHAR *sound, intptr_t module, DWORD flags)
+{
+	char line[1100];
+	size_t n = snprintf(line, sizeof line, "PlaySound ");
+	(void)module;
+	for (size_t i = 0; sound && sound[i] && n < 1000; i++) line[n++] = sound[i] < 128 ? (char)sound[i] : '?';
+	snprintf(line + n, sizeof line - n, " (flags %x)\n", flags);
+	sound_log(line);
+	return 1;
+}
+
+typedef struct { uint16_t tag, channels; DWORD rate, bytes_per_sec; uint16_t align, bits; } WAVEFORMAT;
+typedef struct { char *data; DWORD length, recorded; intptr_t user; DWORD flags, loops; void *next; intptr_t reserved; } WAVEHDR;
+typedef struct { WAVEFORMAT format; unsigned long played; } WAVEOUT;
+#define WHDR_DONE 1
+#define WHDR_PREPARED 2
+#define WHDR_INQUEUE 0x10
+
+DWORD waveOutOpen(WAVEOUT **out, intptr_t device, const WAVEFORMAT *format, intptr_t callback, intptr_t instance, DWORD flags)
+{
+	(void)device; (void)callback; (void)instance;
+	if (flags & 1) return 0;   /* WAVE_FORMAT_QUERY: any format is taken */
+	*out = calloc(1, sizeof **out);
+	(*out)->format = *format;
+	return 0;
+}
+
+DWORD waveOutPrepareHeader(WAVEOUT *h, WAVEHDR *hdr, unsigned size) { (void)h; (void)size; hdr->flags |= WHDR_PREPARED; return 0; }
+DWORD waveOutUnprepareHeader(WAVEOUT *h, WAVEHDR *hdr, unsigned size) { (void)h; (void)size; hdr->flags &= ~WHDR_PREPARED; return 0; }
+
+/* The buffer is played at once: counted, then handed back done, as the device does when it has played it. */
+DWORD waveOutWrite(WAVEOUT *h, WAVEHDR *hdr, unsigned size)
+{
+	(void)size;
+	h->played += hdr->length;
+	hdr->flags = (hdr->flags & ~WHDR_INQUEUE) | WHDR_DONE;
+	return 0;
+}
+
+DWORD waveOutReset(WAVEOUT *h) { (void)h; return 0; }
+DWORD waveOutPause(WAVEOUT *h) { (void)h; return 0; }
+DWORD waveOutRestart(WAVEOUT *h) { (void)h; return 0; }
+DWORD waveOutSetVolume(WAVEOUT *h, DWORD volume) { (void)h; (void)volume; return 0; }
+DWORD waveOutGetVolume(WAVEOUT *h, DWORD *volume) { (void)h; *volume = 0xFFFFFFFF; return 0; }
+
+DWORD waveOutClose(WAVEOUT *h)
+{
+	char line[200];
+	snprintf(line, sizeof line, "waveOut %u Hz, %u channels, %u bits: %lu bytes\n", h->format.rate, h->format.channels, h->format.bits, h->played);
+	sound_log(line);
+	free(h);
+	return 0;
+}
