@@ -280,15 +280,15 @@ BOOL UnregisterHotKey(intptr_t hwnd, int id)
 }
 
 /* ---- winmm: PlaySound and the waveOut calls NAudio's WaveOutEvent makes. There are no speakers here, so each sound is
-   written down, a line a sound, in ~/.TalkMail-sounds.log (PlaySound: the sound's name; waveOut: its format and how
-   many bytes were played), where a person or a test can read it. */
+   written down in ~/.TalkMail-sounds.log, each line after the id of the process playing it (PlaySound: the sound's
+   name; waveOut: the format when it opens, how many bytes were played when it closes), where a person or a test can read it. */
 static void sound_log(const char *line)
 {
 	char p[4096];
 	const char *home = getenv("HOME");
 	snprintf(p, sizeof p, "%s/.TalkMail-sounds.log", home ? home : ".");
 	FILE *f = fopen(p, "a");
-	if (f) { fputs(line, f); fclose(f); }
+	if (f) { fprintf(f, "%d %s", (int)getpid(), line); fclose(f); }
 }
 
 BOOL PlaySound(const WCHAR *sound, intptr_t module, DWORD flags)
@@ -313,8 +313,11 @@ DWORD waveOutOpen(WAVEOUT **out, intptr_t device, const WAVEFORMAT *format, intp
 {
 	(void)device; (void)callback; (void)instance;
 	if (flags & 1) return 0;   /* WAVE_FORMAT_QUERY: any format is taken */
+	char line[200];
 	*out = calloc(1, sizeof **out);
 	(*out)->format = *format;
+	snprintf(line, sizeof line, "waveOut %u Hz, %u channels, %u bits\n", format->rate, format->channels, format->bits);
+	sound_log(line);
 	return 0;
 }
 
@@ -339,7 +342,7 @@ DWORD waveOutGetVolume(WAVEOUT *h, DWORD *volume) { (void)h; *volume = 0xFFFFFFF
 DWORD waveOutClose(WAVEOUT *h)
 {
 	char line[200];
-	snprintf(line, sizeof line, "waveOut %u Hz, %u channels, %u bits: %lu bytes\n", h->format.rate, h->format.channels, h->format.bits, h->played);
+	snprintf(line, sizeof line, "waveOut played %lu bytes\n", h->played);
 	sound_log(line);
 	free(h);
 	return 0;

@@ -59,9 +59,10 @@ public class Jobs12Tests
 	{
 		using var form = Start();
 		int before = File.Exists(SoundLog) ? File.ReadAllLines(SoundLog).Length : 0;
-		string[] played() => File.Exists(SoundLog) ? File.ReadAllLines(SoundLog).Skip(before).ToArray() : [];
+		var pid = System.Diagnostics.Process.GetCurrentProcess().Id + " ";
+		string[] played() => File.Exists(SoundLog) ? File.ReadAllLines(SoundLog).Skip(before).Where(l => l.StartsWith(pid)).Select(l => l[pid.Length..]).ToArray() : [];
 		Sounds.Play(SoundEvent.NewMail, new Settings { SoundStyle = SoundStyle.TalkMail, SoundSet = "" });
-		Pump(() => played().Any(l => l.StartsWith("waveOut 22050 Hz, 1 channels")));
+		Pump(() => played().Any(l => l == "waveOut 22050 Hz, 1 channels, 32 bits"));
 		Sounds.Play(SoundEvent.Reminder, new Settings { SoundStyle = SoundStyle.Custom });
 		Pump(() => played().Any(l => l.StartsWith("PlaySound TalkMailReminder")));
 		Assert.Contains("TalkMail Classic", Sounds.TalkMailSets());
