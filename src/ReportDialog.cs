@@ -9,6 +9,8 @@ public class ReportDialog : FieldDialog
             new TextBox { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Height = 200 }, 480);
         var reply = AddField("&Reply address (optional, if you'd like an answer):", new TextBox(), 480);
         var send = AddButtons("&Send");
+        // Mono closes a modal form as soon as a button's DialogResult is set, before Click runs: OK is set once it's sent.
+        send.DialogResult = DialogResult.None;
         send.Click += async (_, _) =>
         {
             // The dialog stays open while it sends, and after a failure so it can be sent again.

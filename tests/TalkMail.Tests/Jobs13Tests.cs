@@ -1,0 +1,101 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Text.Json;
+using TalkMail;
+
+namespace TalkMail.Tests;
+
+/// <summary>J18 (updates) and J19 (help and problem reports), against the nordatia.net stand-in (stubs/nordatia).</summary>
+[Collection("data")]
+public class Jobs13Tests
+{
+	private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+	private const string Manifest = "/tmp/nordatia/www/downloads/talkmail-update.json";
+
+	private static void Click(MainForm form, string menu, string item) =>
+		((ToolStripMenuItem)form.MainMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text.Replace("&", "") == menu)).DropDownItems
+			.Cast<ToolStripItem>().Single(i => i.Text.Replace("&", "") == item).PerformClick();
+
+	/// <summary>Once a form <paramref name="match"/> accepts is showing (a modal one holds the test up), runs <paramref name="act"/> on it.</summary>
+	private static void When(Func<Form, bool> match, Action<Form> act)
+	{
+		var timer = new System.Windows.Forms.Timer { Interval = 100 };
+		timer.Tick += (_, _) =>
+		{
+			var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
+			if (form == null) return;
+			timer.Dispose();
+			act(form);
+		};
+		timer.Start();
+	}
+
+	private static bool IsMessageBox(Form f) => f.GetType().Name == "MessageBoxForm";
+	private static string Said(Form box) => MainFormTests.Field<string>(box, "msgbox_text");
+	private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
+	[Fact]
+	public void CheckForUpdatesOffersTheUpdateRefusesAWrongChecksumAndTakesTheRightOne()
+	{
+		var version = $"{Updater.Current.Major + 1}.0";
+		try
+		{
+			Process.Start(new ProcessStartInfo("bash", $"{Root}/stubs/nordatia/update.sh {version} --wrong-hash") { UseShellExecute = false })!.WaitForExit();
+			using (var form = MainFormTests.Start(s => s.CheckForUpdates = false))
+			{
+				string? offer = null, said = null;
+				When(f => f is UpdateAvailableDialog, d => { offer = All(d).OfType<TextBox>().First().Text; d.DialogResult = DialogResult.OK; });
+				When(IsMessageBox, box => { said = Said(box); box.Close(); });
+				Click(form, "Help", "Check for Updates...");
+				MainFormTests.Pump(() => said != null, 60);
+				Assert.StartsWith($"TalkMail {version} is available. You have {Updater.CurrentDisplay}.", offer);
+				Assert.Contains("didn't match the checksum on the website, so it has been deleted", said);
+			}
+			Process.Start(new ProcessStartInfo("bash", $"{Root}/stubs/nordatia/update.sh {version}") { UseShellExecute = false })!.WaitForExit();
+			var info = JsonSerializer.Deserialize<UpdateInfo>(File.ReadAllText(Manifest))!;
+			// On the pool: the window has left its synchronization context on this thread, with no loop to run it.
+			using var zip = ZipFile.OpenRead(Task.Run(() => Updater.DownloadAsync(info, new Progress<int>(), default)).Result);
+			Assert.Contains(zip.Entries, e => e.FullName == "TalkMail/TalkMail.exe");
+		}
+		finally
+		{
+			File.Delete(Manifest);   // so no other running copy is offered it
+		}
+	}
+
+	[Fact]
+	public void HelpMenuShowsHelpAndAboutOpensTheLogFolderSendsReportsAndOptionsTurnAutomaticReportsOnAndOff()
+	{
+		var opened = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+		Environment.SetEnvironmentVariable("EXPLORER_LOG", opened);
+		Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+		using var form = MainFormTests.Start();
+		string? help = null, about = null;
+		When(f => f is PropertiesDialog, d => { help = All(d).OfType<TextBox>().First().Text; d.Close(); });
+		Click(form, "Help", "Contents and Index");
+		When(IsMessageBox, box => { about = Said(box); box.Close(); });
+		Click(form, "Help", "About TalkMail");
+		Assert.StartsWith("TalkMail looks and works like", help);
+		Assert.StartsWith("TalkMail " + Updater.CurrentDisplay + "\r\n", about);
+
+		Click(form, "Help", "Open TalkMail's Log Folder");
+		MainFormTests.Pump(() => File.Exists(opened) && File.ReadAllText(opened).StartsWith(Log.Dir + "\n"));
+
+		foreach (var (item, kind) in new[] { ("Report a Problem...", "problem"), ("Suggest a Feature...", "suggestion") })
+		{
+			string text = Guid.NewGuid().ToString("N"), said = "";
+			When(f => f is ReportDialog, d => { All(d).OfType<TextBox>().First().Text = text; All(d).OfType<Button>().Single(b => b.Text == "&Send").PerformClick(); });
+			When(IsMessageBox, box => { said = Said(box); box.Close(); });
+			Click(form, "Help", item);
+			Assert.Equal("Sent. Thank you.", said);
+			Assert.Contains(Directory.GetFiles("/tmp/nordatia/reports").Select(File.ReadAllText), r => r.Contains($"\"kind\":\"{kind}\"") && r.Contains(text));
+		}
+
+		foreach (var on in new[] { true, false })
+		{
+			When(f => f is SettingsDialog, d => { All(d).OfType<CheckBox>().Single(c => c.Text.StartsWith("Send &error reports")).Checked = on; ((Button)d.AcceptButton).PerformClick(); });
+			Click(form, "Tools", "Options...");
+			Assert.Equal(on, ErrorReports.Automatic);
+		}
+	}
+}
