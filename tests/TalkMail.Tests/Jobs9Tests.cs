@@ -182,6 +182,17 @@ public class Jobs9Tests
 		Item(form.MainMenuStrip!, "Edit", "Delete").PerformClick();
 		Assert.Equal(1, Wait(() => Count("alice", "Trash", subject)));
 		Assert.Equal(0, Task.Run(() => Count("alice", "INBOX", subject)).Result);
+
+		// Empty 'Deleted Items', answered Yes, empties the server's Trash.
+		var yes = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
+		yes.Tick += (_, _) =>
+		{
+			if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm") is not { } box) return;
+			yes.Dispose();
+			box.DialogResult = DialogResult.Yes;
+		};
+		Item(form.MainMenuStrip!, "Edit", "Empty 'Deleted Items' Folder").PerformClick();
+		Pump(() => Task.Run(() => Count("alice", "Trash", subject)).Result == 0);
 	}
 
 	/// <summary>Clicks the menu item, and in the PickDialog it opens chooses the entry holding <paramref name="entry"/>.</summary>
