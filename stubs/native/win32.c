@@ -1,9 +1,12 @@
 /* Stands in for the Windows calls TalkMail makes itself (advapi32 CredReadW, CredWriteW, CredDeleteW, CredFree;
    user32 NotifyWinEvent, ShowWindow, SetWindowPos, SetForegroundWindow, GetForegroundWindow, GetWindowThreadProcessId,
-   AttachThreadInput, BringWindowToTop, IsChild, RegisterHotKey, UnregisterHotKey; kernel32 GetCurrentThreadId) under
+   AttachThreadInput, BringWindowToTop, IsChild, RegisterHotKey, UnregisterHotKey; kernel32 GetCurrentThreadId; winmm PlaySound and waveOut) under
    Mono on Linux. src/App.config's dllmaps send the DllImports here. Credentials are kept, unencrypted but readable by
    the user only, in ~/.TalkMail-credentials. Window calls go to Mono's own window layer. */
+#include <X11/Xlib.h>
+#include <X11/keysym.h>
 #include <errno.h>
+#include <pthread.h>
 #include <fcntl.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -255,8 +258,53 @@ BOOL IsChild(intptr_t parent, intptr_t child)
 	return 0;
 }
 
-/* Hot keys are kept so a key can't be taken twice, as Windows does; nothing here presses them. */
+/* Hot keys are kept so a key can't be taken twice, as Windows does, and grabbed on the X display by a thread of
+   their own (with its own connection); a press is posted to the window as WM_HOTKEY, sent as the X message that
+   Mono's XplatUI.PostMessage itself makes (_SWF_PostMessageAtom: window, message, wParam, lParam). */
 static struct { intptr_t hwnd; int id; unsigned mods, vk; } hot_keys[64];
+static volatile int hot_key_changes;
+
+/* The X key for a Windows virtual key: letters, digits, F1-F24 and the grave accent. */
+static KeySym key_sym(unsigned vk)
+{
+	if (vk >= 'A' && vk <= 'Z') return XK_a + (vk - 'A');
+	if (vk >= '0' && vk <= '9') return XK_0 + (vk - '0');
+	if (vk >= 0x70 && vk <= 0x87) return XK_F1 + (vk - 0x70);
+	return vk == 0xC0 ? XK_grave : NoSymbol;
+}
+
+static unsigned x_mods(unsigned mods) { return (mods & 1 ? Mod1Mask : 0) | (mods & 2 ? ControlMask : 0) | (mods & 4 ? ShiftMask : 0); }
+
+static void *hot_key_thread(void *unused)
+{
+	Display *d = XOpenDisplay(NULL);
+	int seen = -1;
+	(void)unused;
+	if (!d) return NULL;
+	Atom post = XInternAtom(d, "_SWF_PostMessageAtom", False);
+	for (Window root = DefaultRootWindow(d);; usleep(50000)) {
+		if (seen != hot_key_changes) {   /* grabbed again whenever the keys change; Caps Lock and Num Lock don't count */
+			seen = hot_key_changes;
+			XUngrabKey(d, AnyKey, AnyModifier, root);
+			for (int i = 0; i < 64; i++)
+				for (unsigned locks = 0; hot_keys[i].vk && key_sym(hot_keys[i].vk) != NoSymbol && locks < 4; locks++)
+					XGrabKey(d, XKeysymToKeycode(d, key_sym(hot_keys[i].vk)), x_mods(hot_keys[i].mods) | (locks & 1 ? LockMask : 0) | (locks & 2 ? Mod2Mask : 0), root, True, GrabModeAsync, GrabModeAsync);
+			XSync(d, False);
+		}
+		while (XPending(d)) {
+			XEvent e;
+			XNextEvent(d, &e);
+			for (int i = 0; e.type == KeyPress && i < 64; i++)
+				if (hot_keys[i].vk && XKeysymToKeycode(d, key_sym(hot_keys[i].vk)) == e.xkey.keycode
+					&& (e.xkey.state & (ShiftMask | ControlMask | Mod1Mask)) == x_mods(hot_keys[i].mods)) {
+					XEvent m = { .xclient = { .type = ClientMessage, .window = hot_keys[i].hwnd, .message_type = post, .format = 32,
+						.data.l = { hot_keys[i].hwnd, 0x0312 /* WM_HOTKEY */, hot_keys[i].id, hot_keys[i].vk << 16 | (hot_keys[i].mods & 0xF) } } };
+					XSendEvent(d, hot_keys[i].hwnd, False, NoEventMask, &m);
+					XFlush(d);
+				}
+		}
+	}
+}
 
 BOOL RegisterHotKey(intptr_t hwnd, int id, unsigned mods, unsigned vk)
 {
@@ -268,13 +316,15 @@ BOOL RegisterHotKey(intptr_t hwnd, int id, unsigned mods, unsigned vk)
 	if (free_slot < 0 || !vk) { errno = ERROR_INVALID_PARAMETER; return 0; }
 	hot_keys[free_slot].hwnd = hwnd; hot_keys[free_slot].id = id;
 	hot_keys[free_slot].mods = mods; hot_keys[free_slot].vk = vk;
+	static pthread_t grabber;
+	if (!hot_key_changes++) pthread_create(&grabber, NULL, hot_key_thread, NULL);
 	return 1;
 }
 
 BOOL UnregisterHotKey(intptr_t hwnd, int id)
 {
 	for (int i = 0; i < 64; i++)
-		if (hot_keys[i].vk && hot_keys[i].hwnd == hwnd && hot_keys[i].id == id) { hot_keys[i].vk = 0; return 1; }
+		if (hot_keys[i].vk && hot_keys[i].hwnd == hwnd && hot_keys[i].id == id) { hot_keys[i].vk = 0; hot_key_changes++; return 1; }
 	errno = 1419;   /* ERROR_HOTKEY_NOT_REGISTERED */
 	return 0;
 }
