@@ -561,7 +561,7 @@ public partial class MainForm
             MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
         // The new copy is started before this one exits; if it can't start, TalkMail keeps
         // running.
-        try { Process.Start(Environment.ProcessPath!, "--restart"); }
+        try { Process.Start(Application.ExecutablePath, "--restart"); }
         catch (Exception ex) { Log.Error(ex, "Restart"); return; }
         ExitTalkMail();
     }

@@ -352,8 +352,8 @@ public partial class MainForm : Form
         ScreenReader.Speak(this, "Restoring. TalkMail will open again in a moment.", true);
         try
         {
-            // Environment.ProcessPath can be null, so the application's own path is used instead.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath ?? Application.ExecutablePath, "--restart") { UseShellExecute = false });
+            // The application's own path: under Mono the process is mono itself.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath, "--restart") { UseShellExecute = false });
         }
         catch (Exception ex)
         {
