@@ -249,9 +249,41 @@ public class Jobs10Tests
 		Off(() => c.RunAsync(async imap => { await (await imap.GetFolderAsync(folder)).DeleteAsync(); return 0; }));
 	}
 
+	/// <summary>Answers Mono's file or folder dialog: the path is chosen and OK pressed.</summary>
+	static Action<Form> ChoosePath(string path) => f =>
+	{
+		var t = f.GetType();
+		while (t.GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic) == null) t = t.BaseType!;
+		var dialog = t.GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f);
+		if (dialog is FolderBrowserDialog folder) { folder.SelectedPath = path; f.DialogResult = DialogResult.OK; return; }
+		object Of(string name) => typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dialog)!;
+		((ComboBox)Of("fileNameComboBox")).Text = path;
+		((Button)Of("openSaveButton")).PerformClick();
+	};
+
+	[Fact]
+	public void MessagesAreExportedToFilesAndImportedBack()
+	{
+		string s = Guid.NewGuid().ToString("N"), dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), s)).FullName;
+		using var form = Start();
+		LocalStore.Save("Drafts", Mail("carol@localhost", "Export " + s), MessageFlags.None);
+		Select(form, "Drafts");
+		Run(form, "OpenSelectedFolderAsync");
+		Answer(ChoosePath(dir), f => f.DialogResult = DialogResult.OK);
+		Run(form, "ExportMessagesAsync");
+		var file = Assert.Single(Directory.GetFiles(dir), f => MimeMessage.Load(f).Subject == "Export " + s);
+		Select(form, "Sent Items");
+		Run(form, "OpenSelectedFolderAsync");
+		Answer(ChoosePath(file), f => f.DialogResult = DialogResult.OK);
+		Run(form, "ImportMessagesAsync");
+		Assert.Contains(LocalStore.List("Sent Items"), i => LocalStore.Load("Sent Items", i.File).Subject == "Export " + s);
+	}
+
 	static MainForm Start(Action<Settings>? setUp = null)
 	{
 		var form = MainFormTests.Start(setUp);
+		// Disposing the window doesn't close it, so its connections are let go here, within the server's limit per user.
+		form.Disposed += (_, _) => MainFormTests.Field<List<MailConnection>>(form, "_connections").ForEach(c => c.Dispose());
 		MainFormTests.Pump(() => MainFormTests.Field<TreeView>(form, "_tree").Nodes[0].Nodes[1].Nodes.Count > 0);
 		return form;
 	}
