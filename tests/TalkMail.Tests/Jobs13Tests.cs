@@ -84,7 +84,15 @@ public class Jobs13Tests
 		foreach (var (item, kind) in new[] { ("Report a Problem...", "problem"), ("Suggest a Feature...", "suggestion") })
 		{
 			string text = Guid.NewGuid().ToString("N"), said = "";
-			When(f => f is ReportDialog, d => { All(d).OfType<TextBox>().First().Text = text; All(d).OfType<Button>().Single(b => b.Text == "&Send").PerformClick(); });
+			When(f => f is ReportDialog, d =>
+			{
+				All(d).OfType<TextBox>().First().Text = text;
+				All(d).OfType<Button>().Single(b => b.Text == "&Send").PerformClick();
+				// A send that never ends fails the test instead of holding it up.
+				var stop = new System.Windows.Forms.Timer { Interval = 30_000 };
+				stop.Tick += (_, _) => { stop.Dispose(); if (!d.IsDisposed) d.Close(); };
+				stop.Start();
+			});
 			When(IsMessageBox, box => { said = Said(box); box.Close(); });
 			Click(form, "Help", item);
 			Assert.Equal("Sent. Thank you.", said);
