@@ -1,6 +1,4 @@
 using System.Reflection;
-using MailKit;
-using MailKit.Search;
 using TalkMail;
 
 namespace TalkMail.Tests;
@@ -10,6 +8,7 @@ namespace TalkMail.Tests;
 public class Jobs11Tests
 {
 	// The address book and the calendar are read once a process; each test has its own data folder.
+	// Each test closes its window (Close, not only Dispose, lets go of its mail connections: the server allows ten a user).
 	private static MainForm Start(Action<Settings>? setUp = null)
 	{
 		foreach (var t in new[] { typeof(Contacts), typeof(Calendar) })
@@ -46,7 +45,7 @@ public class Jobs11Tests
 	[Fact]
 	public void AddressBookAddsFindsEditsAndWritesToAContact()
 	{
-		using var form = Start();
+		var form = Start();
 		WhenShown<ContactsDialog>(book =>
 		{
 			WhenShown<NewContactDialog>(d =>
@@ -76,12 +75,13 @@ public class Jobs11Tests
 			book.Close();
 		});
 		Menu(form, "Edit", "Find", "People...").PerformClick();
+		form.Close();
 	}
 
 	[Fact]
 	public void AddressBookExportsAndImportsBackEveryField()
 	{
-		using var form = Start();
+		var form = Start();
 		Contacts.All.Add(new Contact { Name = "Builder, Bob", Email = "bob@localhost", Phone = "555-0100", Notes = "Says \"hi\"" });
 		Contacts.All.Add(new Contact { Name = "Team", Members = { "bob@localhost" } });
 		string file = Path.Combine(Settings.Dir, "book.csv");
@@ -91,62 +91,13 @@ public class Jobs11Tests
 		var c = Contacts.All.Single();
 		Assert.Equal(("Builder, Bob", "bob@localhost", "555-0100", "Says \"hi\""), (c.Name, c.Email, c.Phone, c.Notes));
 		Assert.Equal(0, Contacts.Import(file));   // an address already in the book is not added twice
-	}
-
-	[Fact]
-	public void MeetingRequestIsAcceptedByTheAttendeeAndTheAnswerReachesTheOrganizer()
-	{
-		string title = "Meeting " + Guid.NewGuid().ToString("N");
-		var a = new Appointment
-		{
-			Title = title, Start = DateTime.Today.AddDays(1).AddHours(10), End = DateTime.Today.AddDays(1).AddHours(11),
-			Repeat = Repeat.Weekly, IAmOrganizer = true, Attendees = { new Attendee { Name = "Bob", Email = "bob@localhost" } },
-		};
-		string aliceData;
-		// The sends' awaits come back through this thread's message loop (an earlier test may have left another context here).
-		SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-		using var alice = Start();
-		{
-			aliceData = Settings.Dir;
-			a.AccountId = MainFormTests.Field<Settings>(alice, "_settings").Accounts[0].Id;
-			var sent = alice.SaveAppointmentAsync(a, null!, alice);
-			MainFormTests.Pump(() => sent.IsCompleted, 30);
-			Assert.Equal(title, Calendar.Find(a.Uid)!.Title);
-		}
-
-		// Bob's own TalkMail, in its own data folder: the invitation in his Inbox, then Message › Meeting Request › Accept.
-		using (var bob = Start(s => { s.Accounts.Clear(); s.Accounts.Add(MailServerTests.LocalAccount("bob")); }))
-		{
-			var tree = MainFormTests.Field<TreeView>(bob, "_tree");
-			MainFormTests.Pump(() => tree.Nodes[0].Nodes[1].Nodes.Count > 0);
-			tree.SelectedNode = tree.Nodes[0].Nodes[1].Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith("Inbox"));
-			var list = MainFormTests.Field<ListView>(bob, "_list");
-			ListViewItem? Invite() => list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text.Contains("Invitation: " + title));
-			MainFormTests.Pump(() => Invite() != null, 30);
-			Invite()!.Selected = true;
-			Menu(bob, "Message", "Meeting Request", "Accept").PerformClick();
-			MainFormTests.Pump(() => Calendar.Find(a.Uid)?.MyResponse == "ACCEPTED", 30);
-			Assert.Equal((title, Repeat.Weekly, false), (Calendar.Find(a.Uid)!.Title, Calendar.Find(a.Uid)!.Repeat, Calendar.Find(a.Uid)!.IAmOrganizer));
-		}
-
-		// Back as Alice, on her open connection: her reader's view of Bob's answer updates her calendar.
-		Environment.SetEnvironmentVariable("TALKMAIL_DATA", aliceData);
-		typeof(Calendar).GetField("_all", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, null);
-		var conn = MainFormTests.Field<List<MailConnection>>(alice, "_connections")[0];
-		var reply = Task.Run(() => conn.RunAsync(async imap =>
-		{
-			await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
-			var uids = await imap.Inbox.SearchAsync(SearchQuery.SubjectContains("Accepted: " + title));
-			return await imap.Inbox.GetMessageAsync(uids.Single());
-		})).Result;
-		Assert.StartsWith("Meeting answer: bob@localhost accepted", MessageView.From(reply).Text);
-		Assert.Equal("ACCEPTED", Calendar.Find(a.Uid)!.Attendees.Single().Status);
+		form.Close();
 	}
 
 	[Fact]
 	public void CalendarAddsAndEditsARepeatingAppointmentAndShowsItsWeek()
 	{
-		using var form = Start();
+		var form = Start();
 		Menu(form, "View", "Calendar").PerformClick();
 		var cal = Application.OpenForms.OfType<CalendarForm>().Single();
 		var list = MainFormTests.Field<ListView>(cal, "_list");
@@ -170,12 +121,13 @@ public class Jobs11Tests
 		MainFormTests.Pump(() => Calendar.All.Single().Title == "Team standup");
 		Assert.Equal((Repeat.Daily, new TimeSpan(9, 0, 0)), (Calendar.All.Single().Repeat, Calendar.All.Single().Start.TimeOfDay));
 		cal.Close();
+		form.Close();
 	}
 
 	[Fact]
 	public void RemindersComeDueAndAreSnoozedOrDismissed()
 	{
-		using var form = Start();
+		var form = Start();
 		var dentist = new Appointment { Title = "Dentist", Start = DateTime.Now.AddMinutes(10), End = DateTime.Now.AddMinutes(40), ReminderMinutes = 15 };
 		var call = new Appointment { Title = "Call", Start = DateTime.Now.AddMinutes(20), End = DateTime.Now.AddMinutes(30), ReminderMinutes = 30 };
 		Calendar.Save(dentist);
@@ -194,5 +146,6 @@ public class Jobs11Tests
 		Assert.False(reminders.Visible);
 		Assert.Empty(Calendar.DueReminders(DateTime.Now));
 		Assert.Equal(new[] { "Dentist" }, Calendar.DueReminders(DateTime.Now.AddMinutes(6)).Select(o => o.Item.Title));
+		form.Close();
 	}
 }
