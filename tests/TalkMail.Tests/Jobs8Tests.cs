@@ -37,6 +37,8 @@ public class Jobs8Tests
 	static Button ButtonOf(Form f, string text) => AllControls(f).OfType<Button>().First(b => b.Text.Replace("&", "") == text);
 	static IEnumerable<Control> AllControls(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(AllControls(x)));
 
+	static string RowText(ListViewItem i) => string.Join(" ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text));
+
 	static Task Send(string to, string subject) =>
 		new MailConnection(MailServerTests.LocalAccount("carol"), new Settings()).SendAsync(
 			new MimeMessage(new[] { MailboxAddress.Parse("carol@localhost") }, new[] { MailboxAddress.Parse(to) }, subject,
@@ -76,5 +78,51 @@ public class Jobs8Tests
 		Pump(() => test.IsCompleted, 30);
 		var ex = Assert.IsType<AuthenticationException>(test.Exception!.InnerException);
 		Assert.Contains("didn't accept the user name and password", MainForm.Friendly(ex));
+	}
+
+	[Fact]
+	public void SendAndReceiveAllSendsTheOutboxAndFetchesOverImapAndPop3WithUnreadCounts()
+	{
+		using var form = Start(s => s.Accounts.Add(MailServerTests.LocalAccount("bob", pop3: true)));
+		var subject = "J3 " + Guid.NewGuid().ToString("N");
+		var alice = Field<List<MailConnection>>(form, "_connections").First(c => !c.Account.Pop3);
+		form.PutInOutbox(alice, new MimeMessage(new[] { MailboxAddress.Parse("alice@localhost") }, new[] { MailboxAddress.Parse("bob@localhost") },
+			subject, new TextPart("plain") { Text = "Queued by alice" }));
+		var sent = Send("alice@localhost", subject);
+		Pump(() => sent.IsCompleted);
+		Menu(form, "Tools", "Send and Receive", "Send and Receive All");
+		Pump(() => !Field<bool>(form, "_checking") && LocalStore.List("Inbox").Any(), 60);
+		Assert.Empty(LocalStore.List("Outbox"));
+		Assert.Contains(LocalStore.List("Inbox"), i => LocalStore.Load("Inbox", i.File).Subject == subject);
+		var tree = Field<TreeView>(form, "_tree").Nodes[0];
+		Assert.Matches(@"^Inbox \(\d+ unread\)$", tree.Nodes[0].Nodes[0].Text);
+		Assert.Matches(@"^Inbox \(\d+ unread\)$", tree.Nodes[1].Nodes[0].Text);
+	}
+
+	[Fact]
+	public void ReadingOpensTheInboxShowsTheMessageOpensItInItsWindowAndMovesBetweenMessages()
+	{
+		var subject = "J4 " + Guid.NewGuid().ToString("N");
+		var sent = Send("alice@localhost", subject + " one");
+		Pump(() => sent.IsCompleted);
+		sent = Send("alice@localhost", subject + " two");
+		Pump(() => sent.IsCompleted);
+		using var form = Start();
+		var list = Field<ListView>(form, "_list");
+		Pump(() => Field<TreeView>(form, "_tree").Nodes[0].Nodes[1].Nodes.Count > 0);
+		Menu(form, "View", "Go to Inbox");
+		Pump(() => list.Items.Cast<ListViewItem>().Count(i => RowText(i).Contains(subject)) == 2);
+		Assert.Equal("Inbox - alice - TalkMail", form.Text);
+		var one = list.Items.Cast<ListViewItem>().First(i => RowText(i).Contains(subject + " one"));
+		list.SelectedIndices.Clear();
+		one.Selected = one.Focused = true;
+		var reader = Field<TextBox>(form, "_reader");
+		Pump(() => reader.Text.Contains("Hello from carol about " + subject + " one"));
+		Menu(form, "File", "Open");
+		Pump(() => Application.OpenForms.OfType<ReadForm>().Any(f => f.Text.Contains(subject + " one")));
+		Application.OpenForms.OfType<ReadForm>().First().Close();
+		if (one.Index == list.Items.Count - 1) Menu(form, "View", "Previous Message");
+		else Menu(form, "View", "Next", "Next Message");
+		Pump(() => !reader.Text.Contains(subject + " one") && reader.Text.Contains("From:"));
 	}
 }
