@@ -67,8 +67,8 @@ public class Jobs13Tests
 	public void HelpMenuShowsHelpAndAboutOpensTheLogFolderSendsReportsAndOptionsTurnAutomaticReportsOnAndOff()
 	{
 		var opened = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-		Environment.SetEnvironmentVariable("EXPLORER_LOG", opened);
-		Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+		Environment.SetEnvironmentVariable("TALKMAIL_OPENED", opened);
+		Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "opener") + ":" + Environment.GetEnvironmentVariable("PATH"));
 		using var form = MainFormTests.Start();
 		string? help = null, about = null;
 		When(f => f is PropertiesDialog, d => { help = All(d).OfType<TextBox>().First().Text; d.Close(); });

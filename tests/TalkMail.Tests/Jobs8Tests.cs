@@ -9,6 +9,9 @@ namespace TalkMail.Tests;
 [Collection("data")]
 public class Jobs8Tests
 {
+	// A fresh context for the async work, since an earlier test's one may post to a window that is gone.
+	public Jobs8Tests() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+
 	static void Menu(MainForm form, params string[] path)
 	{
 		ToolStripItemCollection items = form.MainMenuStrip!.Items;
@@ -37,10 +40,19 @@ public class Jobs8Tests
 	static Button ButtonOf(Form f, string text) => AllControls(f).OfType<Button>().First(b => b.Text.Replace("&", "") == text);
 	static IEnumerable<Control> AllControls(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(AllControls(x)));
 
-	static Task Send(string to, string subject) =>
+	// carol's IMAP Inbox (alice's is the busiest on the shared servers) and bob over POP3.
+	static void Carol(Settings s)
+	{
+		s.Accounts[0] = MailServerTests.LocalAccount("carol");
+		s.Accounts.Add(MailServerTests.LocalAccount("bob", pop3: true));
+	}
+
+	static string RowText(ListViewItem i) => string.Join(" ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(x => x.Text));
+
+	static void Send(string to, string subject) => Task.Run(() =>
 		new MailConnection(MailServerTests.LocalAccount("carol"), new Settings()).SendAsync(
 			new MimeMessage(new[] { MailboxAddress.Parse("carol@localhost") }, new[] { MailboxAddress.Parse(to) }, subject,
-				new TextPart("plain") { Text = "Hello from carol about " + subject }), saveCopy: false);
+				new TextPart("plain") { Text = "Hello from carol about " + subject }), saveCopy: false)).Wait();
 
 	[Fact]
 	public void AccountsAddsAPop3AccountThroughTheDialogAndTheTestFailsOnAWrongPassword()
@@ -76,5 +88,48 @@ public class Jobs8Tests
 		Pump(() => test.IsCompleted, 30);
 		var ex = Assert.IsType<AuthenticationException>(test.Exception!.InnerException);
 		Assert.Contains("didn't accept the user name and password", MainForm.Friendly(ex));
+	}
+
+	[Fact]
+	public void SendAndReceiveAllSendsTheOutboxAndFetchesOverImapAndPop3WithUnreadCounts()
+	{
+		using var form = Start(Carol);
+		var subject = "J3 " + Guid.NewGuid().ToString("N");
+		var carol = Field<List<MailConnection>>(form, "_connections").First(c => !c.Account.Pop3);
+		form.PutInOutbox(carol, new MimeMessage(new[] { MailboxAddress.Parse("carol@localhost") }, new[] { MailboxAddress.Parse("bob@localhost") },
+			subject, new TextPart("plain") { Text = "Queued by carol" }));
+		Send("carol@localhost", subject);
+		Menu(form, "Tools", "Send and Receive", "Send and Receive All");
+		Pump(() => !Field<bool>(form, "_checking") && LocalStore.List("Inbox").Any(), 60);
+		Assert.Empty(LocalStore.List("Outbox"));
+		Assert.Contains(LocalStore.List("Inbox"), i => LocalStore.Load("Inbox", i.File).Subject == subject);
+		var tree = Field<TreeView>(form, "_tree").Nodes[0];
+		Assert.Matches(@"^Inbox \(\d+ unread\)$", tree.Nodes[0].Nodes[0].Text);
+		Assert.Matches(@"^Inbox \(\d+ unread\)$", tree.Nodes[1].Nodes[0].Text);
+	}
+
+	[Fact]
+	public void ReadingOpensTheInboxShowsTheMessageOpensItInItsWindowAndMovesBetweenMessages()
+	{
+		var subject = "J4 " + Guid.NewGuid().ToString("N");
+		Send("carol@localhost", subject + " one");
+		Send("carol@localhost", subject + " two");
+		using var form = Start(Carol);
+		var list = Field<ListView>(form, "_list");
+		Pump(() => Field<TreeView>(form, "_tree").Nodes[0].Nodes[1].Nodes.Count > 0);
+		Menu(form, "View", "Go to Inbox");
+		Pump(() => list.Items.Cast<ListViewItem>().Count(i => RowText(i).Contains(subject)) == 2);
+		Assert.Equal("Inbox - carol - TalkMail", form.Text);
+		var one = list.Items.Cast<ListViewItem>().First(i => RowText(i).Contains(subject + " one"));
+		list.SelectedIndices.Clear();
+		one.Selected = one.Focused = true;
+		var reader = Field<TextBox>(form, "_reader");
+		Pump(() => reader.Text.Contains("Hello from carol about " + subject + " one"));
+		Menu(form, "File", "Open");
+		Pump(() => Application.OpenForms.OfType<ReadForm>().Any(f => f.Text.Contains(subject + " one")));
+		Application.OpenForms.OfType<ReadForm>().First().Close();
+		if (one.Index == list.Items.Count - 1) Menu(form, "View", "Previous Message");
+		else Menu(form, "View", "Next", "Next Message");
+		Pump(() => !reader.Text.Contains(subject + " one") && reader.Text.Contains("From:"));
 	}
 }
