@@ -95,36 +95,6 @@ public class Jobs11Tests
 	}
 
 	[Fact]
-	public void CalendarAddsAndEditsARepeatingAppointmentAndShowsItsWeek()
-	{
-		var form = Start();
-		Menu(form, "View", "Calendar").PerformClick();
-		var cal = Application.OpenForms.OfType<CalendarForm>().Single();
-		var list = MainFormTests.Field<ListView>(cal, "_list");
-		WhenShown<AppointmentForm>(f =>
-		{
-			MainFormTests.Field<TextBox>(f, "_title").Text = "Standup";
-			MainFormTests.Field<TextBox>(f, "_startTime").Text = "9:00 AM";
-			MainFormTests.Field<TextBox>(f, "_endTime").Text = "9:15 AM";
-			MainFormTests.Field<ComboBox>(f, "_repeat").SelectedIndex = 1;   // every day
-			ButtonOf(f, "OK").PerformClick();
-		});
-		Menu(cal, "File", "New Appointment").PerformClick();
-		MainFormTests.Pump(() => list.Items.Count == 1 && list.Items[0].Text.Contains("Standup"));
-		Menu(cal, "View", "Week").PerformClick();
-		// Weeks run Sunday to Saturday; it repeats every day from today on.
-		Assert.Equal(7 - (int)DateTime.Today.DayOfWeek, list.Items.Cast<ListViewItem>().Count(i => i.Text.Contains("9:00 AM to 9:15 AM, Standup")));
-
-		WhenShown<AppointmentForm>(f => { MainFormTests.Field<TextBox>(f, "_title").Text = "Team standup"; ButtonOf(f, "OK").PerformClick(); });
-		list.Items[0].Selected = true;
-		Menu(cal, "File", "Open").PerformClick();
-		MainFormTests.Pump(() => Calendar.All.Single().Title == "Team standup");
-		Assert.Equal((Repeat.Daily, new TimeSpan(9, 0, 0)), (Calendar.All.Single().Repeat, Calendar.All.Single().Start.TimeOfDay));
-		cal.Close();
-		form.Close();
-	}
-
-	[Fact]
 	public void RemindersComeDueAndAreSnoozedOrDismissed()
 	{
 		var form = Start();

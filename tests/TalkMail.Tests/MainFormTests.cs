@@ -24,6 +24,8 @@ public class MainFormTests
 
 	internal static MainForm Start(Action<Settings>? setUp = null)
 	{
+		// Whatever an earlier test left open (a dialog, a window and its timers) is closed first.
+		foreach (var open in Application.OpenForms.Cast<Form>().Reverse().ToList()) open.Dispose();
 		Environment.SetEnvironmentVariable("TALKMAIL_DATA", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
 		Settings.Identity = "";
 		var settings = new Settings { AskedAboutUpdates = true };
