@@ -15,20 +15,6 @@ public class Jobs12Tests
 	static ToolStripMenuItem Find(ToolStripItemCollection items, string text) =>
 		items.OfType<ToolStripMenuItem>().First(i => i.Text.Replace("&", "") == text);
 
-	/// <summary>Runs <paramref name="act"/> on the first open form that <paramref name="match"/> takes, once it is shown (a modal dialog blocks the test).</summary>
-	static void WhenShown(Func<Form, bool> match, Action<Form> act)
-	{
-		var timer = new System.Windows.Forms.Timer { Interval = 100 };
-		timer.Tick += (_, _) =>
-		{
-			var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
-			if (form == null) return;
-			timer.Dispose();
-			act(form);
-		};
-		timer.Start();
-	}
-
 	static string SoundLog => Path.Combine(Environment.GetEnvironmentVariable("HOME")!, ".TalkMail-sounds.log");
 
 	[Fact]

@@ -16,19 +16,7 @@ public class Jobs13Tests
 		((ToolStripMenuItem)form.MainMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text.Replace("&", "") == menu)).DropDownItems
 			.Cast<ToolStripItem>().Single(i => i.Text.Replace("&", "") == item).PerformClick();
 
-	/// <summary>Once a form <paramref name="match"/> accepts is showing (a modal one holds the test up), runs <paramref name="act"/> on it.</summary>
-	private static void When(Func<Form, bool> match, Action<Form> act)
-	{
-		var timer = new System.Windows.Forms.Timer { Interval = 100 };
-		timer.Tick += (_, _) =>
-		{
-			var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
-			if (form == null) return;
-			timer.Dispose();
-			act(form);
-		};
-		timer.Start();
-	}
+	private static void When(Func<Form, bool> match, Action<Form> act) => MainFormTests.WhenShown(match, act);
 
 	private static bool IsMessageBox(Form f) => f.GetType().Name == "MessageBoxForm";
 	private static string Said(Form box) => MainFormTests.Field<string>(box, "msgbox_text");

@@ -22,6 +22,20 @@ public class MainFormTests
 		}
 	}
 
+	/// <summary>Runs <paramref name="act"/> on the first open form that <paramref name="match"/> takes, once it is shown (a modal dialog blocks the test).</summary>
+	internal static void WhenShown(Func<Form, bool> match, Action<Form> act)
+	{
+		var timer = new System.Windows.Forms.Timer { Interval = 100 };
+		timer.Tick += (_, _) =>
+		{
+			var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
+			if (form == null) return;
+			timer.Dispose();
+			act(form);
+		};
+		timer.Start();
+	}
+
 	internal static MainForm Start(Action<Settings>? setUp = null)
 	{
 		// Whatever an earlier test left open (a dialog, a window and its timers) is closed first.
