@@ -169,6 +169,7 @@ public partial class MainForm : Form
         // Sorting by Index, highest first, puts the newest rows at the top of each batch. The
         // list's own sorter still applies when rows are added to it.
         AddItems(summaries.OrderByDescending(s => s.Index).Select(s => MakeItem(new Row(s))));
+        SortList();
         _list.EndUpdate();
     }
 
