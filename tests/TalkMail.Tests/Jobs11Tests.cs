@@ -16,26 +16,10 @@ public class Jobs11Tests
 		return MainFormTests.Start(setUp);
 	}
 
-	private static ToolStripMenuItem Menu(Form form, params string[] path)
-	{
-		var items = form.MainMenuStrip!.Items;
-		ToolStripMenuItem item = null!;
-		foreach (var name in path) items = (item = items.OfType<ToolStripMenuItem>().First(i => i.Text.Replace("&", "") == name)).DropDownItems;
-		return item;
-	}
+	private static ToolStripMenuItem Menu(Form form, params string[] path) => MainFormTests.Menu(form, path);
 
 	/// <summary>Runs <paramref name="act"/> on the first shown form of type T, once it is up.</summary>
-	private static void WhenShown<T>(Action<T> act) where T : Form
-	{
-		var timer = new System.Windows.Forms.Timer { Interval = 100 };
-		timer.Tick += (_, _) =>
-		{
-			if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible) is not { } f) return;
-			timer.Stop();
-			act(f);
-		};
-		timer.Start();
-	}
+	private static void WhenShown<T>(Action<T> act) where T : Form => MainFormTests.WhenShown(f => f is T, f => act((T)f));
 
 	private static Button ButtonOf(Form f, string text) =>
 		Controls(f).OfType<Button>().First(b => b.Text.Replace("&", "") == text);

@@ -9,12 +9,6 @@ namespace TalkMail.Tests;
 [Collection("data")]
 public class Jobs12Tests
 {
-	static ToolStripMenuItem Menu(MainForm form, params string[] path) =>
-		path.Skip(1).Aggregate(Find(form.MainMenuStrip!.Items, path[0]), (item, text) => Find(item.DropDownItems, text));
-
-	static ToolStripMenuItem Find(ToolStripItemCollection items, string text) =>
-		items.OfType<ToolStripMenuItem>().First(i => i.Text.Replace("&", "") == text);
-
 	static string SoundLog => Path.Combine(Environment.GetEnvironmentVariable("HOME")!, ".TalkMail-sounds.log");
 
 	[Fact]

@@ -12,9 +12,7 @@ public class Jobs13Tests
 	private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
 	private const string Manifest = "/tmp/nordatia/www/downloads/talkmail-update.json";
 
-	private static void Click(MainForm form, string menu, string item) =>
-		((ToolStripMenuItem)form.MainMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text.Replace("&", "") == menu)).DropDownItems
-			.Cast<ToolStripItem>().Single(i => i.Text.Replace("&", "") == item).PerformClick();
+	private static void Click(MainForm form, string menu, string item) => MainFormTests.Menu(form, menu, item).PerformClick();
 
 	private static void When(Func<Form, bool> match, Action<Form> act) => MainFormTests.WhenShown(match, act);
 

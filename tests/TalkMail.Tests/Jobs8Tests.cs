@@ -12,17 +12,7 @@ public class Jobs8Tests
 	// A fresh context for the async work, since an earlier test's one may post to a window that is gone.
 	public Jobs8Tests() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
-	static void Menu(MainForm form, params string[] path)
-	{
-		ToolStripItemCollection items = form.MainMenuStrip!.Items;
-		ToolStripMenuItem item = null!;
-		foreach (var name in path)
-		{
-			item = items.OfType<ToolStripMenuItem>().First(i => i.Text.Replace("&", "") == name);
-			items = item.DropDownItems;
-		}
-		item.PerformClick();
-	}
+	static void Click(MainForm form, params string[] path) => Menu(form, path).PerformClick();
 
 	// Runs fill on the first shown T once it opens and when holds (modal dialogs block the test's own calls).
 	static void OnDialog<T>(Action<T> fill, Func<bool>? when = null) where T : Form
@@ -76,7 +66,7 @@ public class Jobs8Tests
 			OnDialog<AccountsDialog>(a => ButtonOf(a, "Close").PerformClick(), () => settings.Accounts.Count == 2);
 			d.AcceptButton.PerformClick();
 		});
-		Menu(form, "Tools", "Accounts...");
+		Click(form, "Tools", "Accounts...");
 		Pump(() => !Application.OpenForms.OfType<AccountsDialog>().Any(), 60);
 		var added = Assert.Single(settings.Accounts, a => a.Pop3);
 		Assert.Equal(("127.0.0.1", 10110), (added.ImapHost, added.ImapPort));
@@ -99,7 +89,7 @@ public class Jobs8Tests
 		form.PutInOutbox(carol, new MimeMessage(new[] { MailboxAddress.Parse("carol@localhost") }, new[] { MailboxAddress.Parse("bob@localhost") },
 			subject, new TextPart("plain") { Text = "Queued by carol" }));
 		Send("carol@localhost", subject);
-		Menu(form, "Tools", "Send and Receive", "Send and Receive All");
+		Click(form, "Tools", "Send and Receive", "Send and Receive All");
 		Pump(() => !Field<bool>(form, "_checking") && LocalStore.List("Inbox").Any(), 60);
 		Assert.Empty(LocalStore.List("Outbox"));
 		Assert.Contains(LocalStore.List("Inbox"), i => LocalStore.Load("Inbox", i.File).Subject == subject);
@@ -117,7 +107,7 @@ public class Jobs8Tests
 		using var form = Start(Carol);
 		var list = Field<ListView>(form, "_list");
 		Pump(() => Field<TreeView>(form, "_tree").Nodes[0].Nodes[1].Nodes.Count > 0);
-		Menu(form, "View", "Go to Inbox");
+		Click(form, "View", "Go to Inbox");
 		Pump(() => list.Items.Cast<ListViewItem>().Count(i => RowText(i).Contains(subject)) == 2);
 		Assert.Equal("Inbox - carol - TalkMail", form.Text);
 		var one = list.Items.Cast<ListViewItem>().First(i => RowText(i).Contains(subject + " one"));
@@ -125,11 +115,11 @@ public class Jobs8Tests
 		one.Selected = one.Focused = true;
 		var reader = Field<TextBox>(form, "_reader");
 		Pump(() => reader.Text.Contains("Hello from carol about " + subject + " one"));
-		Menu(form, "File", "Open");
+		Click(form, "File", "Open");
 		Pump(() => Application.OpenForms.OfType<ReadForm>().Any(f => f.Text.Contains(subject + " one")));
 		Application.OpenForms.OfType<ReadForm>().First().Close();
-		if (one.Index == list.Items.Count - 1) Menu(form, "View", "Previous Message");
-		else Menu(form, "View", "Next", "Next Message");
+		if (one.Index == list.Items.Count - 1) Click(form, "View", "Previous Message");
+		else Click(form, "View", "Next", "Next Message");
 		Pump(() => !reader.Text.Contains(subject + " one") && reader.Text.Contains("From:"));
 	}
 }

@@ -9,17 +9,7 @@ namespace TalkMail.Tests;
 [Collection("data")]
 public class Jobs9Tests
 {
-	static ToolStripMenuItem Item(ToolStrip menu, params string[] path)
-	{
-		var items = menu.Items;
-		ToolStripMenuItem it = null!;
-		foreach (var name in path)
-		{
-			it = items.OfType<ToolStripMenuItem>().First(i => i.Text.Replace("&", "") == name);
-			items = it.DropDownItems;
-		}
-		return it;
-	}
+	static ToolStripMenuItem Item(ToolStrip menu, params string[] path) => Menu(menu.FindForm()!, path);
 
 	static ComposeForm OpenCompose() { Pump(() => Application.OpenForms.OfType<ComposeForm>().Any()); return Application.OpenForms.OfType<ComposeForm>().Last(); }
 

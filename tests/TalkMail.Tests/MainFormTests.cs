@@ -22,6 +22,11 @@ public class MainFormTests
 		}
 	}
 
+	/// <summary>The item at the end of <paramref name="path"/> in the form's menu bar, named without its &amp; keys.</summary>
+	internal static ToolStripMenuItem Menu(Form form, params string[] path) =>
+		path.Aggregate((ToolStripMenuItem?)null, (item, name) => (item?.DropDownItems ?? form.MainMenuStrip!.Items)
+			.OfType<ToolStripMenuItem>().First(i => i.Text.Replace("&", "") == name))!;
+
 	/// <summary>Runs <paramref name="act"/> on the first open form that <paramref name="match"/> takes, once it is shown (a modal dialog blocks the test).</summary>
 	internal static void WhenShown(Func<Form, bool> match, Action<Form> act)
 	{
