@@ -320,6 +320,7 @@ public partial class MainForm : Form
         float size = TextSizes[Math.Clamp(_settings.TextSize, 0,
             TextSizes.Length - 1)];
         _reader.Font = new Font(Font.FontFamily, size);
+        _reader.Parent?.PerformLayout();   // Mono leaves a docked text box one line high after a font change
     }
 
     private void UpdateOnlineLabel()

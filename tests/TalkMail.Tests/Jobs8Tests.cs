@@ -121,5 +121,8 @@ public class Jobs8Tests
 		if (one.Index == list.Items.Count - 1) Click(form, "View", "Previous Message");
 		else Click(form, "View", "Next", "Next Message");
 		Pump(() => !reader.Text.Contains(subject + " one") && reader.Text.Contains("From:"));
+		// A larger text size keeps the reader filling its pane.
+		Click(form, "View", "Text Size", "Largest");
+		Assert.Equal((14f, reader.Parent!.ClientSize.Height), (reader.Font.Size, reader.Height));
 	}
 }
