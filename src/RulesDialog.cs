@@ -168,7 +168,7 @@ public class RuleEditor : FieldDialog
 		var regionBox = new GroupBox { Text = "Apply this rule" };
 		((Control)AddField("", regionBox)).Visible = false; // spacing only
 		_all.Text = "&For all messages (rules conditions are ignored)";
-		regionBox.Controls.Add(_all);
+		AddRow(_all);
 		_from = new TextBox();
 		_to = new TextBox();
 		_cc = new TextBox();
@@ -198,19 +198,19 @@ public class RuleEditor : FieldDialog
 		var actionsBox = new GroupBox { Text = "Do the following" };
 		AddField("", actionsBox).Visible = false; // spacing only
 		_delete = new CheckBox { Text = "Move it to &Deleted Items" };
-		actionsBox.Controls.Add(_delete);
+		AddRow(_delete);
 		_read = new CheckBox { Text = "Mark it as &read" };
-		actionsBox.Controls.Add(_read);
+		AddRow(_read);
 		_flag = new CheckBox { Text = "&Flag it for follow-up" };
-		actionsBox.Controls.Add(_flag);
+		AddRow(_flag);
 		_watch = new CheckBox { Text = "Mark it as high pri&ority" };
-		actionsBox.Controls.Add(_watch);
+		AddRow(_watch);
 		_ignore = new CheckBox { Text = "Mark the &conversation ignored" };
-		actionsBox.Controls.Add(_ignore);
+		AddRow(_ignore);
 		_server = new CheckBox { Text = "Delete it from the e&mail server" };
-		actionsBox.Controls.Add(_server);
+		AddRow(_server);
 		_stop = new CheckBox { Text = "Sto&p processing more rules" };
-		actionsBox.Controls.Add(_stop);
+		AddRow(_stop);
 		_move = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
 		_copy = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
 		var names = new[] { "(don't move)" }.Concat(folders.Select(f => f.name)).ToArray();

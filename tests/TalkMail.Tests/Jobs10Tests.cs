@@ -139,7 +139,13 @@ public class Jobs10Tests
 		f.DialogResult = DialogResult.OK;
 	});
 
-	static void Set<T>(RuleEditor e, string field, Action<T> set) => set(MainFormTests.Field<T>(e, field));
+	// Each field is one the user can reach in the shown editor.
+	static void Set<T>(RuleEditor e, string field, Action<T> set) where T : Control
+	{
+		var control = MainFormTests.Field<T>(e, field);
+		Assert.True(control.Visible, field);
+		set(control);
+	}
 	static Action<ComboBox> Choose(string text) => c => c.SelectedIndex = c.Items.Cast<object>().ToList().FindIndex(i => i.ToString()!.EndsWith(text));
 
 	/// <summary>Runs server work off the window's thread, pumping its messages meanwhile.</summary>
