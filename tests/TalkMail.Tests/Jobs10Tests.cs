@@ -27,14 +27,13 @@ public class Jobs10Tests
 		timer.Start();
 	}
 
-	static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
 	/// <summary>Types into the dialog's first text box (or picks the list entry holding the text) and presses OK.</summary>
 	static Action<Form> Say(string text) => f =>
 	{
-		if (All(f).OfType<ListBox>().FirstOrDefault() is { } list)
+		if (MainFormTests.AllControls(f).OfType<ListBox>().FirstOrDefault() is { } list)
 			list.SelectedIndex = list.Items.Cast<object>().ToList().FindIndex(i => i.ToString()!.Contains(text));
-		else All(f).OfType<TextBox>().First().Text = text;
+		else MainFormTests.AllControls(f).OfType<TextBox>().First().Text = text;
 		f.DialogResult = DialogResult.OK;
 	};
 
@@ -102,10 +101,10 @@ public class Jobs10Tests
 	/// <summary>Fills Find Message's boxes (From, To, Subject, Message), looks everywhere and presses Find Now.</summary>
 	static Action<Form> Find(params string[] boxes) => f =>
 	{
-		var texts = All(f).OfType<TextBox>().ToList();
+		var texts = MainFormTests.AllControls(f).OfType<TextBox>().ToList();
 		for (int i = 0; i < boxes.Length; i++) texts[i].Text = boxes[i];
-		All(f).OfType<ComboBox>().First().SelectedIndex = 0;
-		All(f).OfType<Button>().First(x => x.Text == "F&ind Now").PerformClick();
+		MainFormTests.AllControls(f).OfType<ComboBox>().First().SelectedIndex = 0;
+		MainFormTests.AllControls(f).OfType<Button>().First(x => x.Text == "F&ind Now").PerformClick();
 	};
 
 	static string Selected(MainForm form) => MainFormTests.Field<ListView>(form, "_list").Items.Cast<ListViewItem>().SingleOrDefault(i => i.Selected)?.Text ?? "";
@@ -133,8 +132,8 @@ public class Jobs10Tests
 	{
 		foreach (var fill in fills)
 		{
-			Answer(e => { fill((RuleEditor)e); All(e).OfType<Button>().First(b => b.Text == "OK").PerformClick(); });
-			All(f).OfType<Button>().First(b => b.Text == "&New...").PerformClick();
+			Answer(e => { fill((RuleEditor)e); MainFormTests.AllControls(e).OfType<Button>().First(b => b.Text == "OK").PerformClick(); });
+			MainFormTests.AllControls(f).OfType<Button>().First(b => b.Text == "&New...").PerformClick();
 		}
 		f.DialogResult = DialogResult.OK;
 	});
@@ -216,9 +215,9 @@ public class Jobs10Tests
 		Answer(f => f.BeginInvoke(() =>
 		{
 			Answer(e => { Set<TextBox>((RuleEditor)e, "_subject", t => t.Text = "Apply " + s); Set<ComboBox>((RuleEditor)e, "_move", Choose("Local Folders: Sent Items"));
-				All(e).OfType<Button>().First(b => b.Text == "OK").PerformClick(); });
-			All(f).OfType<Button>().First(b => b.Text == "&New...").PerformClick();
-			All(f).OfType<Button>().First(b => b.Text.StartsWith("&Apply Now")).PerformClick();
+				MainFormTests.AllControls(e).OfType<Button>().First(b => b.Text == "OK").PerformClick(); });
+			MainFormTests.AllControls(f).OfType<Button>().First(b => b.Text == "&New...").PerformClick();
+			MainFormTests.AllControls(f).OfType<Button>().First(b => b.Text.StartsWith("&Apply Now")).PerformClick();
 		}));
 		Run(form, "MessageRulesAsync", new object?[] { null });
 		Assert.Contains(LocalStore.List("Sent Items"), i => LocalStore.Load("Sent Items", i.File).Subject == "Apply " + s);
@@ -244,7 +243,7 @@ public class Jobs10Tests
 		}));
 		MainFormTests.Pump(() => All(MainFormTests.Field<TreeView>(form, "_tree").Nodes.Cast<TreeNode>()).Any(n => n.Text.Contains(folder)));
 		var found = new List<string>();
-		Answer(f => { found.AddRange(All(f).OfType<CheckedListBox>().Single().Items.Cast<string>()); All(f).OfType<Button>().First(b => b.Text == "&Fix the Checked Ones").PerformClick(); });
+		Answer(f => { found.AddRange(MainFormTests.AllControls(f).OfType<CheckedListBox>().Single().Items.Cast<string>()); MainFormTests.AllControls(f).OfType<Button>().First(b => b.Text == "&Fix the Checked Ones").PerformClick(); });
 		Run(form, "CheckRules", false);
 		Assert.Contains(found, p => p.Contains("\"Everything\""));
 		Assert.Contains(found, p => p.Contains("1 message") && p.Contains("\"Doc\""));

@@ -21,11 +21,6 @@ public class Jobs11Tests
 	/// <summary>Runs <paramref name="act"/> on the first shown form of type T, once it is up.</summary>
 	private static void WhenShown<T>(Action<T> act) where T : Form => MainFormTests.WhenShown(f => f is T, f => act((T)f));
 
-	private static Button ButtonOf(Form f, string text) =>
-		Controls(f).OfType<Button>().First(b => b.Text.Replace("&", "") == text);
-
-	private static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Controls(x)));
-
 	[Fact]
 	public void AddressBookAddsFindsEditsAndWritesToAContact()
 	{
@@ -34,12 +29,12 @@ public class Jobs11Tests
 		{
 			WhenShown<NewContactDialog>(d =>
 			{
-				var boxes = Controls(d).OfType<TextBox>().ToList();
+				var boxes = MainFormTests.AllControls(d).OfType<TextBox>().ToList();
 				(boxes[0].Text, boxes[1].Text, boxes[2].Text, boxes[3].Text) = ("Bob Builder", "bob@localhost", "555-0100", "Met at the fair");
-				ButtonOf(d, "Add contact").PerformClick();
+				MainFormTests.ButtonOf(d, "Add contact").PerformClick();
 			});
-			ButtonOf(book, "New contact...").PerformClick();
-			ButtonOf(book, "Write a message").PerformClick();
+			MainFormTests.ButtonOf(book, "New contact...").PerformClick();
+			MainFormTests.ButtonOf(book, "Write a message").PerformClick();
 		});
 		Menu(form, "Tools", "Address Book...").PerformClick();
 
@@ -92,11 +87,11 @@ public class Jobs11Tests
 		MainFormTests.Pump(() => list.Items.Count == 2);
 
 		list.SelectedIndex = list.Items.Cast<string>().ToList().FindIndex(l => l.StartsWith("Dentist"));
-		ButtonOf(reminders, "Snooze").PerformClick();
+		MainFormTests.ButtonOf(reminders, "Snooze").PerformClick();
 		Assert.True(Calendar.Find(dentist.Uid)!.SnoozeUntil > DateTime.Now);
 		Assert.StartsWith("Call", list.Items.Cast<string>().Single());
 		list.SelectedIndex = 0;
-		ButtonOf(reminders, "Dismiss").PerformClick();
+		MainFormTests.ButtonOf(reminders, "Dismiss").PerformClick();
 		Assert.False(reminders.Visible);
 		Assert.Empty(Calendar.DueReminders(DateTime.Now));
 		Assert.Equal(new[] { "Dentist" }, Calendar.DueReminders(DateTime.Now.AddMinutes(6)).Select(o => o.Item.Title));

@@ -18,7 +18,6 @@ public class Jobs13Tests
 
 	private static bool IsMessageBox(Form f) => f.GetType().Name == "MessageBoxForm";
 	private static string Said(Form box) => MainFormTests.Field<string>(box, "msgbox_text");
-	private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
 	[Fact]
 	public void CheckForUpdatesOffersTheUpdateRefusesAWrongChecksumAndTakesTheRightOne()
@@ -30,7 +29,7 @@ public class Jobs13Tests
 			using (var form = MainFormTests.Start(s => s.CheckForUpdates = false))
 			{
 				string? offer = null, said = null;
-				When(f => f is UpdateAvailableDialog, d => { offer = All(d).OfType<TextBox>().First().Text; d.DialogResult = DialogResult.OK; });
+				When(f => f is UpdateAvailableDialog, d => { offer = MainFormTests.AllControls(d).OfType<TextBox>().First().Text; d.DialogResult = DialogResult.OK; });
 				When(IsMessageBox, box => { said = Said(box); box.Close(); });
 				Click(form, "Help", "Check for Updates...");
 				MainFormTests.Pump(() => said != null, 60);
@@ -57,7 +56,7 @@ public class Jobs13Tests
 		Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "opener") + ":" + Environment.GetEnvironmentVariable("PATH"));
 		using var form = MainFormTests.Start();
 		string? help = null, about = null;
-		When(f => f is PropertiesDialog, d => { help = All(d).OfType<TextBox>().First().Text; d.Close(); });
+		When(f => f is PropertiesDialog, d => { help = MainFormTests.AllControls(d).OfType<TextBox>().First().Text; d.Close(); });
 		Click(form, "Help", "Contents and Index");
 		When(IsMessageBox, box => { about = Said(box); box.Close(); });
 		Click(form, "Help", "About TalkMail");
@@ -72,8 +71,8 @@ public class Jobs13Tests
 			string text = Guid.NewGuid().ToString("N"), said = "";
 			When(f => f is ReportDialog, d =>
 			{
-				All(d).OfType<TextBox>().First().Text = text;
-				All(d).OfType<Button>().Single(b => b.Text == "&Send").PerformClick();
+				MainFormTests.AllControls(d).OfType<TextBox>().First().Text = text;
+				MainFormTests.AllControls(d).OfType<Button>().Single(b => b.Text == "&Send").PerformClick();
 				// A send that never ends fails the test instead of holding it up.
 				var stop = new System.Windows.Forms.Timer { Interval = 30_000 };
 				stop.Tick += (_, _) => { stop.Dispose(); if (!d.IsDisposed) d.Close(); };
@@ -87,7 +86,7 @@ public class Jobs13Tests
 
 		foreach (var on in new[] { true, false })
 		{
-			When(f => f is SettingsDialog, d => { All(d).OfType<CheckBox>().Single(c => c.Text.StartsWith("Send &error reports")).Checked = on; ((Button)d.AcceptButton).PerformClick(); });
+			When(f => f is SettingsDialog, d => { MainFormTests.AllControls(d).OfType<CheckBox>().Single(c => c.Text.StartsWith("Send &error reports")).Checked = on; ((Button)d.AcceptButton).PerformClick(); });
 			Click(form, "Tools", "Options...");
 			Assert.Equal(on, ErrorReports.Automatic);
 		}

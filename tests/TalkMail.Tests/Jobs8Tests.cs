@@ -15,20 +15,9 @@ public class Jobs8Tests
 	static void Click(MainForm form, params string[] path) => Menu(form, path).PerformClick();
 
 	// Runs fill on the first shown T once it opens and when holds (modal dialogs block the test's own calls).
-	static void OnDialog<T>(Action<T> fill, Func<bool>? when = null) where T : Form
-	{
-		var timer = new System.Windows.Forms.Timer { Interval = 100 };
-		timer.Tick += (_, _) =>
-		{
-			if (Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.Enabled) is not { } d || when?.Invoke() == false) return;
-			timer.Dispose();
-			fill(d);
-		};
-		timer.Start();
-	}
+	static void OnDialog<T>(Action<T> fill, Func<bool>? when = null) where T : Form =>
+		WhenShown(f => f is T && f.Enabled && when?.Invoke() != false, f => fill((T)f));
 
-	static Button ButtonOf(Form f, string text) => AllControls(f).OfType<Button>().First(b => b.Text.Replace("&", "") == text);
-	static IEnumerable<Control> AllControls(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(AllControls(x)));
 
 	// carol's IMAP Inbox (alice's is the busiest on the shared servers) and bob over POP3.
 	static void Carol(Settings s)

@@ -41,6 +41,11 @@ public class MainFormTests
 		timer.Start();
 	}
 
+	/// <summary>Every control inside <paramref name="c"/>, each before the ones it holds.</summary>
+	internal static IEnumerable<Control> AllControls(Control c) => c.Controls.Cast<Control>().SelectMany(x => AllControls(x).Prepend(x));
+
+	internal static Button ButtonOf(Form f, string text) => AllControls(f).OfType<Button>().First(b => b.Text.Replace("&", "") == text);
+
 	internal static MainForm Start(Action<Settings>? setUp = null)
 	{
 		// Whatever an earlier test left open (a dialog, a window and its timers) is closed first.
