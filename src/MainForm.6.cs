@@ -363,10 +363,10 @@ public partial class MainForm : Form
         Item("&Reply", "Ctrl+R", () => ReplyAsync("reply"));
         Item("Reply &all", "Ctrl+Shift+R", () => ReplyAsync("replyall"));
         Item("&Forward", "Ctrl+F", () => ReplyAsync("forward"));
-        Item("A&ttachments...", "Ctrl+S", ShowAttachmentsAsync);
+        Item("A&ttachments...", "Ctrl+Shift+S", ShowAttachmentsAsync);
         Item("Add the sender to &contacts", "", () => { AddSenderToContacts(); return Task.CompletedTask; });
         Item("Mark as r&ead", "Ctrl+Q", () => MarkAsync(true));
-        Item("Mark as &unread", "Ctrl+U", () => MarkAsync(false));
+        Item("Mark as &unread", "Ctrl+Shift+Q", () => MarkAsync(false));
         Item("&Delete", "Delete", DeleteAsync);
         return menu;
     }

@@ -39,6 +39,7 @@ public partial class MainForm {
 
     private void AnnounceNewMail( string text, List<( string Code, string Name, int Count )> filed ) {
         ScreenReader.Speak( this, text );
+        if ( filed.Count > 0 ) { ShowFolderMailToast( filed ); }
     }
 
     /// <summary>Show the text in a toast that waits on the screen.</summary>

@@ -78,9 +78,10 @@ public partial class MainForm {
             IMailFolder inbox = imap.Inbox;
             await inbox.OpenAsync( FolderAccess.ReadOnly );
             // A missing UidNext counts as 0. With before = 120, the search covers UIDs 120 up to
-            // the highest possible.
+            // the highest possible; "120:*" also takes in the highest UID when it is below 120, so
+            // only UIDs from 120 up are kept.
             return (inbox.UidNext?.Id ?? 0, ( await inbox.SearchAsync( SearchQuery.NotSeen ) ).Count,
-                    known ? ( await inbox.SearchAsync( SearchQuery.Uids( new UniqueIdRange( new UniqueId( before ), UniqueId.MaxValue ) ) ) ).ToList() : []);
+                    known ? ( await inbox.SearchAsync( SearchQuery.Uids( new UniqueIdRange( new UniqueId( before ), UniqueId.MaxValue ) ) ) ).Where( u => u.Id >= before ).ToList() : []);
         } );
         if ( !known ) {
             _inboxUidNext[ id ] = next;

@@ -194,6 +194,22 @@ public class Jobs10Tests
 		Assert.Contains(LocalStore.List("Sent Items"), i => LocalStore.Load("Sent Items", i.File).Subject == "Move " + s);
 	}
 
+	[Fact]
+	public void MailARuleFilesInAnotherFolderIsShownInAToastThatOpensTheFolder()
+	{
+		string s = Guid.NewGuid().ToString("N");
+		using var form = Start(x => x.Rules.Add(new MailRule { SubjectContains = "Filed " + s, MoveTo = "local:Sent Items" }));
+		Run(form, "CheckMailAsync", true, true, true, null!);
+		using (var bob = new MailConnection(MailServerTests.LocalAccount("bob"), new Settings()))
+			Off(async () => { await bob.SendAsync(Mail("bob@localhost", "Filed " + s)); return 0; });
+		Run(form, "CheckMailAsync", true, true, true, null!);
+		Form? toast = null;
+		MainFormTests.Pump(() => (toast = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Notification"
+			&& MainFormTests.AllControls(f).Any(c => c.Text == "New mail in Sent Items"))) != null);
+		typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(toast, new object[] { EventArgs.Empty });
+		MainFormTests.Pump(() => MainFormTests.Field<TreeView>(form, "_tree").SelectedNode == Node(form, "Sent Items"));
+	}
+
 	static MimeMessage Mail(string from, string subject) =>
 		new(new[] { MailboxAddress.Parse(from) }, new[] { MailboxAddress.Parse("alice@localhost") }, subject, new TextPart("plain") { Text = "Hello" });
 

@@ -88,6 +88,20 @@ public class Jobs8Tests
 	}
 
 	[Fact]
+	public void SendAndReceiveWithNothingNewSaysNoNewMail()
+	{
+		Send("carol@localhost", "J3 again " + Guid.NewGuid().ToString("N"));
+		using var form = Start(s => s.Accounts[0] = MailServerTests.LocalAccount("carol"));
+		// The first check only takes note of the Inbox; the second finds nothing new in it.
+		for (int i = 0; i < 2; i++)
+		{
+			Click(form, "Tools", "Send and Receive", "Send and Receive All");
+			Pump(() => !Field<bool>(form, "_checking"), 60);
+		}
+		Assert.StartsWith("No new mail.", Field<ToolStripStatusLabel>(form, "_status").Text);
+	}
+
+	[Fact]
 	public void ReadingOpensTheInboxShowsTheMessageOpensItInItsWindowAndMovesBetweenMessages()
 	{
 		var subject = "J4 " + Guid.NewGuid().ToString("N");
