@@ -31,6 +31,16 @@ public class FieldDialog : Form
     protected FieldDialog(string title)
     {
         Load += (_, _) => A11y.Watch(this);
+        // Mono sizes AutoSize columns from the controls in one column only, and squeezes a row that
+        // spans both; a dialog of whole rows alone has one column, as the tabbed one has.
+        Load += (_, _) =>
+        {
+            if (!Grid.Controls.Cast<Control>().All(c => Grid.GetColumnSpan(c) == 2)) return;
+            Grid.SuspendLayout();
+            Grid.ColumnCount = 1;
+            foreach (Control c in Grid.Controls) Grid.SetColumnSpan(c, 1);
+            Grid.ResumeLayout();
+        };
 
         Text = title;
         AccessibleName = title;

@@ -259,10 +259,25 @@ BOOL IsChild(intptr_t parent, intptr_t child)
 }
 
 /* Hot keys are kept so a key can't be taken twice, as Windows does, and grabbed on the X display by a thread of
-   their own (with its own connection); a press is posted to the window as WM_HOTKEY, sent as the X message that
-   Mono's XplatUI.PostMessage itself makes (_SWF_PostMessageAtom: window, message, wParam, lParam). */
-static struct { intptr_t hwnd; int id; unsigned mods, vk; } hot_keys[64];
-static volatile int hot_key_changes;
+   their own (with its own connection) that lives while any key is registered. A key that another X client holds is
+   refused with ERROR_HOTKEY_ALREADY_REGISTERED, as on Windows: the grab's errors come to an X error handler of the
+   stand-in's own, which hands those of every other connection (Mono's) to the handler that was there before. A press is
+   posted to the window as WM_HOTKEY, sent as the X message that Mono's XplatUI.PostMessage itself makes
+   (_SWF_PostMessageAtom: window, message, wParam, lParam). */
+enum { KEY_FREE, KEY_WANTED, KEY_HELD, KEY_REFUSED, KEY_DROPPED };
+static struct { intptr_t hwnd; int id; unsigned mods, vk; int state; } hot_keys[64];
+static pthread_mutex_t hot_key_lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t hot_key_answer = PTHREAD_COND_INITIALIZER;
+static Display *grab_display;   /* the thread's connection, while it runs */
+static int grab_refused, hot_keys_ending;
+static int (*other_handler)(Display *, XErrorEvent *);
+
+static int grab_error(Display *d, XErrorEvent *e)
+{
+	if (d != grab_display) return other_handler ? other_handler(d, e) : 0;
+	if (e->error_code == BadAccess) grab_refused = 1;
+	return 0;
+}
 
 /* The X key for a Windows virtual key: letters, digits, F1-F24 and the grave accent. */
 static KeySym key_sym(unsigned vk)
@@ -275,27 +290,46 @@ static KeySym key_sym(unsigned vk)
 
 static unsigned x_mods(unsigned mods) { return (mods & 1 ? Mod1Mask : 0) | (mods & 2 ? ControlMask : 0) | (mods & 4 ? ShiftMask : 0); }
 
+/* Grabs (or lets go of) hot key i, whatever Caps Lock and Num Lock are. */
+static void grab(Display *d, int i, int take)
+{
+	if (key_sym(hot_keys[i].vk) == NoSymbol) return;
+	for (unsigned locks = 0; locks < 4; locks++) {
+		unsigned mods = x_mods(hot_keys[i].mods) | (locks & 1 ? LockMask : 0) | (locks & 2 ? Mod2Mask : 0);
+		if (take) XGrabKey(d, XKeysymToKeycode(d, key_sym(hot_keys[i].vk)), mods, DefaultRootWindow(d), True, GrabModeAsync, GrabModeAsync);
+		else XUngrabKey(d, XKeysymToKeycode(d, key_sym(hot_keys[i].vk)), mods, DefaultRootWindow(d));
+	}
+}
+
 static void *hot_key_thread(void *unused)
 {
-	Display *d = XOpenDisplay(NULL);
-	int seen = -1;
 	(void)unused;
-	if (!d) return NULL;
+	pthread_mutex_lock(&hot_key_lock);
+	Display *d = grab_display;
 	Atom post = XInternAtom(d, "_SWF_PostMessageAtom", False);
-	for (Window root = DefaultRootWindow(d);; usleep(50000)) {
-		if (seen != hot_key_changes) {   /* grabbed again whenever the keys change; Caps Lock and Num Lock don't count */
-			seen = hot_key_changes;
-			XUngrabKey(d, AnyKey, AnyModifier, root);
-			for (int i = 0; i < 64; i++)
-				for (unsigned locks = 0; hot_keys[i].vk && key_sym(hot_keys[i].vk) != NoSymbol && locks < 4; locks++)
-					XGrabKey(d, XKeysymToKeycode(d, key_sym(hot_keys[i].vk)), x_mods(hot_keys[i].mods) | (locks & 1 ? LockMask : 0) | (locks & 2 ? Mod2Mask : 0), root, True, GrabModeAsync, GrabModeAsync);
-			XSync(d, False);
+	for (;;) {
+		int left = 0;
+		for (int i = 0; i < 64; i++) {
+			if (hot_keys[i].state == KEY_WANTED) {
+				grab_refused = 0;
+				grab(d, i, 1);
+				XSync(d, False);
+				if (grab_refused) grab(d, i, 0);
+				hot_keys[i].state = grab_refused ? KEY_REFUSED : KEY_HELD;
+				pthread_cond_broadcast(&hot_key_answer);
+			} else if (hot_keys[i].state == KEY_DROPPED) {
+				grab(d, i, 0);
+				hot_keys[i].state = KEY_FREE;
+			}
+			left += hot_keys[i].state != KEY_FREE;
 		}
+		if (!left || hot_keys_ending) break;
+		XSync(d, False);
 		while (XPending(d)) {
 			XEvent e;
 			XNextEvent(d, &e);
 			for (int i = 0; e.type == KeyPress && i < 64; i++)
-				if (hot_keys[i].vk && XKeysymToKeycode(d, key_sym(hot_keys[i].vk)) == e.xkey.keycode
+				if (hot_keys[i].state == KEY_HELD && XKeysymToKeycode(d, key_sym(hot_keys[i].vk)) == e.xkey.keycode
 					&& (e.xkey.state & (ShiftMask | ControlMask | Mod1Mask)) == x_mods(hot_keys[i].mods)) {
 					XEvent m = { .xclient = { .type = ClientMessage, .window = hot_keys[i].hwnd, .message_type = post, .format = 32,
 						.data.l = { hot_keys[i].hwnd, 0x0312 /* WM_HOTKEY */, hot_keys[i].id, hot_keys[i].vk << 16 | (hot_keys[i].mods & 0xF) } } };
@@ -303,30 +337,66 @@ static void *hot_key_thread(void *unused)
 					XFlush(d);
 				}
 		}
+		pthread_mutex_unlock(&hot_key_lock);
+		usleep(50000);
+		pthread_mutex_lock(&hot_key_lock);
 	}
+	XCloseDisplay(d);   /* lets go of every grab */
+	grab_display = NULL;
+	pthread_cond_broadcast(&hot_key_answer);
+	pthread_mutex_unlock(&hot_key_lock);
+	return NULL;
 }
 
 BOOL RegisterHotKey(intptr_t hwnd, int id, unsigned mods, unsigned vk)
 {
-	int free_slot = -1;
+	int slot = -1, taken = 0, error = 0;
+	pthread_mutex_lock(&hot_key_lock);
 	for (int i = 0; i < 64; i++) {
-		if (!hot_keys[i].vk) { if (free_slot < 0) free_slot = i; continue; }
-		if ((hot_keys[i].mods & 0xF) == (mods & 0xF) && hot_keys[i].vk == vk) { errno = 1409; return 0; }   /* ERROR_HOTKEY_ALREADY_REGISTERED */
+		if (hot_keys[i].state == KEY_FREE) { if (slot < 0) slot = i; continue; }
+		taken |= hot_keys[i].state != KEY_DROPPED && (hot_keys[i].mods & 0xF) == (mods & 0xF) && hot_keys[i].vk == vk;
 	}
-	if (free_slot < 0 || !vk) { errno = ERROR_INVALID_PARAMETER; return 0; }
-	hot_keys[free_slot].hwnd = hwnd; hot_keys[free_slot].id = id;
-	hot_keys[free_slot].mods = mods; hot_keys[free_slot].vk = vk;
-	static pthread_t grabber;
-	if (!hot_key_changes++) pthread_create(&grabber, NULL, hot_key_thread, NULL);
-	return 1;
+	if (taken) error = 1409;   /* ERROR_HOTKEY_ALREADY_REGISTERED */
+	else if (slot < 0 || !vk) error = ERROR_INVALID_PARAMETER;
+	else {
+		hot_keys[slot].hwnd = hwnd; hot_keys[slot].id = id;
+		hot_keys[slot].mods = mods; hot_keys[slot].vk = vk;
+		hot_keys[slot].state = KEY_WANTED;
+		if (!grab_display && (grab_display = XOpenDisplay(NULL))) {
+			pthread_t grabber;
+			if (!other_handler) other_handler = XSetErrorHandler(grab_error);
+			pthread_create(&grabber, NULL, hot_key_thread, NULL);
+			pthread_detach(grabber);
+		}
+		while (grab_display && hot_keys[slot].state == KEY_WANTED) pthread_cond_wait(&hot_key_answer, &hot_key_lock);
+		if (hot_keys[slot].state != KEY_HELD) { hot_keys[slot].state = KEY_FREE; error = 1409; }   /* another X client has it */
+	}
+	pthread_mutex_unlock(&hot_key_lock);
+	if (error) errno = error;
+	return !error;
 }
 
 BOOL UnregisterHotKey(intptr_t hwnd, int id)
 {
-	for (int i = 0; i < 64; i++)
-		if (hot_keys[i].vk && hot_keys[i].hwnd == hwnd && hot_keys[i].id == id) { hot_keys[i].vk = 0; hot_key_changes++; return 1; }
-	errno = 1419;   /* ERROR_HOTKEY_NOT_REGISTERED */
-	return 0;
+	BOOL found = 0;
+	pthread_mutex_lock(&hot_key_lock);
+	for (int i = 0; i < 64 && !found; i++)
+		if (hot_keys[i].state == KEY_HELD && hot_keys[i].hwnd == hwnd && hot_keys[i].id == id) { hot_keys[i].state = KEY_DROPPED; found = 1; }
+	pthread_mutex_unlock(&hot_key_lock);
+	if (!found) errno = 1419;   /* ERROR_HOTKEY_NOT_REGISTERED */
+	return found;
+}
+
+/* When the program ends with keys still registered, the thread is stopped first (for a second at most). */
+__attribute__((destructor)) static void hot_keys_end(void)
+{
+	struct timespec until;
+	clock_gettime(CLOCK_REALTIME, &until);
+	until.tv_sec++;
+	pthread_mutex_lock(&hot_key_lock);
+	hot_keys_ending = 1;
+	while (grab_display && pthread_cond_timedwait(&hot_key_answer, &hot_key_lock, &until) == 0) {}
+	pthread_mutex_unlock(&hot_key_lock);
 }
 
 /* ---- winmm: PlaySound and the waveOut calls NAudio's WaveOutEvent makes. There are no speakers here, so each sound is

@@ -29,11 +29,13 @@ public class Jobs13Tests
 			using (var form = MainFormTests.Start(s => s.CheckForUpdates = false))
 			{
 				string? offer = null, said = null;
-				When(f => f is UpdateAvailableDialog, d => { offer = MainFormTests.AllControls(d).OfType<TextBox>().First().Text; d.DialogResult = DialogResult.OK; });
+				int wide = 0;
+				When(f => f is UpdateAvailableDialog, d => { var box = MainFormTests.AllControls(d).OfType<TextBox>().First(); (offer, wide) = (box.Text, box.Width); d.DialogResult = DialogResult.OK; });
 				When(IsMessageBox, box => { said = Said(box); box.Close(); });
 				Click(form, "Help", "Check for Updates...");
 				MainFormTests.Pump(() => said != null, 60);
 				Assert.StartsWith($"TalkMail {version} is available. You have {Updater.CurrentDisplay}.", offer);
+				Assert.Equal(520, wide);   // the offer is laid out as wide as it is made
 				Assert.Contains("didn't match the checksum on the website, so it has been deleted", said);
 			}
 			Process.Start(new ProcessStartInfo("bash", $"{Root}/stubs/nordatia/update.sh {version}") { UseShellExecute = false })!.WaitForExit();

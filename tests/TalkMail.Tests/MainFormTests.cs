@@ -46,17 +46,22 @@ public class MainFormTests
 
 	internal static Button ButtonOf(Form f, string text) => AllControls(f).OfType<Button>().First(b => b.Text.Replace("&", "") == text);
 
+	static MainForm? _started;
+
 	internal static MainForm Start(Action<Settings>? setUp = null)
 	{
-		// Whatever an earlier test left open (a dialog, a window and its timers) is closed first.
+		// Whatever an earlier test left open (a dialog, a window) is closed first, and the last window's timers, which
+		// aren't its components and would tick on into this test, are stopped.
 		foreach (var open in Application.OpenForms.Cast<Form>().Reverse().ToList()) open.Dispose();
+		foreach (var timer in typeof(MainForm).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(System.Windows.Forms.Timer)))
+			if (_started != null) ((System.Windows.Forms.Timer)timer.GetValue(_started)!).Dispose();
 		Environment.SetEnvironmentVariable("TALKMAIL_DATA", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
 		Settings.Identity = "";
 		var settings = new Settings { AskedAboutUpdates = true };
 		settings.Accounts.Add(MailServerTests.LocalAccount("alice"));
 		setUp?.Invoke(settings);
 		settings.Save();
-		var form = new MainForm();
+		var form = _started = new MainForm();
 		form.Show();
 		var tree = Field<TreeView>(form, "_tree");
 		Pump(() => tree.Nodes.Count > 0 && tree.Nodes[0].Nodes.Count > 1);
