@@ -324,8 +324,7 @@ static void *hot_key_thread(void *unused)
 			left += hot_keys[i].state != KEY_FREE;
 		}
 		if (!left || hot_keys_ending) break;
-		XSync(d, False);
-		while (XPending(d)) {
+		while (XPending(d)) {   /* which sends what is queued, the ungrabs too */
 			XEvent e;
 			XNextEvent(d, &e);
 			for (int i = 0; e.type == KeyPress && i < 64; i++)

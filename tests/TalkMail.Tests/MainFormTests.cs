@@ -53,8 +53,9 @@ public class MainFormTests
 		// Whatever an earlier test left open (a dialog, a window) is closed first, and the last window's timers, which
 		// aren't its components and would tick on into this test, are stopped.
 		foreach (var open in Application.OpenForms.Cast<Form>().Reverse().ToList()) open.Dispose();
-		foreach (var timer in typeof(MainForm).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(System.Windows.Forms.Timer)))
-			if (_started != null) ((System.Windows.Forms.Timer)timer.GetValue(_started)!).Dispose();
+		if (_started != null)
+			foreach (var timer in typeof(MainForm).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(System.Windows.Forms.Timer)))
+				((System.Windows.Forms.Timer)timer.GetValue(_started)!).Dispose();
 		Environment.SetEnvironmentVariable("TALKMAIL_DATA", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
 		Settings.Identity = "";
 		var settings = new Settings { AskedAboutUpdates = true };
