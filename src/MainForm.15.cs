@@ -903,7 +903,7 @@ public partial class MainForm : Form
         ScreenReader.Speak(this, read ? "Marked as read." : "Marked as unread.", interrupt: true);
     }
 
-    // Delete moves messages to Trash; in Trash itself it removes them for good, after asking.
+    // Delete moves messages to Trash; in Trash itself, or with no Trash to move to, it removes them for good, after asking.
     private async Task DeleteAsync()
     {
         if (_current is not { } t) return;
@@ -924,7 +924,7 @@ public partial class MainForm : Form
         // selected next.
         var index = _list.Items.IndexOf(items[0]);
 
-        var movedToTrash = await t.Conn.RunAsync(async imap =>
+        var movedToTrash = await t.Conn.RunAsync<bool?>(async imap =>
         {
             await OpenFolder(t.Folder);
 
@@ -940,6 +940,8 @@ public partial class MainForm : Form
                 await t.Folder.MoveToAsync(uids, trash);
                 return true;
             }
+            if (!inTrash && MessageBox.Show(this, "Delete " + Plural(items.Count, "message") + " for good? This can't be undone.",
+                    "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return null;
 
             // UID EXPUNGE only where the server supports UIDPLUS; otherwise a plain EXPUNGE.
             await t.Folder.AddFlagsAsync(uids, MessageFlags.Deleted, silent: true);
@@ -949,6 +951,7 @@ public partial class MainForm : Form
             else await t.Folder.ExpungeAsync();
             return false;
         });
+        if (movedToTrash == null) return;
 
         _list.BeginUpdate();
         foreach (var i in items) _list.Items.Remove(i);
@@ -967,7 +970,7 @@ public partial class MainForm : Form
         SelectionChanged();
 
         SetUnread(NodeFor(t), _list.Items.Cast<ListViewItem>().Count(i => !((Row)i.Tag!).Seen));
-        ScreenReader.Speak(this, (items.Count == 1 ? "Message" : Plural(items.Count, "message")) + (movedToTrash ? " moved to Trash." : " deleted."), interrupt: true);
+        ScreenReader.Speak(this, (items.Count == 1 ? "Message" : Plural(items.Count, "message")) + (movedToTrash == true ? " moved to Trash." : " deleted."), interrupt: true);
     }
 
     // ----------------------------------------------------------------------------------------------------------------

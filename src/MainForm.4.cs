@@ -248,9 +248,10 @@ public partial class MainForm
     {
         // Watchers run only while push mail is on and TalkMail is online.
         bool want = _settings.PushMail && !_settings.WorkOffline;
-        // Close watchers for accounts that are gone or no longer IMAP, or all of them when push mail isn't wanted.
+        // Close watchers for accounts that are gone, no longer IMAP or left out of Send/Receive, or all of them when push
+        // mail isn't wanted.
         foreach (var id in _watchers.Keys.ToList())
-            if (!want || !_connections.Any(c => c.Account.Id == id && !c.Account.Pop3)) StopWatcher(id);
+            if (!want || !_connections.Any(c => c.Account.Id == id && !c.Account.Pop3 && c.Account.IncludeInSendReceive)) StopWatcher(id);
         if (!want) return;
         foreach (var conn in _connections.Where(c => !c.Account.Pop3 && c.Account.IncludeInSendReceive))
         {
@@ -582,6 +583,7 @@ public partial class MainForm
         };
         if (open.ShowDialog(this) != DialogResult.OK) return;
         var messages = new List<MimeMessage>();
+        var failed = new List<string>();
         foreach (var file in open.FileNames)
         {
             try
@@ -597,11 +599,13 @@ public partial class MainForm
                 var parser = new MimeParser(stream, MimeFormat.Mbox);
                 while (!parser.IsEndOfStream) messages.Add(parser.ParseMessage());
             }
-            catch (Exception ex) { Log.Error(ex, "ImportMessagesAsync"); }
+            catch (Exception ex) { Log.Error(ex, "ImportMessagesAsync"); failed.Add(Path.GetFileName(file)); }
         }
+        // Files that couldn't be read, or only in part, are named after what was done.
+        var note = failed.Count > 0 ? " These files couldn't be read in full: " + string.Join(", ", failed) + "." : "";
         if (messages.Count == 0)
         {
-            MessageBox.Show(this, "No messages were found in those files.", "Import Messages");
+            MessageBox.Show(this, "No messages were found in those files." + note, "Import Messages");
             return;
         }
         if (f.IsLocal)
@@ -618,7 +622,7 @@ public partial class MainForm
             });
         }
         await LoadFolderAsync(f);
-        MessageBox.Show(this, Plural(messages.Count, "message") + " imported into " + FolderName(f) + ".",
+        MessageBox.Show(this, Plural(messages.Count, "message") + " imported into " + FolderName(f) + "." + note,
             "Import Messages");
     }
 }

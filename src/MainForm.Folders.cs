@@ -234,13 +234,15 @@ public partial class MainForm
             ? AllFolders().Select(f => f.Folder).Where(f => !f.IsLocal).ToList()
             : selected != null && !selected.IsLocal ? new List<FolderTag> { selected } : new List<FolderTag>();
 
+        var failed = 0;
         foreach (var t in targets)
         {
-            // A folder that fails is logged and the rest still get purged.
-            try { await PurgeAsync(t, quiet: true); } catch (Exception ex) { Log.Error(ex, "CompactAsync"); }
+            // A folder that fails is logged, counted and the rest still get purged.
+            try { await PurgeAsync(t, quiet: true); } catch (Exception ex) { Log.Error(ex, "CompactAsync"); failed++; }
         }
-        SetStatus(all ? "All folders compacted." : "Folder compacted.");
-        ScreenReader.Speak(this, all ? "All folders compacted." : "Folder compacted.", true);
+        var said = failed > 0 ? Plural(failed, "folder") + " couldn't be compacted." : all ? "All folders compacted." : "Folder compacted.";
+        SetStatus(said);
+        ScreenReader.Speak(this, said, true);
     }
 
     private async Task PurgeAsync(FolderTag t, bool quiet = false)

@@ -69,11 +69,12 @@ public partial class MainForm {
 
     /// <summary>
     /// On an account's first check, the Inbox's UidNext is stored as the baseline and no messages
-    /// count as new, so mail already there isn't announced.
+    /// count as new, so mail already there isn't announced. A stored 0 (the server gave no UidNext)
+    /// is no baseline, so the next check is taken as the first again.
     /// </summary>
     private async Task<(bool First, List<UniqueId> New, int Unseen)> CheckInboxAsync( MailConnection conn ) {
         string id = conn.Account.Id;
-        bool known = _inboxUidNext.TryGetValue( id, out uint before );
+        bool known = _inboxUidNext.TryGetValue( id, out uint before ) && before > 0;
         (uint next, int unseen, List<UniqueId> uids) = await conn.RunAsync( async imap => {
             IMailFolder inbox = imap.Inbox;
             await inbox.OpenAsync( FolderAccess.ReadOnly );

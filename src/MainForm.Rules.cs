@@ -34,9 +34,11 @@ public partial class MainForm {
         foreach ( RuleDoctor.Problem p in problems ) { Log.Info( "Rule problem found: " + p.Text ); }
         using RuleDoctorDialog dlg = new( problems );
         dlg.ShowDialog( this );
+        int fixedCount = 0;
         foreach ( RuleDoctor.Problem p in dlg.ToFix ) {
             try {
                 await p.Fix();
+                fixedCount++;
                 Log.Info( "Rule problem fixed: " + p.Key );
             } catch ( Exception ex ) { ShowError( ex ); }
         }
@@ -46,10 +48,11 @@ public partial class MainForm {
         _settings.KeptRuleProblems.RemoveAll( k => dlg.ToFix.Any( p => p.Key == k ) );
         _settings.KeptRuleProblems.AddRange( problems.Except( dlg.ToFix ).Select( p => p.Key ).Except( _settings.KeptRuleProblems ) );
         _settings.Save();
-        if ( dlg.ToFix.Count > 0 ) {
-            ScreenReader.Speak( this, dlg.ToFix.Count == 1
+        // Only the fixes that worked are counted; a failed one was shown as an error.
+        if ( fixedCount > 0 ) {
+            ScreenReader.Speak( this, fixedCount == 1
                 ? "Fixed 1 problem. New mail will stay in your Inbox."
-                : $"Fixed {dlg.ToFix.Count} problems. New mail will stay in your Inbox.", true );
+                : $"Fixed {fixedCount} problems. New mail will stay in your Inbox.", true );
         }
     }
 

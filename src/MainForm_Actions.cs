@@ -231,11 +231,12 @@ namespace TalkMail
             var items = SelectedItems();
             if (items.Count == 0) return;
             var inTrash = IsTrash(t);
-            // Confirmation is asked only in the trash, and No is the default button.
+            // Confirmation is asked in the trash (or below, when there is no trash to move to), and No
+            // is the default button.
             if (inTrash && MessageBox.Show(this, "Are you sure you want to permanently delete " + (items.Count == 1 ? "this message" : $"these {items.Count} messages") + "?",
                     "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
 
-            bool movedToTrash;
+            bool? movedToTrash;
             if (t.IsLocal)
             {
                 // Inside Deleted Items a message is removed for good; elsewhere it is moved there.
@@ -247,22 +248,25 @@ namespace TalkMail
             else
             {
                 var uids = items.Select(i => ((Row)i.Tag).Uid).ToList();
-                movedToTrash = await t.Conn!.RunAsync(async imap =>
+                movedToTrash = await t.Conn!.RunAsync<bool?>(async imap =>
                 {
                     await OpenFolder(t.Folder);
                     // In the trash the lookup is skipped, so messages are expunged there. If no
                     // trash folder is found, or it is the current folder, messages are deleted for
-                    // good and movedToTrash stays false.
+                    // good after the same question as in the trash, and movedToTrash stays false.
                     var trash = inTrash ? null : await MailConnection.FindSpecialFolderAsync(imap, SpecialFolder.Trash, new[] { "Trash", "Deleted Items", "Deleted Messages", "INBOX.Trash", "[Gmail]/Trash" }, CancellationToken.None);
                     if (trash != null && trash.FullName != t.Folder.FullName) { await t.Folder.MoveToAsync(uids, trash); return true; }
+                    if (!inTrash && MessageBox.Show(this, "Are you sure you want to permanently delete " + (items.Count == 1 ? "this message" : $"these {items.Count} messages") + "?",
+                            "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return null;
                     await t.Folder.AddFlagsAsync(uids, MessageFlags.Deleted, true);
                     if (imap.Capabilities.HasFlag(ImapCapabilities.UidPlus)) await t.Folder.ExpungeAsync(uids);
                     else await t.Folder.ExpungeAsync();
                     return false;
                 });
             }
+            if (movedToTrash == null) return;
             RemoveFromList(t, items);
-            ScreenReader.Speak(this, (items.Count == 1 ? "Message" : Plural(items.Count, "message")) + (movedToTrash ? " moved to Deleted Items." : " deleted."), true);
+            ScreenReader.Speak(this, (items.Count == 1 ? "Message" : Plural(items.Count, "message")) + (movedToTrash == true ? " moved to Deleted Items." : " deleted."), true);
         }
 
         private void LocalFolderChangedCountOnly(string folder)
@@ -273,9 +277,9 @@ namespace TalkMail
 
         private async Task EmptyDeletedItemsAsync()
         {
-            // The scope is the open folder's account, otherwise the selected account if it is not
-            // POP3, otherwise Local Folders.
-            var scope = _current?.Conn ?? (SelectedConnection is { Account.Pop3: false } c ? c : null);
+            // The scope is Local Folders while a local folder is open, otherwise the open folder's
+            // account, otherwise the selected account if it is not POP3, otherwise Local Folders.
+            var scope = _current?.IsLocal == true ? null : _current?.Conn ?? (SelectedConnection is { Account.Pop3: false } c ? c : null);
             var name = scope == null ? "Local Folders" : scope.Account.Name;
             if (MessageBox.Show(this, "Are you sure you want to permanently delete all the messages in the Deleted Items folder of " + name + "?",
                     "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;

@@ -183,6 +183,17 @@ public class Jobs9Tests
 		};
 		Item(form.MainMenuStrip!, "Edit", "Empty 'Deleted Items' Folder").PerformClick();
 		Pump(() => Task.Run(() => Count("alice", "Trash", subject)).Result == 0);
+
+		// With a local folder open and the account's node selected, the question names Local Folders, whose Deleted Items it empties.
+		var tree = Field<TreeView>(form, "_tree");
+		tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes[0];
+		Pump(() => form.Text.StartsWith("Inbox - Local Folders"));
+		tree.SelectedNode = tree.Nodes[0].Nodes[1];
+		string? asked = null;
+		WhenShown(f => f.GetType().Name == "MessageBoxForm", box => { asked = Field<string>(box, "msgbox_text"); box.DialogResult = DialogResult.No; });
+		Item(form.MainMenuStrip!, "Edit", "Empty 'Deleted Items' Folder").PerformClick();
+		Pump(() => asked != null);
+		Assert.EndsWith("Deleted Items folder of Local Folders?", asked);
 	}
 
 	/// <summary>Clicks the menu item, and in the PickDialog it opens chooses the entry holding <paramref name="entry"/>.</summary>
