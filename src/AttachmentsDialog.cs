@@ -98,7 +98,7 @@ public class AttachmentsDialog : FieldDialog
 				// Numbering starts at 2, so "a.pdf" then becomes "a (2).pdf", "a (3).pdf" and so
 				// on until a free name is found.
 				for (int i = 2; File.Exists(path); i++)
-					path = Path.Combine(dlg.SelectedPath, $"{stem} ({i}){Path.GetExtension(name)}");
+					path = Path.Combine(dlg.SelectedPath, $"{stem} ({i}){Path.GetExtension(path)}");
 				Write(part, path);
 			}
 			// The count spoken is every item, including any renamed to avoid an overwrite.

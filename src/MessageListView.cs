@@ -59,6 +59,7 @@ public class MessageListView : ListView
         var text = e.SubItem.Tag as string ?? e.SubItem.Text;
         var flags = (e.Header?.TextAlign == HorizontalAlignment.Right)
             ? TextFormatFlags.Right
+            : e.Header?.TextAlign == HorizontalAlignment.Center ? TextFormatFlags.HorizontalCenter
             : TextFormatFlags.Left;
 
         // Pads 4 px on each side, so a 100 px cell leaves 92 px for text.
@@ -71,8 +72,9 @@ public class MessageListView : ListView
             fg,
             flags | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
 
-        // The focus rectangle is drawn once per row, on column 0, across the whole item bounds.
-        if (e.ColumnIndex == 0 && e.Item.Focused && Focused)
+        // The focus rectangle spans the whole item bounds and is drawn again with every cell, so a
+        // later cell's background doesn't paint over it.
+        if (e.Item.Focused && Focused)
         {
             var ir = e.Item.Bounds;
             ControlPaint.DrawFocusRectangle(e.Graphics, new System.Drawing.Rectangle(ir.X, ir.Y, ir.Width, ir.Height));

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -50,10 +51,12 @@ public static partial class MessageText
         // Line breaks and block ends become newlines before Tags strips every tag; after that no
         // structure is left.
         text = LineBreaks().Replace(text, "\n");
-        text = BlockEnds().Replace(text, "\n\n");
-        // List items are indented two spaces per nesting level.
+        // List items are indented two spaces per nesting level, written as \u0001 until the lines
+        // below have been trimmed. The lists' end tags are still there, so each nested list ends
+        // where it should.
         text = NumberLists(text, (number, depth) =>
-            "\n" + new string(' ', 2 * depth) + (number ?? "-") + " ");
+            "\n" + new string('\u0001', 2 * depth) + (number ?? "-") + " ");
+        text = BlockEnds().Replace(text, "\n\n");
         // Entities are decoded only after the tags are gone, so an encoded "&lt;b&gt;" comes out
         // as a literal "<b>" rather than being stripped.
         text = Tags().Replace(text, "");
@@ -73,7 +76,7 @@ public static partial class MessageText
             blanks = 0;
             sb.Append(line).Append("\r\n");
         }
-        return sb.ToString().TrimEnd();
+        return sb.ToString().TrimEnd().Replace('\u0001', ' ');
     }
 
     public static string Addresses(InternetAddressList list) =>
@@ -238,7 +241,7 @@ public static partial class MessageText
         sb.Append("<!DOCTYPE html><html><head><meta http-equiv=\"X-UA-Compatible\" content=\"IE=edge\">" +
                   "<meta charset=\"utf-8\">")
           .Append("<title>").Append(E(v.Subject.Length > 0 ? v.Subject : "(no subject)")).Append("</title>")
-          .Append($"<style>body{{font-family:'Segoe UI',Arial,sans-serif;font-size:{fontSize}pt;margin:8px}} " +
+          .Append($"<style>body{{font-family:'Segoe UI',Arial,sans-serif;font-size:{fontSize.ToString(CultureInfo.InvariantCulture)}pt;margin:8px}} " +
                   $".tm-head p{{margin:2px 0}} pre{{white-space:pre-wrap;font-family:inherit}}</style>")
           .Append("</head><body><div class=\"tm-head\">")
           .Append("<h1 style=\"font-size:1.25em\">")
@@ -276,7 +279,7 @@ public static partial class MessageText
     /// text shown in a pre block.</summary>
     public static string TextAsWebPage(string text, float fontSize) =>
         "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>Preview</title>" +
-        $"<style>body{{font-family:'Segoe UI',Arial,sans-serif;font-size:{fontSize}pt;margin:8px}} " +
+        $"<style>body{{font-family:'Segoe UI',Arial,sans-serif;font-size:{fontSize.ToString(CultureInfo.InvariantCulture)}pt;margin:8px}} " +
         $"pre{{white-space:pre-wrap;font-family:inherit}}</style></head><body><pre>" +
         WebUtility.HtmlEncode(text) + "</pre></body></html>";
 
@@ -411,8 +414,8 @@ public static partial class MessageText
         if (!pictures)
         {
             // Only the web's pictures: the message's own pictures are kept.
-            body = Regex.Replace(body, @"(<img\b[^>]*?)\s(src|srcset)\s*=\s*([""'])\s*https?:[^""']*\3",
-                "$1", RegexOptions.IgnoreCase);
+            body = Regex.Replace(body, @"(?<=<img\b[^>]*)\s(src|srcset)\s*=\s*([""'])\s*https?:[^""']*\2",
+                "", RegexOptions.IgnoreCase);
             // Web url(...) references in CSS become none, so style values load nothing from the
             // web.
             body = Regex.Replace(body, @"url\(\s*['""]?https?:[^)]*\)", "none", RegexOptions.IgnoreCase);

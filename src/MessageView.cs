@@ -28,7 +28,8 @@ public record MessageView(
         return new MessageView(
             from?.Name ?? "", from?.Address ?? "",
             MessageText.Addresses(m.To), MessageText.Addresses(m.Cc),
-            m.Date.ToLocalTime().ToString("f"),
+            // A message with no Date header has MinValue; its date is empty, as in the overload below.
+            m.Date == DateTimeOffset.MinValue ? "" : m.Date.ToLocalTime().ToString("f"),
             m.Subject ?? "",
             MessageText.AttachmentsOf(m).Select(MessageText.AttachmentName).ToList(),
             (Calendar.NoteFor(m) is { } note ? note + "\r\n\r\n" : "") + MessageText.Body(m)) { Html = m.HtmlBody };

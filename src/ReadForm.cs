@@ -222,10 +222,10 @@ public class ReadForm : Form
             // Ctrl+comma and Ctrl+period are the two keys marked < and > on a
             // US keyboard.
             case Keys.Control | Keys.Oemcomma:
-                _ = _main.ShowNeighbourInWindowAsync(-1);
+                _ = RunTool(() => _main.ShowNeighbourInWindowAsync(-1));
                 return true;
             case Keys.Control | Keys.OemPeriod:
-                _ = _main.ShowNeighbourInWindowAsync(1);
+                _ = RunTool(() => _main.ShowNeighbourInWindowAsync(1));
                 return true;
 
             case Keys.Enter:

@@ -20,9 +20,10 @@ public class MessageTextTests
 		string html = "<html><head><title>Title</title><style>p{color:red}</style></head><body><script>alert(1)</script><!-- note -->"
 			+ "<p>Hello&nbsp;&amp;   welcome<br>second line</p><p><a href=\"https://x.example/a\">Offer</a> <a href=\"mailto:bob@example.com\">Bob</a> "
 			+ "<a href=\"https://y.example/\"></a> <a href='https://z.example/'>https://z.example/</a></p>"
-			+ "<ol type=\"a\" start=\"2\"><li>one<li value=\"5\">two<li>three</ol><ol type=\"I\" start=\"4\"><li>four</li></ol><p>&lt;b&gt;</p></body></html>";
+			+ "<ol type=\"a\" start=\"2\"><li>one<li value=\"5\">two<li>three</ol><ol type=\"I\" start=\"4\"><li>four</li></ol><p>&lt;b&gt;</p>"
+			+ "<ol><li>one<ul><li>dot</ul><li>two</ol></body></html>";
 		Assert.Equal("Hello & welcome\r\nsecond line\r\n\r\nOffer (https://x.example/a) Bob https://y.example/ https://z.example/\r\n\r\n"
-			+ "b. one\r\ne. two\r\nf. three\r\n\r\nIV. four\r\n\r\n<b>", MessageText.HtmlToText(html));
+			+ "b. one\r\ne. two\r\nf. three\r\n\r\nIV. four\r\n\r\n<b>\r\n\r\n1. one\r\n  - dot\r\n\r\n2. two", MessageText.HtmlToText(html));
 		var m = new MimeMessage { Body = new BodyBuilder { HtmlBody = "<p>html</p>", TextBody = "plain\nbody\n\n" }.ToMessageBody() };
 		Assert.Equal("plain\r\nbody", MessageText.Body(m));
 	}
@@ -55,5 +56,22 @@ public class MessageTextTests
 		Assert.Equal("mailto:bob@example.com", MessageText.LinkAt(line, line.Length - 1));
 		Assert.Equal("https://x.example/b", MessageText.LinkAt("See https://x.example/b.", 0));
 		Assert.Null(MessageText.LinkAt("no links here", 3));
+	}
+
+	[Fact]
+	public void WebPageLeavesOutWebPicturesAndWritesTheFontSizeAsCss()
+	{
+		var v = new MessageView("Ann", "ann@example.com", "", "", "", "Pictures", new(), "")
+			{ Html = "<p>Hi</p><img src=\"https://pics.example/a.png\" srcset=\"https://pics.example/a2.png 2x\" alt=\"a\">" };
+		var culture = Thread.CurrentThread.CurrentCulture;
+		Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+		try
+		{
+			string page = MessageText.ForWebPage(v, showRecipients: false, pictures: false, fontSize: 10.5f);
+			Assert.DoesNotContain("pics.example", page);
+			Assert.Contains("font-size:10.5pt;", page);
+			Assert.Contains("font-size:10.5pt;", MessageText.TextAsWebPage("Hi", 10.5f));
+		}
+		finally { Thread.CurrentThread.CurrentCulture = culture; }
 	}
 }
