@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using MimeKit;
 using MimeKit.Utils;
 
@@ -361,9 +362,9 @@ public class ComposeForm : Form
         var notFound = new List<string>();
         foreach (var box in new[] { _to, _cc, _bcc })
         {
-            // Commas and semicolons both separate entries, and the result is written back joined
-            // by "; ".
-            var parts = box.Text.Split([';', ',']).Select(w => w.Trim()).Where(w => w.Length > 0);
+            // Commas and semicolons both separate entries (but not inside a quoted name), and the
+            // result is written back joined by "; ".
+            var parts = Entries(box.Text);
             var resolved = new List<string>();
             foreach (var part in parts)
             {
@@ -442,13 +443,13 @@ public class ComposeForm : Form
     {
         using var dialog = new OpenFileDialog { Multiselect = true, Title = "Insert Attachment" };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        // The file is not read here. Each build opens a fresh stream from the path, so a file
-        // moved or deleted after attaching fails when the message is sent or saved.
+        // The file is not read here. Each build reads it afresh from the path, into memory so that no
+        // file stays open. A file moved or deleted after attaching fails when the message is sent or saved.
         foreach (var path in dialog.FileNames)
             AddAttachment(Path.GetFileName(path), () =>
                 new MimePart(MimeTypes.GetMimeType(path))
                 {
-                    Content = new MimeContent(File.OpenRead(path)),
+                    Content = new MimeContent(new MemoryStream(File.ReadAllBytes(path))),
                     ContentDisposition = new ContentDisposition("attachment"),
                     ContentTransferEncoding = ContentEncoding.Base64,
                     FileName = Path.GetFileName(path)
@@ -464,7 +465,7 @@ public class ComposeForm : Form
         AddAttachment(Path.GetFileName(path), () =>
             new MimePart(MimeTypes.GetMimeType(path))
             {
-                Content = new MimeContent(File.OpenRead(path)),
+                Content = new MimeContent(new MemoryStream(File.ReadAllBytes(path))),
                 ContentDisposition = new ContentDisposition("attachment"),
                 ContentTransferEncoding = ContentEncoding.Base64,
                 FileName = Path.GetFileName(path)
@@ -498,10 +499,17 @@ public class ComposeForm : Form
         ScreenReader.Speak(this, "Removed " + name, true);
     }
 
+    /// <summary>
+    /// The entries of a recipient box: commas and semicolons separate them, except inside a quoted
+    /// name, so "Smith, John" &lt;john@example.com&gt; stays one entry. Empty entries are dropped.
+    /// </summary>
+    internal static IEnumerable<string> Entries(string text) =>
+        Regex.Matches(text, @"(?:""(?:\\.|[^""\\])*""|[^;,])+").Cast<Match>().Select(m => m.Value.Trim()).Where(w => w.Length > 0);
+
     private static bool TryAddresses(string text, out InternetAddressList list)
     {
         list = [];
-        foreach (var part in text.Split([',', ';']).Select(w => w.Trim()).Where(w => w.Length > 0))
+        foreach (var part in Entries(text))
         {
             // Group addresses pass, but a single mailbox must contain "@". Empty text gives an
             // empty list and true.
@@ -517,7 +525,7 @@ public class ComposeForm : Form
     private MimeMessage? BuildMessage(bool forSending)
     {
         // A name with no "@" is looked up in the Address Book before mail goes out.
-        if (forSending && (_to.Text + _cc.Text + _bcc.Text).Split([';', ',']).Any(p => p.Trim().Length > 0 && !p.Contains('@'))
+        if (forSending && new[] { _to, _cc, _bcc }.SelectMany(b => Entries(b.Text)).Any(p => !p.Contains('@'))
             && !CheckNames(true)) return null;
         if (!TryAddresses(_to.Text, out var to)) { Problem(_to, "One of the To addresses doesn't look right."); return null; }
         if (!TryAddresses(_cc.Text, out var cc)) { Problem(_cc, "One of the Cc addresses doesn't look right."); return null; }

@@ -34,17 +34,19 @@ public static class Contacts
 
     /// <summary>
     /// Loaded once and cached. A missing file, a read or parse error, or a file holding JSON null
-    /// all give an empty book.
+    /// all give an empty book. After a read or parse error, Save leaves the file as it is.
     /// </summary>
     public static List<Contact> All =>
         _all ??= Load() ?? [];
+
+    private static bool _unreadable;
 
     private static string FilePath => Path.Combine(Settings.Dir, "contacts.json");
 
     private static List<Contact>? Load()
     {
-        try { return File.Exists(FilePath) ? JsonSerializer.Deserialize<List<Contact>>(File.ReadAllText(FilePath)) : null; }
-        catch (Exception ex) { Log.Error(ex, nameof(All)); return null; }
+        try { _unreadable = false; return File.Exists(FilePath) ? JsonSerializer.Deserialize<List<Contact>>(File.ReadAllText(FilePath)) : null; }
+        catch (Exception ex) { Log.Error(ex, nameof(All)); _unreadable = true; return null; }
     }
 
     /// <summary>
@@ -73,6 +75,8 @@ public static class Contacts
     {
         try
         {
+            // The book in memory is empty when the file couldn't be read, so writing it would lose every contact.
+            if (_unreadable) throw new IOException(FilePath + " couldn't be read, so it is not written over.");
             // Sorts the shared list in place by name, or by address where the name is empty.
             // Indexes held from before a save may therefore point at other entries.
             All.Sort((a, b)
@@ -385,20 +389,22 @@ public class GroupMembersDialog : FieldDialog
     {
         _all = people;
         AddField("&Members (space bar checks):", _people, 420);
+        // A member is a contact when its address is the contact's, so bjo@example.com is not jo@example.com.
+        static bool Matches(string m, Contact p) => MailboxAddress.TryParse(m, out MailboxAddress a) && a.Address.Equals(p.Email, StringComparison.OrdinalIgnoreCase);
         foreach (Contact p in people)
-            _people.Items.Add(p, members.Any(m => m.Contains(p.Email, StringComparison.OrdinalIgnoreCase)));
+            _people.Items.Add(p, members.Any(m => Matches(m, p)));
 
         // Members matching no contact go into the free-text box, so they are kept when OK is
         // pressed.
-        IEnumerable<string> extra = members.Where(m => !people.Any(p => m.Contains(p.Email, StringComparison.OrdinalIgnoreCase)));
+        IEnumerable<string> extra = members.Where(m => !people.Any(p => Matches(m, p)));
         AddField("&Other addresses (separate with semicolons):", _others, 420).Text = string.Join("; ", extra);
 
         AddButtons("OK", true).Click += (_, _) =>
         {
             // Members is rebuilt only on OK and stays empty otherwise. Typed entries are split on
-            // semicolons or commas, and only those containing an @ are kept.
+            // semicolons or commas outside quotes, and only those containing an @ are kept.
             Members = [.. _people.CheckedItems.Cast<Contact>().Select(Contacts.Format),
-                .. _others.Text.Split([';', ','], StringSplitOptions.RemoveEmptyEntries).Select(c => c.Trim()).Where(c => c.Contains('@'))];
+                .. ComposeForm.Entries(_others.Text).Where(c => c.Contains('@'))];
         };
     }
 }

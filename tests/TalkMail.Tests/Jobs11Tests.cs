@@ -24,7 +24,9 @@ public class Jobs11Tests
 	[Fact]
 	public void AddressBookAddsFindsEditsAndWritesToAContact()
 	{
-		var form = Start();
+		// contacts.json was cut short (a save that never finished): the book starts empty, and adding to it leaves the file as it is.
+		const string halfWritten = "[{\"Name\": \"Bob Builder\", \"Email\": \"bob@";
+		var form = Start(_ => File.WriteAllText(Path.Combine(Settings.Dir, "contacts.json"), halfWritten));
 		WhenShown<ContactsDialog>(book =>
 		{
 			WhenShown<NewContactDialog>(d =>
@@ -40,6 +42,7 @@ public class Jobs11Tests
 
 		var c = Contacts.All.Single();
 		Assert.Equal(("Bob Builder", "bob@localhost", "555-0100", "Met at the fair"), (c.Name, c.Email, c.Phone, c.Notes));
+		Assert.Equal(halfWritten, File.ReadAllText(Path.Combine(Settings.Dir, "contacts.json")));
 		MainFormTests.Pump(() => Application.OpenForms.OfType<ComposeForm>().Any());
 		using var compose = Application.OpenForms.OfType<ComposeForm>().Single();
 		Assert.Contains("bob@localhost", MainFormTests.Field<TextBox>(compose, "_to").Text);
@@ -70,6 +73,25 @@ public class Jobs11Tests
 		var c = Contacts.All.Single();
 		Assert.Equal(("Builder, Bob", "bob@localhost", "555-0100", "Says \"hi\""), (c.Name, c.Email, c.Phone, c.Notes));
 		Assert.Equal(0, Contacts.Import(file));   // an address already in the book is not added twice
+		form.Close();
+	}
+
+	[Fact]
+	public void GroupPropertiesCheckOnlyTheGroupsOwnContactsAndKeepOtherAddressesWhole()
+	{
+		var form = Start();
+		Contacts.All.Add(new Contact { Name = "Jo", Email = "jo@localhost" });
+		var team = new Contact { Name = "Team", Members = { "bobjo@localhost", "\"Smith, John\" <john@localhost>" } };
+		Contacts.All.Add(team);
+		WhenShown<ContactsDialog>(book =>
+		{
+			WhenShown<GroupMembersDialog>(d => MainFormTests.ButtonOf(d, "OK").PerformClick());
+			MainFormTests.Field<TextBox>(book, "_find").Text = "Team";
+			MainFormTests.ButtonOf(book, "Properties...").PerformClick();
+			book.Close();
+		});
+		Menu(form, "Tools", "Address Book...").PerformClick();
+		Assert.Equal(new[] { "bobjo@localhost", "\"Smith, John\" <john@localhost>" }, team.Members);
 		form.Close();
 	}
 

@@ -40,7 +40,7 @@ public class Jobs9Tests
 
 	/// <summary>Bob sends alice a message.</summary>
 	static void FromBob(string subject) =>
-		Task.Run(() => Server("bob").SendAsync(new MimeKit.MimeMessage(new[] { MimeKit.MailboxAddress.Parse("bob@localhost") },
+		Task.Run(() => Server("bob").SendAsync(new MimeKit.MimeMessage(new[] { MimeKit.MailboxAddress.Parse("\"Builder, Bob\" <bob@localhost>") },
 				new[] { MimeKit.MailboxAddress.Parse("alice@localhost") }, subject, new MimeKit.TextPart("plain") { Text = "Hello Alice" }), default, false)).Wait();
 
 	static ListView Select(MainForm form, string folder, string subject)
@@ -129,7 +129,11 @@ public class Jobs9Tests
 		Item(form.MainMenuStrip!, "Message", "Reply to Sender").PerformClick();
 		var compose = OpenCompose();
 		Assert.Equal("Re: " + subject, Field<TextBox>(compose, "_subject").Text);
-		Assert.Contains("bob@localhost", Field<TextBox>(compose, "_to").Text);
+		// Bob's name holds a comma: Check Names leaves the quoted name whole (a warning it gave would be closed here).
+		using var warnings = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
+		warnings.Tick += (_, _) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")?.Close();
+		Item(compose.MainMenuStrip!, "Tools", "Check Names").PerformClick();
+		Assert.Equal("\"Builder, Bob\" <bob@localhost>", Field<TextBox>(compose, "_to").Text);
 		Field<FlowLayoutPanel>(compose, "_toolbar").Controls.OfType<Button>().First(b => b.Text == "&Send").PerformClick();
 		Pump(() => compose.IsDisposed);
 		Assert.Equal(1, Wait(() => Count("bob", "INBOX", "Re: " + subject)));
