@@ -92,7 +92,7 @@ public class AppointmentForm : FieldDialog
         var now = DateTime.Now;
         // Today starts at the next half hour, so 10:07 becomes 10:30 and 10:30 stays 10:30. Any
         // other day starts at 9:00 AM.
-        var s = day.Date == DateTime.Today ? DateTime.Today.AddMinutes(Math.Ceiling((now - DateTime.Today).TotalMinutes / 30) * 30) : day.Date.AddHours(9);
+        var s = day.Date == DateTime.Today ? DateTime.Today.AddMinutes(Math.Ceiling((int)(now - DateTime.Today).TotalMinutes / 30.0) * 30) : day.Date.AddHours(9);
         return new Appointment { Start = s, End = s.AddHours(1), ReminderMinutes = _settings.DefaultReminderMinutes };
     }
 
@@ -308,7 +308,7 @@ public class ReminderForm : Form
         var d = (int)Math.Round((o.Start - DateTime.Now).TotalMinutes);
         var when = a.AllDay ? (o.Start.Date == DateTime.Today ? "today, all day" : $"{o.Start:dddd}, all day")
                             : (d <= 0 ? (d == 0 ? "now" : $"started {-d} minute{(d == -1 ? "" : "s")} ago")
-                               : (d < 60 ? $"in {d} minute{(d == 1 ? "" : "s")}" : (d >= 1440 ? $"on {o.Start:dddd, MMMM d}" : $"in {d / 60} hour{(d / 60 == 1 ? "" : "s")}{(d % 60 > 0 ? $" {d % 60} minutes" : "")}")));
+                               : (d < 60 ? $"in {d} minute{(d == 1 ? "" : "s")}" : (d >= 1440 ? $"on {o.Start:dddd, MMMM d}" : $"in {d / 60} hour{(d / 60 == 1 ? "" : "s")}{(d % 60 > 0 ? $" {d % 60} minute{(d % 60 == 1 ? "" : "s")}" : "")}")));
         return $"{(a.Title.Length > 0 ? a.Title : "(no subject)")}, {when}{(a.AllDay ? "" : $", {o.Start:h:mm tt}")}{(a.Location.Length > 0 ? ", at " + a.Location : "")}";
     }
 

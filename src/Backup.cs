@@ -25,6 +25,9 @@ public static class Backup
         // Written beside the target and moved over it only when complete, so a failure never
         // replaces an existing backup with a partial one.
         string temp = zipPath + ".tmp";
+        // A leftover from an earlier backup that failed goes first, since Create mode refuses an
+        // existing file.
+        File.Delete(temp);
         int count = 0;
         using (ZipArchive zip = ZipFile.Open(temp, ZipArchiveMode.Create))
         {

@@ -17,8 +17,9 @@ public static class Calendar
 	private static string FilePath => Path.Combine(Settings.Dir, "calendar.json");
 
 	/// <summary>
-	/// Call only while holding Lock. A file that can't be read or parsed loads as an empty list,
-	/// and the next Write replaces it with that list.
+	/// Call only while holding Lock. A file that can't be parsed loads as an empty list, and the
+	/// next Write replaces it with that list. One that can't be read (locked, say) gives an empty
+	/// list that isn't kept, so the next use reads the file again.
 	/// </summary>
 	private static List<Appointment> Items
 	{
@@ -29,6 +30,7 @@ public static class Calendar
 			{
 				_all = File.Exists(FilePath) ? JsonSerializer.Deserialize<List<Appointment>>(File.ReadAllText(FilePath), Json) ?? new() : new();
 			}
+			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log.Error(ex, "Items"); return new(); }
 			catch (Exception ex) { Log.Error(ex, "Items"); _all = new(); }
 			return _all;
 		}
@@ -282,10 +284,10 @@ public static class Calendar
 		// NoCurrentDateDefault gives year 1 for time-only input, which the Year check rejects.
 		if (DateTime.TryParse(s, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces | System.Globalization.DateTimeStyles.NoCurrentDateDefault, out var dt) && dt.Year > 1)
 		{
-			// If no year was typed (no four digits and no two-digit year after a slash), a date
-			// more than 30 days in the past is moved to next year. On June 15, "March 9" becomes
-			// next year's March 9, while "3/9/26" is left alone.
-			if (!Regex.IsMatch(s, @"\d{4}|/\d{2}$|/\d{2}\s") && dt.Date < now.AddDays(-30)) dt = dt.AddYears(1);
+			// If no year was typed (no four digits and no two-digit year after a second slash), a
+			// date more than 30 days in the past is moved to next year. On June 15, "March 9" and
+			// "3/19" become next year's, while "3/9/26" is left alone.
+			if (!Regex.IsMatch(s, @"\d{4}|/\d+/\d{2}$|/\d+/\d{2}\s") && dt.Date < now.AddDays(-30)) dt = dt.AddYears(1);
 			return dt.Date;
 		}
 		return null;

@@ -82,8 +82,10 @@ public static class Identities
             return;
         }
         // Unlike SetCurrent, this lets exceptions through to the caller, which shows them.
+        // Current() is read before the folder goes, as it gives Main once the folder is gone.
+        bool current = Current() == id;
         Directory.Delete(Path.Combine(Root, id), recursive: true);
-        if (Current() == id)
+        if (current)
         {
             SetCurrent(Main);
         }
@@ -178,8 +180,9 @@ public class IdentitiesDialog : FieldDialog
                 }
                 try
                 {
-                    Identities.Rename(from, string.Concat(to.Trim().Split(Path.GetInvalidFileNameChars())));
-                    Fill(to.Trim());
+                    to = string.Concat(to.Trim().Split(Path.GetInvalidFileNameChars()));
+                    Identities.Rename(from, to);
+                    Fill(to);
                 }
                 catch (Exception e)
                 {

@@ -655,6 +655,13 @@ public class SettingsDialog : Form
             // Saved before the base class handles the closing.
             _settings.Save();
         }
+        else
+        {
+            // The test button may have changed the live voice; it goes back to the saved one.
+            ScreenReader.VoiceName = _settings.VoiceName;
+            ScreenReader.VoiceRate = _settings.VoiceRate;
+            ScreenReader.VoiceVolume = _settings.VoiceVolume;
+        }
         base.OnFormClosing(e);
     }
 }

@@ -34,6 +34,9 @@ public sealed class UpdateDownloadDialog : Form {
         // notices the token.
         cancel.Click += (_, _) => { cancel.Enabled = false; _cts.Cancel(); };
         CancelButton = cancel;
+        // Setting CancelButton gives the button DialogResult.Cancel, which would close the dialog
+        // at once while the download runs on.
+        cancel.DialogResult = DialogResult.None;
 
         var stack = new FlowLayoutPanel {AutoSize = true, FlowDirection = FlowDirection.TopDown};
         stack.Controls.AddRange(new Control[] {_label, _bar, cancel});

@@ -44,7 +44,7 @@ public class WhenDialog : FieldDialog {
         AddButtons(okText).Click += (_, _) => {
             // Math.Max(0, ...) falls back to the first choice when nothing is selected.
             var (_, build) = _choices[Math.Max(0, _when.SelectedIndex)];
-            if (build is not null) { Chosen = build(); return; }
+            if (build is not null) { Chosen = build(); if (Chosen <= DateTime.Now.AddSeconds(30)) { DialogResult = DialogResult.None; Fail(_when, $"{Describe(Chosen)} has already passed. Choose a later time."); } return; }
             var date = Calendar.ParseDate(_date.Text);
             // DialogResult.None keeps the dialog open so the user can correct the field.
             if (date is null) { DialogResult = DialogResult.None; Fail(_date, "TalkMail doesn't understand that date. Try today, tomorrow, friday or 11/20."); return; }

@@ -39,6 +39,29 @@ public class CalendarTests
 	}
 
 	[Fact]
+	public void TypedDateWithoutAYearThatHasPassedIsNextYears()
+	{
+		var today = new DateTime(2026, 12, 16);
+		Assert.Equal(new DateTime(2027, 1, 15), Calendar.ParseDate("1/15", today));
+		Assert.Equal(new DateTime(2026, 3, 9), Calendar.ParseDate("3/9/26", today));
+	}
+
+	[Fact]
+	public void CalendarFileLockedAtFirstReadIsReadAgainBeforeTheNextSave()
+	{
+		Environment.SetEnvironmentVariable("TALKMAIL_DATA", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
+		var cache = typeof(Calendar).GetField("_all", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+		cache.SetValue(null, null);
+		Calendar.Save(new Appointment { Title = "Stored", Start = new DateTime(2026, 3, 9, 9, 0, 0), End = new DateTime(2026, 3, 9, 10, 0, 0) });
+		cache.SetValue(null, null);   // as at the next start
+		using (new FileStream(Path.Combine(Settings.Dir, "calendar.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+			Assert.Empty(Calendar.All);
+		Calendar.Save(new Appointment { Title = "New", Start = new DateTime(2026, 3, 10, 9, 0, 0), End = new DateTime(2026, 3, 10, 10, 0, 0) });
+		cache.SetValue(null, null);
+		Assert.Equal(new[] { "Stored", "New" }, Calendar.All.Select(a => a.Title));
+	}
+
+	[Fact]
 	public void ReplyFromAttendeeChangesTheirStatus()
 	{
 		Environment.SetEnvironmentVariable("TALKMAIL_DATA", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);

@@ -95,6 +95,7 @@ public class Jobs12Tests
 		Directory.CreateDirectory(Path.Combine(Settings.BaseDir, "Sounds", "Set"));
 		File.WriteAllText(Path.Combine(Settings.BaseDir, "Sounds", "Set", "Ding.wav"), "");
 		var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
+		File.WriteAllText(zip + ".tmp", "");   // left by an earlier backup to the same file that failed
 		Backup.Create(zip);
 		using (var archive = ZipFile.OpenRead(zip))
 		{
