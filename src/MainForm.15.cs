@@ -917,8 +917,9 @@ public partial class MainForm : Form
                       || t.Folder.Name.Equals("Trash", StringComparison.OrdinalIgnoreCase)
                       || t.Folder.Name.Equals("Deleted Items", StringComparison.OrdinalIgnoreCase);
         // No is the default button, so pressing Enter by accident doesn't delete for good.
-        if (inTrash && MessageBox.Show(this, "Delete " + Plural(items.Count, "message") + " for good? This can't be undone.",
-                "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+        bool Sure() => MessageBox.Show(this, "Delete " + Plural(items.Count, "message") + " for good? This can't be undone.",
+                "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+        if (inTrash && !Sure()) return;
 
         // Taken before the rows are removed, so the message that moves up into this position is
         // selected next.
@@ -940,8 +941,7 @@ public partial class MainForm : Form
                 await t.Folder.MoveToAsync(uids, trash);
                 return true;
             }
-            if (!inTrash && MessageBox.Show(this, "Delete " + Plural(items.Count, "message") + " for good? This can't be undone.",
-                    "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return null;
+            if (!inTrash && !Sure()) return null;
 
             // UID EXPUNGE only where the server supports UIDPLUS; otherwise a plain EXPUNGE.
             await t.Folder.AddFlagsAsync(uids, MessageFlags.Deleted, silent: true);

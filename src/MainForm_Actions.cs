@@ -233,8 +233,9 @@ namespace TalkMail
             var inTrash = IsTrash(t);
             // Confirmation is asked in the trash (or below, when there is no trash to move to), and No
             // is the default button.
-            if (inTrash && MessageBox.Show(this, "Are you sure you want to permanently delete " + (items.Count == 1 ? "this message" : $"these {items.Count} messages") + "?",
-                    "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+            bool Sure() => MessageBox.Show(this, "Are you sure you want to permanently delete " + (items.Count == 1 ? "this message" : $"these {items.Count} messages") + "?",
+                    "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
+            if (inTrash && !Sure()) return;
 
             bool? movedToTrash;
             if (t.IsLocal)
@@ -256,8 +257,7 @@ namespace TalkMail
                     // good after the same question as in the trash, and movedToTrash stays false.
                     var trash = inTrash ? null : await MailConnection.FindSpecialFolderAsync(imap, SpecialFolder.Trash, new[] { "Trash", "Deleted Items", "Deleted Messages", "INBOX.Trash", "[Gmail]/Trash" }, CancellationToken.None);
                     if (trash != null && trash.FullName != t.Folder.FullName) { await t.Folder.MoveToAsync(uids, trash); return true; }
-                    if (!inTrash && MessageBox.Show(this, "Are you sure you want to permanently delete " + (items.Count == 1 ? "this message" : $"these {items.Count} messages") + "?",
-                            "TalkMail", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return null;
+                    if (!inTrash && !Sure()) return null;
                     await t.Folder.AddFlagsAsync(uids, MessageFlags.Deleted, true);
                     if (imap.Capabilities.HasFlag(ImapCapabilities.UidPlus)) await t.Folder.ExpungeAsync(uids);
                     else await t.Folder.ExpungeAsync();

@@ -628,11 +628,8 @@ public class SettingsDialog : Form
             _settings.ShowAnnouncements = _showAnnouncements.Checked;
             OnScreen.Enabled = _settings.ShowAnnouncements;
             _settings.VoiceName = _voiceName.SelectedIndex > 0 ? _voiceName.Text : "";
-            ScreenReader.VoiceName = _settings.VoiceName;
             _settings.VoiceRate = (int)_voiceRate.Value;
             _settings.VoiceVolume = (int)_voiceVolume.Value;
-            ScreenReader.VoiceRate = _settings.VoiceRate;
-            ScreenReader.VoiceVolume = _settings.VoiceVolume;
             _settings.HideKey = _hideKey.Keys;
             ErrorReports.Automatic = _settings.SendErrorReports;
             foreach (var row in _soundRows)
@@ -655,13 +652,11 @@ public class SettingsDialog : Form
             // Saved before the base class handles the closing.
             _settings.Save();
         }
-        else
-        {
-            // The test button may have changed the live voice; it goes back to the saved one.
-            ScreenReader.VoiceName = _settings.VoiceName;
-            ScreenReader.VoiceRate = _settings.VoiceRate;
-            ScreenReader.VoiceVolume = _settings.VoiceVolume;
-        }
+        // The live voice follows the saved settings: OK's new ones, or after Cancel the old ones, in
+        // place of what the test button tried.
+        ScreenReader.VoiceName = _settings.VoiceName;
+        ScreenReader.VoiceRate = _settings.VoiceRate;
+        ScreenReader.VoiceVolume = _settings.VoiceVolume;
         base.OnFormClosing(e);
     }
 }
