@@ -350,7 +350,7 @@ public partial class MainForm : Form
         // With undoOnly every undoable message is taken whatever its time; otherwise only those
         // whose time has passed. ToList takes a snapshot because the loop removes entries from
         // _scheduled.
-        var due = _scheduled.Where(kv => undoOnly ? kv.Value.Item2 : kv.Value.Item1 <= now).ToList();
+        var due = _scheduled.Where(kv => undoOnly ? kv.Value.Undo : kv.Value.When <= now).ToList();
         // Offline, nothing is sent and every entry stays scheduled.
         if (due.Count == 0 || _settings.WorkOffline) return;
         // The same gate is taken by UndoSendAsync, so one message can't be sent and brought back
@@ -381,7 +381,7 @@ public partial class MainForm : Form
                     LocalStore.Delete("Outbox", file);
                     if (_undoFile == file) _undoFile = null;
                     Sounds.Play(SoundEvent.MessageSent, _settings);
-                    ScreenReader.Speak(this, info.Item2 ? "Message sent." : $"Scheduled message sent: {subject}.", force: false);
+                    ScreenReader.Speak(this, info.Undo ? "Message sent." : $"Scheduled message sent: {subject}.", force: false);
                 }
                 catch (Exception ex)
                 {
@@ -440,7 +440,7 @@ public partial class MainForm : Form
 
     // ---- Closing: don't lose a message still waiting to go ---------------------------
 
-    private bool HasPendingUndo => _scheduled.Values.Any(v => v.Item2);
+    private bool HasPendingUndo => _scheduled.Values.Any(v => v.Undo);
 
     private bool SendPendingBeforeClosing(FormClosingEventArgs e)
     {

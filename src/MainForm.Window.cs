@@ -64,7 +64,7 @@ public partial class MainForm : Form
     /// Scheduled entries are keyed case-insensitively, so keys that differ only by case are the
     /// same entry.
     /// </summary>
-    private readonly Dictionary<string, (DateTime When, bool SendReceive)> _scheduled = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (DateTime When, bool Undo)> _scheduled = new(StringComparer.OrdinalIgnoreCase);
     private readonly System.Windows.Forms.Timer _scheduleTimer = new() { Interval = 2000 };
 
     public MainForm()
