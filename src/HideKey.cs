@@ -7,7 +7,7 @@ public static class HideKey
 {
     public const int WM_HOTKEY = 0x0312;
     /// <summary>The id MainForm.WndProc answers.</summary>
-    private const int Id = 21576;
+    public const int Id = 21576;
     private const uint MOD_ALT = 1, MOD_CONTROL = 2, MOD_SHIFT = 4, MOD_NOREPEAT = 0x4000;
 
     [DllImport("user32.dll")]

@@ -238,7 +238,7 @@ public partial class MainForm : Form
     protected override void WndProc(ref Message m)
     {
         // Any other hot-key id, and every other message, falls through to base.WndProc.
-        if (m.Msg == HideKey.WM_HOTKEY && (int)m.WParam == 21576)
+        if (m.Msg == HideKey.WM_HOTKEY && (int)m.WParam == HideKey.Id)
         {
             Log.Info("Hide and show key pressed (visible " + Visible + ", in front " + ScreenReader.AppInFront() + ")");
             // The key hides TalkMail only when it is visible, not minimized and in front. In every
