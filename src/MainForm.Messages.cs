@@ -130,9 +130,9 @@ public partial class MainForm : Form
         // dialog opens on everywhere; if the current folder isn't in the list, FindIndex gives -1
         // and the dialog opens on the first folder.
         int start = _current == null ? 0
-            : Math.Max(0, folders.FindIndex(f => ReferenceEquals(f.Item1, _current))) + 1;
+            : Math.Max(0, folders.FindIndex(f => ReferenceEquals(f.Folder, _current))) + 1;
         var choices = new List<string> { EverywhereChoice };
-        choices.AddRange(folders.Select(f => f.Item2));
+        choices.AddRange(folders.Select(f => f.Label));
         using var finder = new FindMessageDialog(choices, start);
         if (finder.ShowDialog(this) != DialogResult.OK) return;
 
