@@ -716,7 +716,7 @@ public partial class MainForm : Form
     FolderTag? FolderByCode(string code) => AllFolders().Select(f => f.Folder).FirstOrDefault(t => FolderCode(t) == code);
 
     /// <summary>The folders a rule can name, by code and label.</summary>
-    List<(string, string)> FolderChoices() => AllFolders().Select(f => (FolderCode(f.Folder), f.Label)).ToList();
+    List<(string Code, string Label)> FolderChoices() => AllFolders().Select(f => (FolderCode(f.Folder), f.Label)).ToList();
 
     /// <summary>The unread count SetUnread put in a folder's name.</summary>
     static int UnreadIn(TreeNode node) => int.TryParse(System.Text.RegularExpressions.Regex.Match(node.Text, @"\((\d+) unread\)$").Groups[1].Value, out var n) ? n : 0;

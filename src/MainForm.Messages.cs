@@ -89,10 +89,10 @@ public partial class MainForm : Form
     private async Task FileSimilarMessagesAsync()
     {
         var from = SelectedSender();
-        if (from == null || _current is not { } previous)
+        if (from == null || _current is not { } current)
         { ScreenReader.Speak(this, "Choose a message with a sender first.", force: true); return; }
         // The folder the mail is in now isn't offered as a destination.
-        var folders = FolderChoices().Where(f => f.Item1 != FolderCode(previous)).ToList();
+        var folders = FolderChoices().Where(f => f.Code != FolderCode(current)).ToList();
         var rule = new MailRule { Name = "File mail from " + from.Name, FromContains = from.Address };
         if (string.IsNullOrWhiteSpace(from.Name))
             rule.Name = "File mail from " + from.Address;
