@@ -74,10 +74,10 @@ public partial class MainForm : Form
         _settings.Save();
         var others = _list.Items.Cast<ListViewItem>().Where(i => i.Tag is Row r
             && r.Summary.Envelope?.From.Mailboxes.Any(m => string.Equals(m.Address, from.Address, StringComparison.OrdinalIgnoreCase)) == true).ToList();
-        var nDelete = MessageBox.Show(this,
+        var answer = MessageBox.Show(this,
             $"{from.Address} has been added to your blocked senders list. Do you want to remove all messages from this sender from the current folder ({others.Count})?",
             "Block Sender", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-        if (nDelete != DialogResult.Yes) return;
+        if (answer != DialogResult.Yes) return;
         // Selection is replaced with exactly this sender's rows, so DeleteAsync works on them
         // alone. Saying No keeps the block in place.
         foreach (ListViewItem item in _list.Items) item.Selected = others.Contains(item);
@@ -396,7 +396,7 @@ public partial class MainForm : Form
                         m.Headers["X-TalkMail-Account"] = conn.Account.Id;
                         m.WriteTo(Path.Combine(LocalStore.DirOf("Outbox"), file));
                     }
-                    catch (Exception skip) { Log.Error(skip, "SendDueAsync"); }
+                    catch (Exception writeError) { Log.Error(writeError, "SendDueAsync"); }
                     Sounds.Play(SoundEvent.MailError, _settings);
                     ScreenReader.Speak(this, $"The message {subject} wasn't sent: {Friendly(ex)} It's in the Outbox, and will be sent the next time you send and receive.", force: false);
                 }
