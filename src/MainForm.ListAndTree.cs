@@ -225,7 +225,7 @@ public partial class MainForm : Form
         // The received date prefers the server's arrival time and the sent date prefers the
         // header. Each falls back to the other, then to MinValue.
         string received = MessageText.Date(s.InternalDate ?? s.Envelope?.Date ?? DateTimeOffset.MinValue);
-        string sent2 = MessageText.Date(s.Envelope?.Date ?? s.InternalDate ?? DateTimeOffset.MinValue);
+        string sentDate = MessageText.Date(s.Envelope?.Date ?? s.InternalDate ?? DateTimeOffset.MinValue);
 
         // In this mode the whole row is spoken from item.Text. The sub-items are blanked, with
         // their values kept in Tag.
@@ -242,7 +242,7 @@ public partial class MainForm : Form
                     "To" => to,
                     "Subject" => subject,
                     "Received" => received,
-                    "Sent" => sent2,
+                    "Sent" => sentDate,
                     "Size" => SizeText(s.Size),
                     "Account" => _current?.Conn?.Account.Name ?? "Local Folders",
                     _ => ""
