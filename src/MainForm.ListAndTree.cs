@@ -192,7 +192,6 @@ public partial class MainForm : Form
     /// <summary>What the message is and does, in the order people expect to come across them.</summary>
     List<string> StatusWords(Row row)
     {
-        _ = row.Summary;
         var s = new List<string>();
         // Unread is always said. Read is said only when asked for.
         if (!row.Seen) s.Add("Unread"); else if (_settings.SayRead) s.Add("Read");
