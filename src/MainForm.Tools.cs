@@ -182,7 +182,7 @@ public partial class MainForm
             IMailFolder f = await imap.GetFolderAsync(fullName);
             // Moving needs write access, unlike the read-only search.
             await f.OpenAsync(FolderAccess.ReadWrite);
-            await f.MoveToAsync((IList<UniqueId>)bad, imap.Inbox);
+            await f.MoveToAsync(bad, imap.Inbox);
         });
 
     private async Task MessageRulesAsync(MailRule? start = null)
