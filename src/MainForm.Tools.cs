@@ -66,10 +66,7 @@ public partial class MainForm
         _settings.Save();
         if (done.Count == 0) return;
         SetStatus("Putting your message rules right...");
-        // all is the same list as done, so the refile lines also appear in the log and the message
-        // box.
-        var all = done;
-        all.AddRange(await RefileInboxAsync());
+        done.AddRange(await RefileInboxAsync());
         SetStatus("Ready");
         foreach (var d in done) Log.Info("Rule repair: " + d);
         MessageBox.Show(this, "TalkMail put your message rules right:\r\n\r\n- " + string.Join("\r\n\r\n- ", done) +
