@@ -20,7 +20,7 @@ public partial class MainForm : Form
     {
         HeaderId.Subject, HeaderId.From, HeaderId.To, HeaderId.Cc, HeaderId.Date,
         HeaderId.ReplyTo, HeaderId.Sender, HeaderId.MessageId, HeaderId.References, HeaderId.InReplyTo,
-        HeaderId.References, HeaderId.InReplyTo, HeaderId.ListUnsubscribe,
+        HeaderId.ListUnsubscribe,
         "Return-Path", "X-Original-To", "Delivered-To", "Disposition-Notification-To",
         "Importance", "Priority", "X-Priority",
         "Authentication-Results", "Received-SPF", "ARC-Authentication-Results", "X-MS-Exchange-Organization-AuthAs",
