@@ -107,14 +107,14 @@ public partial class MainForm : Form
 
         // Each entry pairs a SortBy value with its menu item, so the opening handler can check the
         // item for the active sort. Ctrl+Shift+1 through Ctrl+Shift+5 follow the listed order.
-        var sortItems = new List<(SortBy By, ToolStripMenuItem Item)>(new[]
+        var sortItems = new List<(SortBy By, ToolStripMenuItem Item)>(new (string Text, SortBy By, Keys Shortcut)[]
         {
             ("&Received", SortBy.Date, Keys.Control | Keys.Shift | Keys.D1),
             ("&From", SortBy.Sender, Keys.Control | Keys.Shift | Keys.D2),
             ("&Subject", SortBy.Subject, Keys.Control | Keys.Shift | Keys.D3),
             ("&Unread first (Status)", SortBy.Unread, Keys.Control | Keys.Shift | Keys.D4),
             ("Si&ze", SortBy.Size, Keys.Control | Keys.Shift | Keys.D5),
-        }.Select(s => (s.Item2, Sync(s.Item1, s.Item3, () => SortMessages(s.Item2)))));
+        }.Select(s => (s.By, Sync(s.Text, s.Shortcut, () => SortMessages(s.By)))));
         // Both direction items keep the current sort column and change only the direction. The
         // second argument is true for descending.
         var ascending = Sync("Sort &Ascending", Keys.None, () => SortMessages(_settings.SortBy, false));
