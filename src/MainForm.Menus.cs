@@ -142,17 +142,17 @@ public partial class MainForm : Form
             for (var i = 0; i < textSizes.Count; i++) textSizes[i].Checked = i == _settings.TextSize;
         };
 
-        var encodings = new[]
+        var encodings = new (string Text, string? Charset)[]
         {
-            ("&Auto-Select", (string?)null), ("&Unicode (UTF-8)", "utf-8"),
+            ("&Auto-Select", null), ("&Unicode (UTF-8)", "utf-8"),
             ("&Western European (Windows)", "windows-1252"), ("Western European (&ISO)", "iso-8859-1"),
             ("&Central European (Windows)", "windows-1250"), ("C&yrillic (Windows)", "windows-1251"),
             ("&Greek (Windows)", "windows-1253"), ("&Turkish (Windows)", "windows-1254"),
             ("&Hebrew (Windows)", "windows-1255"), ("A&rabic (Windows)", "windows-1256"),
             ("&Japanese (Shift-JIS)", "shift_jis"), ("Chinese Simplified (&GB2312)", "gb2312"),
             ("&Korean", "ks_c_5601-1987"),
-        }.Select(e => (Label: e.Item2, Item: Item(e.Item1, Keys.None, () => SetEncodingAsync(
-            GetEncoding(e.Item2)))))
+        }.Select(e => (e.Charset, Item: Item(e.Text, Keys.None, () => SetEncodingAsync(
+            GetEncoding(e.Charset)))))
             .ToList();
         var encoding = Sub("Enc&oding", encodings.Select(e => e.Item).Cast<ToolStripItem>().ToArray());
         encoding.DropDownOpening += (_, _) =>
@@ -160,10 +160,10 @@ public partial class MainForm : Form
             // && binds tighter than ||. Auto-Select is checked only while no encoding is forced.
             // Any other entry is checked when its name resolves to the same code page as the
             // current encoding. An entry whose name resolves to null is never checked.
-            foreach (var (label, item) in encodings)
-                item.Checked = label == null && _encoding == null
-                    || _encoding != null && label != null
-                    && GetEncoding(label)?.CodePage == _encoding.CodePage;
+            foreach (var (charset, item) in encodings)
+                item.Checked = charset == null && _encoding == null
+                    || _encoding != null && charset != null
+                    && GetEncoding(charset)?.CodePage == _encoding.CodePage;
         };
         // Flips the setting, saves it, then reapplies the layout so the status bar appears or
         // disappears at once.
