@@ -424,7 +424,7 @@ public partial class MainForm : Form
         SslHandshakeException => "A secure connection to the server couldn't be made. Check the server name and port.",
         System.Net.Sockets.SocketException se => $"Couldn't reach the server ({se.SocketErrorCode}). Check the server name and your internet connection.",
         OperationCanceledException => "Cancelled.",
-        _ => ex.InnerException is System.Net.Sockets.SocketException se2 ? $"Couldn't reach the server ({se2.SocketErrorCode})." : ex.Message,
+        _ => ex.InnerException is System.Net.Sockets.SocketException inner ? $"Couldn't reach the server ({inner.SocketErrorCode})." : ex.Message,
     };
 
     void ShowError(Exception ex, MailConnection? conn = null)

@@ -330,7 +330,7 @@ public partial class MainForm : Form
         {
             await OpenFolder(t.Folder!, default);
             await t.Folder!.AddFlagsAsync(uid, MessageFlags.Seen, true);
-        }, default).ContinueWith(tt => Log.Error(tt.Exception!, "MarkRead"), TaskContinuationOptions.OnlyOnFaulted);
+        }, default).ContinueWith(task => Log.Error(task.Exception!, "MarkRead"), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     // The whole message, from the cache if it's there.
