@@ -18,7 +18,7 @@ namespace TalkMail;
 
 public partial class MainForm : Form
 {
-    private sealed partial class gu
+    private sealed partial class MisfiledSearch
     {
         internal async Task<List<UniqueId>> FindUnmatchedAsync(ImapClient imap)
         {
@@ -31,7 +31,7 @@ public partial class MainForm : Form
             // Read-only is enough, since this only searches and fetches summaries.
             await f.OpenAsync(FolderAccess.ReadOnly);
             // Counts days back from local midnight today, not from now.
-            IList<UniqueId> found = await f.SearchAsync(SearchQuery.DeliveredAfter(DateTime.Today.AddDays(-bey.days)));
+            IList<UniqueId> found = await f.SearchAsync(SearchQuery.DeliveredAfter(DateTime.Today.AddDays(-outer.days)));
             // Returns early so that no fetch is issued for an empty set.
             if (found.Count == 0)
             {
@@ -40,9 +40,9 @@ public partial class MainForm : Form
             IList<IMessageSummary> summaries = await f.FetchAsync(found, MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.Size);
             // With no rules, All is true, so every message that does not mention the name is
             // returned.
-            bfa ??= (IMessageSummary s) =>
+            unmatched ??= (IMessageSummary s) =>
                 !MentionsName(s.Envelope) && rules.All((MailRule r) => r.MatchesEnvelope(s.Envelope, s.Size, accountId) == false);
-            return summaries.Where(bfa).Select((IMessageSummary s) => s.UniqueId).ToList();
+            return summaries.Where(unmatched).Select((IMessageSummary s) => s.UniqueId).ToList();
         }
 
         internal bool MentionsName(Envelope e)
@@ -55,7 +55,7 @@ public partial class MainForm : Form
                 // mailboxes are tried only if the subject does not match.
                 if (!(e.Subject ?? "").Contains(shortName, StringComparison.OrdinalIgnoreCase))
                 {
-                    return Enumerable.Any<MailboxAddress>(e.From.Mailboxes, bez ??= AddressMentionsName);
+                    return e.From.Mailboxes.Any(addressMentionsName ??= AddressMentionsName);
                 }
                 return true;
             }
@@ -71,11 +71,10 @@ public partial class MainForm : Form
 
         internal async Task MoveBackToInboxAsync()
         {
-            MailConnection connection = conn;
-            bfb ??= async (ImapClient imap) =>
+            moveBack ??= async (ImapClient imap) =>
             {
             };
-            await connection.RunAsync(bfb);
+            await conn.RunAsync(moveBack);
         }
     }
 
