@@ -151,7 +151,7 @@ public partial class MainForm : Form
     {
         public Func<Task> action;
 
-        public MainForm.MessageMenuBuilder builder;
+        public MessageMenuBuilder builder;
 
         /// <summary>
         /// Click handlers must return void, so the action is awaited here through RunCore.
@@ -170,7 +170,7 @@ public partial class MainForm : Form
 
         public void AddItem(string text, string keys, Func<Task> action)
         {
-            MainForm.FolderMenuHandler handler = new MainForm.FolderMenuHandler();
+            FolderMenuHandler handler = new FolderMenuHandler();
             handler.builder = this;
             handler.action = action;
             ToolStripMenuItem toolStripMenuItem = new ToolStripMenuItem(text)
@@ -183,8 +183,7 @@ public partial class MainForm : Form
 
         internal Task FocusList()
         {
-            Control control = form._list;
-            control.Focus();
+            form._list.Focus();
             return Task.CompletedTask;
         }
 
@@ -213,7 +212,7 @@ public partial class MainForm : Form
     {
         public Func<Task> action;
 
-        public MainForm.FolderMenuBuilder builder;
+        public FolderMenuBuilder builder;
 
         internal async void OnClick(object a, EventArgs b)
         {
@@ -227,7 +226,7 @@ public partial class MainForm : Form
 
         internal bool IsNew(Attendee p)
         {
-            return !Enumerable.Any<Attendee>(a.Attendees, (Attendee x) => {
+            return !a.Attendees.Any((Attendee x) => {
                 // Emails compare case-insensitively, so an address differing only in case is not
                 // new.
                 return x.Email.Equals(p.Email, StringComparison.OrdinalIgnoreCase);
@@ -275,11 +274,11 @@ public partial class MainForm : Form
             if (on)
             {
                 // The trailing true asks the server not to echo the changed flags back.
-                await IMailFolderExtensions.AddFlagsAsync(t.Folder, (IList<UniqueId>)uids, flag, true);
+                await t.Folder.AddFlagsAsync(uids, flag, true);
             }
             else
             {
-                await IMailFolderExtensions.RemoveFlagsAsync(t.Folder, (IList<UniqueId>)uids, flag, true);
+                await t.Folder.RemoveFlagsAsync(uids, flag, true);
             }
         }
     }
@@ -363,7 +362,7 @@ public partial class MainForm : Form
             {
                 return false;
             }
-            return Enumerable.Any<MailboxAddress>(e.From.Mailboxes, sameAddress ??= IsSameAddress);
+            return e.From.Mailboxes.Any(sameAddress ??= IsSameAddress);
         }
 
         internal bool IsSameAddress(MailboxAddress a)
@@ -396,7 +395,7 @@ public partial class MainForm : Form
         internal void CheckNow()
         {
             form.ShowFromTray();
-            form.Run((Func<Task>)CheckMailNowAsync);
+            form.Run(CheckMailNowAsync);
         }
 
         internal Task CheckMailNowAsync()
