@@ -19,8 +19,8 @@ public partial class MainForm : Form
         // stop touching the list.
         _folderCancel?.Cancel();
         _previewCancel?.Cancel();
-        CancellationTokenSource folderCancel = (_folderCancel = new CancellationTokenSource());
-        CancellationToken token = folderCancel.Token;
+        _folderCancel = new CancellationTokenSource();
+        CancellationToken token = _folderCancel.Token;
         FolderTag previous = _current;
         _current = t;
         _findDescription = findDescription;
@@ -186,7 +186,7 @@ public partial class MainForm : Form
     {
         await OpenFolder(folder, token);
         var count = folder.Count;
-        if (count == 0) return (0, (IList<IMessageSummary>)new List<IMessageSummary>());
+        if (count == 0) return (0, new List<IMessageSummary>());
         // Message indexes run from 0 to count - 1, oldest first, so this takes the last
         // 40. For example, 1,000 messages gives indexes 960 to 999.
         var from = Math.Max(0, count - FirstBatch);
@@ -244,8 +244,8 @@ public partial class MainForm : Form
         }
 
         _prefetchCancel?.Cancel();
-        CancellationTokenSource prefetchCancel = (_prefetchCancel = new CancellationTokenSource());
-        CancellationToken token = prefetchCancel.Token;
+        _prefetchCancel = new CancellationTokenSource();
+        CancellationToken token = _prefetchCancel.Token;
         // Prefetch order is the next two messages, then the previous one, then the third one
         // ahead. Indexes outside the list are skipped.
         int[] order = new int[5] { index, index + 1, index + 2, index - 1, index + 3 };
@@ -394,8 +394,8 @@ public partial class MainForm : Form
         if (!_textCache.TryGetValue(key, out MessageView view) || (_encoding != null && !_fullCache.ContainsKey(key)))
         {
             _previewCancel?.Cancel();
-            CancellationTokenSource previewCancel = (_previewCancel = new CancellationTokenSource());
-            CancellationToken token = previewCancel.Token;
+            _previewCancel = new CancellationTokenSource();
+            CancellationToken token = _previewCancel.Token;
             try
             {
                 if (_encoding != null && !t.IsLocal)
