@@ -67,7 +67,7 @@ namespace TalkMail
             // Reply-To addresses take precedence over From. Addresses without '@' and addresses
             // already in Contacts are skipped.
             if (_settings.AddRepliedToContacts && kind is "reply" or "replyall")
-                foreach (var a in (m.ReplyTo.Mailboxes.Any() ? (IEnumerable<MailboxAddress>)m.ReplyTo.Mailboxes : m.From.Mailboxes).Where(a => a.Address.Contains('@')))
+                foreach (var a in (m.ReplyTo.Mailboxes.Any() ? m.ReplyTo.Mailboxes : m.From.Mailboxes).Where(a => a.Address.Contains('@')))
                     if (!Contacts.Contains(a.Address)) Contacts.Add(a.Name ?? "", a.Address);
             Compose(kind, m);
         }
@@ -320,7 +320,7 @@ namespace TalkMail
             var items = SelectedItems();
             if (t == null || items.Count == 0) { ScreenReader.Speak(this, "Choose a message first.", true); return; }
 
-            var all = AllFolders().Where(f => f.Folder.IsLocal! || f.Folder.CanSendFrom).ToList();
+            var all = AllFolders().Where(f => f.Folder.IsLocal || f.Folder.CanSendFrom).ToList();
             var names = all.Select(f => f.Label).ToList();
             var accountId = t.AccountId;
             var last = _lastMoveTarget.GetValueOrDefault(accountId);
@@ -336,7 +336,7 @@ namespace TalkMail
                     // After a new folder is created, the tree is reloaded and the folder is found
                     // by its code. It is offered only if it passes the same target filter.
                     var match = AllFolders().FirstOrDefault(f => FolderCode(f.Folder) == FolderCode(made));
-                    return (match.Folder != null && (match.Folder.IsLocal! || match.Folder.CanSendFrom)) ? match.Label : null;
+                    return (match.Folder != null && (match.Folder.IsLocal || match.Folder.CanSendFrom)) ? match.Label : null;
                 });
             if (chosen == null) { _list.Focus(); return; }
             // The folder is found by display name, and the first folder with that name wins.
