@@ -220,9 +220,9 @@ public partial class MainForm : Form
         // The results are sorted first so the cap of 1000 keeps the newest across all accounts.
         found = [.. found.OrderByDescending(f => f.Date).Take(1000)];
         // Keeps only the part of the description before ". Choose", leaving just the search terms.
-        var msg0 = Plural(found.Count, "message") + " found in every folder (" + d.Description.Split(". Choose")[0] + ")";
-        SetStatus(msg0 + (problems.Count > 0 ? ". Couldn't search " + string.Join("; ", problems) : ""));
-        await ShowFoundAsync("Find Results", msg0 + (problems.Count > 0 ? ". Couldn't search " + string.Join("; ", problems) : "") + ", newest first:", found);
+        var foundText = Plural(found.Count, "message") + " found in every folder (" + d.Description.Split(". Choose")[0] + ")";
+        SetStatus(foundText + (problems.Count > 0 ? ". Couldn't search " + string.Join("; ", problems) : ""));
+        await ShowFoundAsync("Find Results", foundText + (problems.Count > 0 ? ". Couldn't search " + string.Join("; ", problems) : "") + ", newest first:", found);
     }
 
     /// <summary>Lists messages found across folders or accounts, and on Enter opens the
