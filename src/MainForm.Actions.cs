@@ -369,7 +369,7 @@ namespace TalkMail
                 });
                 // The remembered inbox UidNext for this account is dropped after messages were
                 // added to its Inbox here.
-                if (IsInbox(to)) AdjustInboxUidNext(to.Conn!);
+                if (IsInbox(to)) ForgetInboxUidNext(to.Conn!);
             }
             else
             {
@@ -384,7 +384,7 @@ namespace TalkMail
                     {
                         foreach (var (m, f) in messages) await to.Folder.AppendAsync(m, f);
                     });
-                    if (IsInbox(to)) AdjustInboxUidNext(to.Conn!);
+                    if (IsInbox(to)) ForgetInboxUidNext(to.Conn!);
                 }
                 // Sources are removed only after every copy was saved, so a failed append leaves
                 // the originals in place.
@@ -414,7 +414,7 @@ namespace TalkMail
             ScreenReader.Speak(this, (rows.Count == 1 ? "Message" : Plural(rows.Count, "message")) + (copy ? " copied" : " moved") + " to " + targetName + ".", true);
         }
 
-        private void AdjustInboxUidNext(MailConnection conn)
+        private void ForgetInboxUidNext(MailConnection conn)
         {
             _inboxUidNext.Remove(conn.Account.Id);
         }
