@@ -117,7 +117,7 @@ public partial class MainForm {
         // flag and stop don't.
         HashSet<UniqueId> remaining = [..uids];
         //  Copies, moves and forwards to other places happen in a second pass.
-        List<(MailRule Rule, List<(UniqueId Uid, MimeMessage Mm)> Messages)> later = [];
+        List<(MailRule Rule, List<(UniqueId Uid, MimeMessage Message)> Messages)> later = [];
         // Messages that hit a "stop processing" rule stay in the folder but skip every later rule.
         HashSet<UniqueId> stopped = [];
         HashSet<string> watch = [], ignore = [];
@@ -148,7 +148,7 @@ public partial class MainForm {
             }
             // Forwards use the messages fetched earlier, so they still go out after a delete or
             // move.
-            if ( rule.ForwardTo.Length > 0 ) { await ForwardRuleMessagesAsync( conn, rule.ForwardTo, messages.Select( m => m.Mm ) ); }
+            if ( rule.ForwardTo.Length > 0 ) { await ForwardRuleMessagesAsync( conn, rule.ForwardTo, messages.Select( m => m.Message ) ); }
         }
         // The messages still in the folder, in the order they were given.
         return uids.Where( remaining.Contains ).ToList();
@@ -202,7 +202,7 @@ public partial class MainForm {
 
     /// <summary>Apply the enabled rules to what POP3 just downloaded.</summary>
     private async Task<int> ApplyRulesLocalAsync( MailConnection conn,
-                List<(string File, MimeMessage Mm, long Size, string Uid)> got ) {
+                List<(string File, MimeMessage Message, long Size, string Uid)> got ) {
         int kept = 0;
         List<string> serverDelete = [];
         foreach ((string file, MimeMessage m, long size, string uid) in got) {
