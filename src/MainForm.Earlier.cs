@@ -99,14 +99,14 @@ public partial class MainForm : Form
         outer.Panel2.Controls.Add(right);
         Load += (_, _) => { outer.SplitterDistance = 260; right.SplitterDistance = Math.Max(150, right.Height * 45 / 100); };
 
-        var keys = new StatusStrip();
-        keys.Items.Add(_status);
+        var statusStrip = new StatusStrip();
+        statusStrip.Items.Add(_status);
         _status.Text = "Ready";
 
         var menu = BuildMenu();
 
         Controls.Add(outer);
-        Controls.Add(keys);
+        Controls.Add(statusStrip);
         Controls.Add(menu);
         MainMenuStrip = menu;
 
@@ -1084,7 +1084,7 @@ public partial class MainForm : Form
                 await imap.NoOpAsync();
                 var unseenResult = await inbox.SearchAsync(SearchQuery.NotSeen);
                 var nextResult = inbox.UidNext;
-                var next = (uint)(nextResult.HasValue ? nextResult.Value.Id : 0);
+                var next = nextResult.HasValue ? nextResult.Value.Id : 0;
                 // The newest message's uid, plus one, is the least UIDNEXT can be.
                 if (inbox.Count > 0)
                 {
@@ -1100,8 +1100,8 @@ public partial class MainForm : Form
             // STATUS on a folder that isn't open gives UIDNEXT and the unread count in one round
             // trip without selecting the folder.
             await inbox.StatusAsync(StatusItems.UidNext | StatusItems.Unread);
-            var opened = inbox.UidNext;
-            return ((uint)(opened.HasValue ? opened.Value.Id : 0), inbox.Unread);
+            var uidNext = inbox.UidNext;
+            return (uidNext.HasValue ? uidNext.Value.Id : 0, inbox.Unread);
         });
 
         var key = conn.Account.Id;
