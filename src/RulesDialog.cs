@@ -32,8 +32,8 @@ public class RulesDialog : FieldDialog
 		_folderName = code => folders.FirstOrDefault(f => f.code == code).name ?? code;
 
 		AddField("&Mail rules (space bar turns a rule on or off; rules run from top to bottom):", _list, width: 560);
-		var buttons = AddRow(new Button { Text = "&New..." });
-		buttons.Click += delegate { Edit(null); };
+		var add = AddRow(new Button { Text = "&New..." });
+		add.Click += delegate { Edit(null); };
 		var modify = AddRow(new Button { Text = "M&odify..." });
 		modify.Click += delegate { if (_list.SelectedIndex >= 0) Edit(_rules[_list.SelectedIndex]); };
 		var copy = AddRow(new Button { Text = "&Copy" });
@@ -165,8 +165,8 @@ public class RuleEditor : FieldDialog
 		_codes = folders.Select(f => f.code).Prepend("").ToList(); // "" = don't move/copy
 
 		AddField("Rule &name:", _name, width: 480);
-		var regionBox = new GroupBox { Text = "Apply this rule" };
-		((Control)AddField("", regionBox)).Visible = false; // spacing only
+		var conditionsBox = new GroupBox { Text = "Apply this rule" };
+		AddField("", conditionsBox).Visible = false; // spacing only
 		_all.Text = "&For all messages (rules conditions are ignored)";
 		AddRow(_all);
 		_from = new TextBox();
@@ -213,8 +213,7 @@ public class RuleEditor : FieldDialog
 		AddRow(_stop);
 		_move = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
 		_copy = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-		var names = new[] { "(don't move)" }.Concat(folders.Select(f => f.name)).ToArray();
-		_move.Items.AddRange(names);
+		_move.Items.AddRange(new[] { "(don't move)" }.Concat(folders.Select(f => f.name)).ToArray());
 		_copy.Items.AddRange(new[] { "(don't copy)" }.Concat(folders.Select(f => f.name)).ToArray());
 		AddField("Move it to:", _move);
 		AddField("Copy it to:", _copy);
@@ -255,9 +254,9 @@ public class RuleEditor : FieldDialog
 		{
 			if (e.KeyCode != Keys.Enter) return;
 			e.SuppressKeyPress = true;
-			((Button)Ok).PerformClick();
+			Ok.PerformClick();
 		};
-		((Button)Ok).Click += delegate
+		Ok.Click += delegate
 		{
 			Rule.Name = _name.Text.Trim().Length > 0 ? _name.Text.Trim() : "Mail Rule";
 			Rule.AllMessages = _all.Checked;
