@@ -50,9 +50,9 @@ public class MessageListView : ListView
             ? (Focused ? SystemColors.HighlightText : SystemColors.ControlText)
             : ForeColor;
 
-        using (var trackBrush = new SolidBrush(bg))
+        using (var bgBrush = new SolidBrush(bg))
         {
-            e.Graphics.FillRectangle(trackBrush, e.Bounds);
+            e.Graphics.FillRectangle(bgBrush, e.Bounds);
         }
 
         // A string Tag overrides the cell's Text for display.
@@ -76,8 +76,7 @@ public class MessageListView : ListView
         // later cell's background doesn't paint over it.
         if (e.Item.Focused && Focused)
         {
-            var ir = e.Item.Bounds;
-            ControlPaint.DrawFocusRectangle(e.Graphics, new System.Drawing.Rectangle(ir.X, ir.Y, ir.Width, ir.Height));
+            ControlPaint.DrawFocusRectangle(e.Graphics, e.Item.Bounds);
         }
     }
 }
