@@ -88,11 +88,10 @@ public static class RuleDoctor
             // match-any.
             if (broad.Count > 0 && (r.MatchAny || broad.Count == parts.Count)) why = string.Join("; ", broad);
             if (why == null) continue;
-            var rule = r;
             // The key holds the rule's description, so an edited rule gives a different key.
             problems.Add(new Problem("rule|" + r.Describe(folderName),
                 $"The rule \"{r.Name}\" {does}, because {why}. Fix: turn this rule off (it's kept, so you can correct it in Tools, Message Rules).",
-                () => { rule.Enabled = false; return Task.CompletedTask; }));
+                () => { r.Enabled = false; return Task.CompletedTask; }));
         }
         foreach (var raw in s.BlockedSenders.ToList())
         {
@@ -113,10 +112,9 @@ public static class RuleDoctor
             if (why == null) continue;
             // Removal matches this exact text, so every copy of it goes, but entries that differ
             // in case or spacing stay.
-            string original = raw;
             problems.Add(new Problem("blocked|" + raw,
                 $"\"{raw}\" in the Blocked Senders list sends mail to Deleted Items, and {why}. Fix: take it off the list.",
-                () => { s.BlockedSenders.RemoveAll(b => b == original); return Task.CompletedTask; }));
+                () => { s.BlockedSenders.RemoveAll(b => b == raw); return Task.CompletedTask; }));
         }
         return problems;
     }
