@@ -123,7 +123,7 @@ public partial class MainForm
                     if (ids.Count == 0) return new List<UniqueId>();
                     var sums = (await src.FetchAsync(ids,
                         MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate | MessageSummaryItems.Size)).ToList();
-                    var source = await RuleDoctor.SourceMessageAsync(src, sums, conn.Account, _settings);
+                    var source = await RuleDoctor.WholeMessagesAsync(src, sums, conn.Account, _settings);
                     var hits = new List<UniqueId>();
                     foreach (var s in sums)
                     {

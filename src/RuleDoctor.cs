@@ -120,7 +120,7 @@ public static class RuleDoctor
     }
 
     /// <summary>The whole messages, by UID, of those the envelope alone can't judge against some rule that's on.</summary>
-    public static async Task<Dictionary<UniqueId, MimeKit.MimeMessage>> SourceMessageAsync(IMailFolder folder, IEnumerable<IMessageSummary> sums, Account account, Settings s)
+    public static async Task<Dictionary<UniqueId, MimeKit.MimeMessage>> WholeMessagesAsync(IMailFolder folder, IEnumerable<IMessageSummary> sums, Account account, Settings s)
     {
         var whole = new Dictionary<UniqueId, MimeKit.MimeMessage>();
         foreach (var m in sums.Where(m => s.Rules.Any(r => r.Enabled && r.MatchesEnvelope(m.Envelope, m.Size, account.Id) == null)))
