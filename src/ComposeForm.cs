@@ -233,17 +233,16 @@ public class ComposeForm : Form
             if (kind == "forwardattach")
             {
                 _body.Text = Signature(true);
-                var msg = original;
                 // Each build wraps the original in a new MessagePart, so the whole message travels
                 // as one attachment.
-                AddAttachment(MessageText.AttachmentName(new MessagePart { Message = msg }, 0), () => new MessagePart { Message = msg });
+                AddAttachment(MessageText.AttachmentName(new MessagePart { Message = original }, 0), () => new MessagePart { Message = original });
             }
             else
             {
                 _body.Text = Signature(true) + MessageText.ForwardHeader(original);
                 var n = 0;
                 foreach (var part in MessageText.AttachmentsOf(original))
-                    { var part2 = part; AddAttachment(MessageText.AttachmentName(part, n++), () => part2); }
+                    AddAttachment(MessageText.AttachmentName(part, n++), () => part);
             }
         }
         else
@@ -283,7 +282,7 @@ public class ComposeForm : Form
             : (int)m.XPriority >= 4 ? 2 : 1;
         var n = 0;
         foreach (var part in MessageText.AttachmentsOf(m))
-            { var part2 = part; AddAttachment(MessageText.AttachmentName(part, n++), () => part2); }
+            AddAttachment(MessageText.AttachmentName(part, n++), () => part);
         ShowRows();
         // As in Prepare, loading the draft is not an edit.
         _changed = false;
