@@ -101,7 +101,7 @@ public class AccountDialog : FieldDialog
 
         _incomingType.Items.AddRange(["IMAP (mail stays on the server, folders shared with your phone)", "POP3 (mail is downloaded to Local Folders)"]);
         // Index 1 is POP3; OnTypeChanged and the saved Pop3 flag rely on this order.
-        AddField("My incoming mail server is a:", _incomingType, 420).SelectedIndex = Account.Pop3 == true ? 1 : 0;
+        AddField("My incoming mail server is a:", _incomingType, 420).SelectedIndex = Account.Pop3 ? 1 : 0;
         AddField("&Incoming mail (IMAP or POP3) server:", _imapHost).Text = Account.ImapHost;
         AddField("Incoming server p&ort:", _imapPort, 100).Value = Account.ImapPort;
         AddRow(_imapSsl).Checked = Account.ImapSsl;
