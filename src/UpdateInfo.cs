@@ -127,10 +127,10 @@ public static class Updater {
         var portable = Settings.Portable;
         if (portable && !CanUpdatePortable(info))
             throw new InvalidDataException("There's no portable download for this version yet. Get it from https://nordatia.net/talkmail/");
-        var path0 = portable ? info.PortableUrl : info.Url;
+        var url = portable ? info.PortableUrl : info.Url;
         var expected = portable ? info.PortableSha256 : info.Sha256;
         // The file name is the last part of the URL's path.
-        var name = Path.GetFileName(new Uri(path0).LocalPath);
+        var name = Path.GetFileName(new Uri(url).LocalPath);
         // A download the world can recognize: "TalkMail-Setup-6.3.exe" or
         // "TalkMail-Portable-6.3.zip", whatever the website calls it.
         if (portable) {
@@ -141,7 +141,7 @@ public static class Updater {
         var path = Path.Combine(DownloadDir, name);
         // Reads the headers first so the body can be streamed to disk with progress instead of
         // held in memory.
-        using var resp = await Http.GetAsync(path0, HttpCompletionOption.ResponseHeadersRead, ct);
+        using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
         resp.EnsureSuccessStatusCode();
         // With no Content-Length the manifest's size is used; if that is 0 too, no progress is
         // reported.
