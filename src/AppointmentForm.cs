@@ -50,9 +50,9 @@ public class AppointmentForm : FieldDialog
         // off for display. A blank end date means it ends on the start day.
         var shownEnd = a.AllDay ? a.End.AddDays(-1) : a.End;
         Add(t!, "&End time:", _endDate = Box(shownEnd.Date == a.Start.Date ? "" : shownEnd.ToString("dddd, MMMM d, yyyy")), _endTime = Box(a.AllDay ? "" : a.End.ToString("h:mm tt")));
-        Add(t!, "Re&minder:", _reminder = Drop(Calendar.ReminderChoices.Select(c => c.Item2).ToArray()));
+        Add(t!, "Re&minder:", _reminder = Drop(Calendar.ReminderChoices.Select(c => c.Text).ToArray()));
         // An unknown minutes value falls back to the first choice.
-        _reminder.SelectedIndex = Math.Max(0, Calendar.ReminderChoices.ToList().FindIndex(c => c.Item1 == a.ReminderMinutes));
+        _reminder.SelectedIndex = Math.Max(0, Calendar.ReminderChoices.ToList().FindIndex(c => c.Minutes == a.ReminderMinutes));
         Add(t!, "N&otes:", _notes = Multi(a.Notes));
 
         var rec = Tab("&Recurrence");
@@ -136,7 +136,7 @@ public class AppointmentForm : FieldDialog
         // appointment until every check passes. If the dialog is cancelled or a check fails, the
         // original is left untouched.
         var a = _existing != null ? JsonSerializer.Deserialize<Appointment>(JsonSerializer.Serialize(_existing))! : new Appointment();
-        a.ReminderMinutes = Calendar.ReminderChoices[Math.Max(0, _reminder.SelectedIndex)].Item1;
+        a.ReminderMinutes = Calendar.ReminderChoices[Math.Max(0, _reminder.SelectedIndex)].Minutes;
         // A read-only item still accepts a reminder change, because the reminder drop-down is
         // never made read-only.
         if (_readOnly) { Result = a; return true; }
