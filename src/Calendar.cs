@@ -612,15 +612,15 @@ public static class Calendar
 				}
 				return $"Meeting answer: {who} {StatusWord(who.Status)} \"{name}\"." + (mine is not null ? " Your calendar is updated." : "");
 			case "CANCEL":
-				var mine2 = Find(a.Uid);
-				return $"This meeting was canceled: {name}, {When(a, a.Start, a.End)}." + (mine2 is null ? " It isn't on your calendar." : " To take it off your calendar, choose Message, Meeting Request, Remove from Calendar.");
+				var onCalendar = Find(a.Uid);
+				return $"This meeting was canceled: {name}, {When(a, a.Start, a.End)}." + (onCalendar is null ? " It isn't on your calendar." : " To take it off your calendar, choose Message, Meeting Request, Remove from Calendar.");
 			case "REQUEST":
 			case "PUBLISH":
 			case "ADD":
-				var existing2 = Find(a.Uid);
+				var stored = Find(a.Uid);
 				var t = new StringBuilder();
 				// "Updated" needs both a stored copy and a sequence above zero.
-				t.AppendLine(existing2 is not null && a.Sequence > 0 ? "Updated meeting request." : "Meeting request.");
+				t.AppendLine(stored is not null && a.Sequence > 0 ? "Updated meeting request." : "Meeting request.");
 				t.AppendLine("What: " + name);
 				t.AppendLine("When: " + When(a, a.Start, a.End));
 				if (a.Location.Length > 0) t.AppendLine("Where: " + a.Location);
@@ -630,7 +630,7 @@ public static class Calendar
 				// conflicts.
 				var clash = Between(a.Start, a.End).Where(o => o.Item.Uid != a.Uid && !o.Item.AllDay).ToList();
 				if (clash.Count > 0) t.AppendLine("Conflicts with: " + string.Join("; ", clash.Select(o => $"{o.Item.Title}, {o.Start:h:mm tt}")));
-				t.AppendLine(existing2?.MyResponse is { Length: > 0 } r ? "Your answer: " + StatusWord(r) + "." : "You haven't answered yet.");
+				t.AppendLine(stored?.MyResponse is { Length: > 0 } r ? "Your answer: " + StatusWord(r) + "." : "You haven't answered yet.");
 				t.Append("To answer: Message menu, Meeting Request, then Accept, Tentative or Decline. Or Ctrl+Shift+Y accept, Ctrl+Shift+T tentative, Ctrl+Shift+D decline.");
 				return t.ToString();
 		}
