@@ -368,10 +368,10 @@ public class CalendarForm : Form
         if (SelectedOccurrence is not { Item: var original } o) { NewAppointment(false); return; }
         // A copy taken before editing serves as the baseline for the save.
         string before = System.Text.Json.JsonSerializer.Serialize(original);
-        Appointment value = System.Text.Json.JsonSerializer.Deserialize<Appointment>(before)!;
+        Appointment copy = System.Text.Json.JsonSerializer.Deserialize<Appointment>(before)!;
         using var form = new AppointmentForm(_main, _settings, original, original.IsMeeting, o.Start.Date);
         if (form.ShowDialog(this) != DialogResult.OK || form.Result == null) return;
-        _main.SaveAppointmentAsync(form.Result, before: value, owner: this);
+        _main.SaveAppointmentAsync(form.Result, before: copy, owner: this);
     }
 
     private void DeleteSelected()
