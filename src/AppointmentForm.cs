@@ -148,8 +148,8 @@ public class AppointmentForm : FieldDialog
         DateTime? until = null;
         // Until is only read for repeating items. A blank Until means no end date.
         if (_repeat.SelectedIndex > 0 && _until.Text.Trim().Length > 0)
-            if (Calendar.ParseDate(_until.Text) is not { } ts) { Fail(_until, $"TalkMail doesn't understand the date \"{_until.Text}\"."); return false; }
-            else until = ts;
+            if (Calendar.ParseDate(_until.Text) is not { } date) { Fail(_until, $"TalkMail doesn't understand the date \"{_until.Text}\"."); return false; }
+            else until = date;
 
         // Work this out before the copy is changed, because it compares the typed values with the
         // original.
