@@ -38,27 +38,27 @@ public class AppointmentForm : FieldDialog
         var t = Tab("Appointme&nt");
         if (_meeting)
         {
-            Add(t!, "&From:", _account = Drop(_accounts.Select(x => x.Email).ToArray()));
+            Add(t, "&From:", _account = Drop(_accounts.Select(x => x.Email).ToArray()));
             // With no matching account, FindIndex gives -1 and nothing is selected.
             _account.SelectedIndex = _accounts.FindIndex(x => x.Id == (a.AccountId.Length > 0 ? a.AccountId : main.DefaultAccount()?.Id));
-            Add(t!, "&To:", _to = Box(string.Join("; ", a.Attendees.Select(x => x.Name.Length > 0 ? x.Name + " <" + x.Email + ">" : x.Email))));
+            Add(t, "&To:", _to = Box(string.Join("; ", a.Attendees.Select(x => x.Name.Length > 0 ? x.Name + " <" + x.Email + ">" : x.Email))));
         }
-        Add(t!, "&Subject:", _title = Box(a.Title));
-        Add(t!, "&Location:", _location = Box(a.Location));
-        Add(t!, "Start &time:", _startDate = Box(a.Start.ToString("dddd, MMMM d, yyyy")), _startTime = Box(a.AllDay ? "" : a.Start.ToString("h:mm tt")), _allDay = Check("A&ll day event", a.AllDay));
+        Add(t, "&Subject:", _title = Box(a.Title));
+        Add(t, "&Location:", _location = Box(a.Location));
+        Add(t, "Start &time:", _startDate = Box(a.Start.ToString("dddd, MMMM d, yyyy")), _startTime = Box(a.AllDay ? "" : a.Start.ToString("h:mm tt")), _allDay = Check("A&ll day event", a.AllDay));
         // All-day End is exclusive and falls at midnight after the last day, so one day is taken
         // off for display. A blank end date means it ends on the start day.
         var shownEnd = a.AllDay ? a.End.AddDays(-1) : a.End;
-        Add(t!, "&End time:", _endDate = Box(shownEnd.Date == a.Start.Date ? "" : shownEnd.ToString("dddd, MMMM d, yyyy")), _endTime = Box(a.AllDay ? "" : a.End.ToString("h:mm tt")));
-        Add(t!, "Re&minder:", _reminder = Drop(Calendar.ReminderChoices.Select(c => c.Text).ToArray()));
+        Add(t, "&End time:", _endDate = Box(shownEnd.Date == a.Start.Date ? "" : shownEnd.ToString("dddd, MMMM d, yyyy")), _endTime = Box(a.AllDay ? "" : a.End.ToString("h:mm tt")));
+        Add(t, "Re&minder:", _reminder = Drop(Calendar.ReminderChoices.Select(c => c.Text).ToArray()));
         // An unknown minutes value falls back to the first choice.
         _reminder.SelectedIndex = Math.Max(0, Calendar.ReminderChoices.ToList().FindIndex(c => c.Minutes == a.ReminderMinutes));
-        Add(t!, "N&otes:", _notes = Multi(a.Notes));
+        Add(t, "N&otes:", _notes = Multi(a.Notes));
 
         var rec = Tab("&Recurrence");
-        Add(rec!, "&Repeat:", _repeat = Drop(Repeats.Select(c => c.Item2).ToArray()));
+        Add(rec, "&Repeat:", _repeat = Drop(Repeats.Select(c => c.Item2).ToArray()));
         _repeat.SelectedIndex = Math.Max(0, Array.FindIndex(Repeats, c => c.Item1 == a.Repeat));
-        Add(rec!, "&Until:", _until = Box(a.RepeatUntil?.ToString("dddd, MMMM d, yyyy") ?? ""));
+        Add(rec, "&Until:", _until = Box(a.RepeatUntil?.ToString("dddd, MMMM d, yyyy") ?? ""));
 
         // The reminder drop-down is left out on purpose, so it stays editable on read-only items.
         foreach (var box in new[] { _title, _location, _startDate, _startTime, _endDate, _endTime, _until, _notes }) box.ReadOnly = _readOnly;
