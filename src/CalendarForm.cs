@@ -325,7 +325,7 @@ public class CalendarForm : Form
     {
         var text = InputDialog.Ask(this, "Go to Date", "&Date (for example: tomorrow, friday, 11/20, Nov 20 2026):", _day.ToString("d"));
         if (text == null) return;
-        if (Calendar.ParseDate(text, null) is DateTime date)
+        if (Calendar.ParseDate(text) is DateTime date)
         {
             GoTo(date);
             return;
