@@ -56,8 +56,8 @@ public class AppointmentForm : FieldDialog
         Add(t, "N&otes:", _notes = Multi(a.Notes));
 
         var rec = Tab("&Recurrence");
-        Add(rec, "&Repeat:", _repeat = Drop(Repeats.Select(c => c.Item2).ToArray()));
-        _repeat.SelectedIndex = Math.Max(0, Array.FindIndex(Repeats, c => c.Item1 == a.Repeat));
+        Add(rec, "&Repeat:", _repeat = Drop(Repeats.Select(c => c.Text).ToArray()));
+        _repeat.SelectedIndex = Math.Max(0, Array.FindIndex(Repeats, c => c.Kind == a.Repeat));
         Add(rec, "&Until:", _until = Box(a.RepeatUntil?.ToString("dddd, MMMM d, yyyy") ?? ""));
 
         // The reminder drop-down is left out on purpose, so it stays editable on read-only items.
@@ -159,7 +159,7 @@ public class AppointmentForm : FieldDialog
         a.AllDay = _allDay.Checked;
         a.Start = start;
         a.End = end;
-        a.Repeat = Repeats[Math.Max(0, _repeat.SelectedIndex)].Item1;
+        a.Repeat = Repeats[Math.Max(0, _repeat.SelectedIndex)].Kind;
         // Interval and count belong to the old repeat kind, so they reset whenever the kind
         // changes or the item is new.
         if (_existing == null || _existing.Repeat != a.Repeat) { a.Interval = 1; a.RepeatCount = 0; }
@@ -216,7 +216,7 @@ public class AppointmentForm : FieldDialog
         return people.GroupBy(p => p.Email.ToLowerInvariant()).Select(g => g.First()).ToList();
     }
 
-    private static readonly (Repeat, string)[] Repeats = [(Repeat.None, "Does not repeat"), (Repeat.Daily, "Every day"), (Repeat.Weekdays, "Every weekday (Monday to Friday)"), (Repeat.Weekly, "Every week"), (Repeat.Monthly, "Every month"), (Repeat.Yearly, "Every year")];
+    private static readonly (Repeat Kind, string Text)[] Repeats = [(Repeat.None, "Does not repeat"), (Repeat.Daily, "Every day"), (Repeat.Weekdays, "Every weekday (Monday to Friday)"), (Repeat.Weekly, "Every week"), (Repeat.Monthly, "Every month"), (Repeat.Yearly, "Every year")];
 }
 
 /// <summary>The reminder window: a list of every reminder that has come due, with keyboard
