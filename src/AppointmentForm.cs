@@ -227,7 +227,7 @@ public class ReminderForm : Form
     private readonly ListBox _list = new() { Dock = DockStyle.Fill, IntegralHeight = false, AccessibleName = "Reminders" };
     private readonly ComboBox _snooze = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 200, AccessibleName = "Snooze for" };
     private readonly List<Occurrence> _items = [];
-    private static readonly (string, int)[] SnoozeChoices = [("5 minutes", 5), ("10 minutes", 10), ("15 minutes", 15), ("30 minutes", 30), ("1 hour", 60), ("2 hours", 120), ("1 day", 1440)];
+    private static readonly (string Text, int Minutes)[] SnoozeChoices = [("5 minutes", 5), ("10 minutes", 10), ("15 minutes", 15), ("30 minutes", 30), ("1 hour", 60), ("2 hours", 120), ("1 day", 1440)];
 
     public ReminderForm(MainForm main)
     {
@@ -240,7 +240,7 @@ public class ReminderForm : Form
         ShowInTaskbar = true;
         KeyPreview = true;
         Font = SystemFonts.MessageBoxFont ?? Font;
-        foreach (var s in SnoozeChoices) _snooze.Items.Add(s.Item1);
+        foreach (var s in SnoozeChoices) _snooze.Items.Add(s.Text);
         _snooze.SelectedIndex = 0;
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, Padding = new Padding(6) };
         Button B(string text, Action a) { var b = new Button { Text = text, AutoSize = true }; b.Click += (_, _) => a(); buttons.Controls.Add(b); return b; }
@@ -350,10 +350,10 @@ public class ReminderForm : Form
     private void Snooze()
     {
         if (Selected is not { } o) return;
-        var m = SnoozeChoices[Math.Max(0, _snooze.SelectedIndex)];
-        Calendar.Snooze(o, TimeSpan.FromMinutes(m.Item2));
+        var choice = SnoozeChoices[Math.Max(0, _snooze.SelectedIndex)];
+        Calendar.Snooze(o, TimeSpan.FromMinutes(choice.Minutes));
         Done(o);
-        ScreenReader.Speak(this, $"Snoozed for {m.Item1}.", true);
+        ScreenReader.Speak(this, $"Snoozed for {choice.Text}.", true);
     }
 
     private void OpenSelected()
