@@ -30,13 +30,12 @@ public class Settings
             // A non-empty TALKMAIL_DATA wins, then a portable copy, then roaming AppData. An empty
             // variable counts as unset. This is worked out again on every read, while Portable is
             // fixed when Settings is first used.
-            string env = Environment.GetEnvironmentVariable("TALKMAIL_DATA") is { Length: > 0 } p
+            return Environment.GetEnvironmentVariable("TALKMAIL_DATA") is { Length: > 0 } p
                 ? p
                 : Portable
                     ? Path.Combine(AppContext.BaseDirectory, "TalkMail Data")
                     // Roaming, hence AppData\Roaming.
                     : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalkMail");
-            return env;
         }
     }
 
