@@ -134,8 +134,7 @@ public static class OnScreen
             int x = work.Right - clientSize.Width - 16;
             int y = work.Bottom - clientSize.Height - 16;
 
-            // SWP_NOACTIVATE | SWP_SHOWWINDOW
-            SetWindowPos(Handle, HWND_TOPMOST, x, y, clientSize.Width, clientSize.Height, 0x0010 | 0x0040);
+            SetWindowPos(Handle, HWND_TOPMOST, x, y, clientSize.Width, clientSize.Height, SWP_NOACTIVATE | SWP_SHOWWINDOW);
             ShowWindow(Handle, SW_SHOWNOACTIVATE);
 
             Invalidate();
