@@ -38,7 +38,7 @@ public static class Sounds
             // The default value of the app key is the name Windows shows for the program in its
             // sound settings.
             root.SetValue("", "TalkMail");
-            var media = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Media");
+            var media = MediaFolder;
             foreach (var (_, key, label, sound) in Events)
             {
                 // EventLabels holds the name the Sounds control panel shows for each event.
@@ -241,7 +241,7 @@ public static class Sounds
         // always last.
         var list = sets.Select(s => (s.Key, s.Value.OrderBy(x => x.Item1, StringComparer.CurrentCultureIgnoreCase).ToList())).ToList();
         // then Windows's own sounds
-        var media = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Media");
+        var media = MediaFolder;
         try
         {
             if (Directory.Exists(media))
