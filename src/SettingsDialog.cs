@@ -190,7 +190,6 @@ public class SettingsDialog : Form
     private sealed record SoundItem(string Name, string Path) { public override string ToString() => Name; }
     private const string WindowsSetting = "The Windows sound (from Windows Sound settings)";
     private const string NoSound = "No sound";
-    private const string ThisComputersSounds = "This computer's Windows sounds";
 
     public SettingsDialog(Settings settings, List<MailConnection> connections)
     {
@@ -458,9 +457,9 @@ public class SettingsDialog : Form
         _talkSet.SelectedIndex = _talkSet.Items.Count == 0 ? -1
             : Math.Max(0, _talkSet.Items.IndexOf(settings.SoundStyle == SoundStyle.TalkMail && settings.SoundSet.Length > 0 ? settings.SoundSet : "TalkMail Classic"));
         // The stored value "" stands for this computer's own sounds, so it selects
-        // ThisComputersSounds.
+        // Sounds.ThisPc.
         _winVersion.SelectedIndex = _winVersion.Items.Count == 0 ? -1
-            : Math.Max(0, _winVersion.Items.IndexOf(settings.SoundStyle == SoundStyle.Windows && settings.SoundSet.Length > 0 ? settings.SoundSet : ThisComputersSounds));
+            : Math.Max(0, _winVersion.Items.IndexOf(settings.SoundStyle == SoundStyle.Windows && settings.SoundSet.Length > 0 ? settings.SoundSet : Sounds.ThisPc));
         ShowSoundChoices();
         _checkUpdates.Checked = settings.CheckForUpdates;
         _autoUpdate.Checked = settings.InstallUpdatesAutomatically;
@@ -515,7 +514,7 @@ public class SettingsDialog : Form
     private static void PreviewSet(SoundStyle style, string set)
     {
         // The label for this computer's sounds is passed on as "".
-        string? file = Sounds.FileFor(SoundEvent.NewMail, style, set == ThisComputersSounds ? "" : set);
+        string? file = Sounds.FileFor(SoundEvent.NewMail, style, set == Sounds.ThisPc ? "" : set);
         if (file != null) Sounds.PlayFile(file);
     }
 
@@ -613,7 +612,7 @@ public class SettingsDialog : Form
             _settings.SoundSet = _settings.SoundStyle switch
             {
                 SoundStyle.TalkMail => _talkSet.Text,
-                SoundStyle.Windows => _winVersion.Text == ThisComputersSounds ? "" : _winVersion.Text,
+                SoundStyle.Windows => _winVersion.Text == Sounds.ThisPc ? "" : _winVersion.Text,
                 _ => "",
             };
             _settings.CheckForUpdates = _checkUpdates.Checked;
