@@ -116,7 +116,7 @@ public class SettingsDialog : Form
         foreach (var set in _available) row.Set.Items.Add(set.Set);
         // Maps a stored sound path to a Set item. "" is the Windows sound at item 0, "none" is No
         // sound at item 1, and anything else is searched for among the sets.
-        int index = chosen.Length == 0 ? 0 : chosen == "none" ? 1 : -1;
+        int index = chosen.Length == 0 ? 0 : chosen == Sounds.None ? 1 : -1;
         if (index < 0)
         {
             // The sound may live in a subfolder: select its set.
@@ -172,7 +172,7 @@ public class SettingsDialog : Form
     private static string ChosenPath(SoundRow row) => row.Set.SelectedIndex switch
     {
         -1 or 0 => "",
-        1 => "none",
+        1 => Sounds.None,
         _ => (row.Sound.SelectedItem as SoundItem)?.Path ?? "",
     };
 
@@ -180,7 +180,7 @@ public class SettingsDialog : Form
     {
         string path = ChosenPath(row);
         // "none" plays nothing, and "" plays Windows' sound for this event.
-        if (path == "none") return;
+        if (path == Sounds.None) return;
         if (path.Length == 0) Sounds.PlayWindowsSound(row.Event);
         else Sounds.PlayFile(path);
     }
