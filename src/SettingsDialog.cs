@@ -428,8 +428,7 @@ public class SettingsDialog : Form
         _markSeconds.Value = Math.Clamp(settings.MarkReadSeconds, 0, 60);
         _previewWhole.Checked = settings.PreviewWholeMessage;
         _previewKind.Items.AddRange(new object[] { "Plain text (read with the arrow keys)", "Web page (read in your screen reader's browse mode, like Outlook Express)" });
-        // Only an explicit false selects plain text. Every other value shows the web page view.
-        _previewKind.SelectedIndex = settings.PreviewAsWebPage != false ? 1 : 0;
+        _previewKind.SelectedIndex = settings.PreviewAsWebPage ? 1 : 0;
         _pictures.Checked = settings.ShowInternetPictures;
         _sayColumnNames.Checked = settings.SayColumnNames;
         _sendMailLinks.Checked = settings.SendMailLinks;
