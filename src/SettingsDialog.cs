@@ -284,8 +284,8 @@ public class SettingsDialog : Form
         openSoundsFolder.AccessibleDescription = "Put sound files here, or in folders inside it, and they show up in the sound lists.";
         openSoundsFolder.Click += (_, _) => Sounds.OpenFolder();
         _soundStyle.Items.AddRange(["TalkMail sounds", "Windows sounds only", "My own sounds (each sound as chosen below, or in Windows Sound settings)"]);
-        _talkSet.Items.AddRange(Sounds.TalkMailSets().Cast<object>().ToArray());
-        _winVersion.Items.AddRange(Sounds.WindowsVersions().Cast<object>().ToArray());
+        _talkSet.Items.AddRange(Sounds.TalkMailSets().ToArray());
+        _winVersion.Items.AddRange(Sounds.WindowsVersions().ToArray());
         _talkSetRow = Labelled("TalkMail sound se&t:", _talkSet);
         _winVersionRow = Labelled("Windows &version:", _winVersion);
         _talkSet.AccessibleDescription = "Arrow through the sets to hear each one's new mail sound.";
