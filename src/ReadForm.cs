@@ -232,14 +232,14 @@ public class ReadForm : Form
                 // Outside the text box, Enter falls through to normal handling, such as pressing a
                 // focused toolbar button.
                 if (!_text.Focused) break;
-                string lines = _text.Text;
-                int pos = Math.Min(_text.SelectionStart, lines.Length);
+                string text = _text.Text;
+                int pos = Math.Min(_text.SelectionStart, text.Length);
                 // At position 0 there's no character before the caret to search back from.
-                int start = pos == 0 ? 0 : lines.LastIndexOf('\n', pos - 1) + 1;
-                int end = lines.IndexOf('\r', pos);
+                int start = pos == 0 ? 0 : text.LastIndexOf('\n', pos - 1) + 1;
+                int end = text.IndexOf('\r', pos);
                 // The last line has no trailing '\r'.
-                if (end < 0) end = lines.Length;
-                string? link = MessageText.LinkAt(lines[start..end], pos - start);
+                if (end < 0) end = text.Length;
+                string? link = MessageText.LinkAt(text[start..end], pos - start);
                 if (link != null) _main.OpenLink(link);
                 else ScreenReader.Speak(this, "There's no web link on this line.", interrupt: true);
                 return true;
