@@ -132,7 +132,7 @@ public partial class MainForm : Form
     /// collide with a path.</summary>
     private sealed class LocalRootTag { }
 
-    private void OnMarkReadTimer(object a, EventArgs b)
+    private void OnMarkReadTimer(object sender, EventArgs e)
     {
         _markReadTimer.Stop();
         // Marks only if the message shown when the timer started is still the selected row. Moving
@@ -161,7 +161,7 @@ public partial class MainForm : Form
         return null;
     }
 
-    private async void OnCheckForUpdates(object a, EventArgs b)
+    private async void OnCheckForUpdates(object sender, EventArgs e)
     {
         if (_settings.CheckForUpdates)
         {
@@ -169,7 +169,7 @@ public partial class MainForm : Form
         }
     }
 
-    private void OnOfferPendingUpdate(object a, EventArgs b)
+    private void OnOfferPendingUpdate(object sender, EventArgs e)
     {
         OfferPendingUpdate();
     }
