@@ -28,7 +28,7 @@ namespace TalkMail
             {
                 // SaveDraftAsync writes this header only on drafts saved locally. Without it, or
                 // when no account has that Id, the default sending account stays.
-                var accountId = original?.Headers["X-TalkMail-Account"];
+                var accountId = original?.Headers[LocalStore.AccountHeader];
                 if (accountId != null)
                 {
                     var match = _connections.FirstOrDefault(c => c.Account.Id == accountId);
@@ -134,7 +134,7 @@ namespace TalkMail
             // records the account so Compose can reopen the draft with it.
             if (conn.Account.Pop3 || _settings.WorkOffline)
             {
-                message.Headers["X-TalkMail-Account"] = conn.Account.Id;
+                message.Headers[LocalStore.AccountHeader] = conn.Account.Id;
                 var file = LocalStore.Save("Drafts", message, MessageFlags.Seen | MessageFlags.Draft);
                 LocalFolderChanged("Drafts");
                 return new DraftSource(null, null, null, "Drafts", file);

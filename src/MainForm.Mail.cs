@@ -30,7 +30,7 @@ public partial class MainForm {
                 if ( _scheduled.TryGetValue( item.File, out (DateTime At, bool) until ) && until.At > DateTime.Now ) { continue; }
                 MimeMessage message;
                 try { message = LocalStore.Load( "Outbox", item.File ); } catch ( Exception ex ) { Log.Error( ex ); continue; }
-                string id = message.Headers[ "X-TalkMail-Account" ];
+                string id = message.Headers[ LocalStore.AccountHeader ];
                 // If the header is missing or names an account that no longer exists, the default
                 // sending account is used. With no account at all, the message stays queued.
                 MailConnection? conn = _connections.FirstOrDefault( c => c.Account.Id == id ) ?? DefaultSendingAccount();
@@ -62,7 +62,7 @@ public partial class MainForm {
     /// <summary>Put a finished message in the Outbox, to be sent later.</summary>
     internal void PutInOutbox( MailConnection conn, MimeMessage message ) {
         // SendOutboxAsync reads this back to choose the account.
-        message.Headers[ "X-TalkMail-Account" ] = conn.Account.Id;
+        message.Headers[ LocalStore.AccountHeader ] = conn.Account.Id;
         LocalStore.Save( "Outbox", message, MessageFlags.Seen );
         OutboxChanged();
     }

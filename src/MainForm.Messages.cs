@@ -304,7 +304,7 @@ public partial class MainForm : Form
 
     private static void RemoveTalkMailHeaders(MimeMessage m)
     {
-        m.Headers.Remove("X-TalkMail-Account");
+        m.Headers.Remove(LocalStore.AccountHeader);
         m.Headers.Remove(SendAtHeader);
         m.Headers.Remove(UndoHeader);
     }
@@ -328,7 +328,7 @@ public partial class MainForm : Form
     /// it's the message Undo Send can bring back until then.</summary>
     internal void QueueSend(MailConnection conn, MimeMessage message, DateTime when, bool undo)
     {
-        message.Headers["X-TalkMail-Account"] = conn.Account.Id;
+        message.Headers[LocalStore.AccountHeader] = conn.Account.Id;
         // Stored as UTC in round-trip form, so SendAtOf reads back the same moment whatever the
         // time zone.
         message.Headers[SendAtHeader] = when.ToUniversalTime().ToString("o");
@@ -368,7 +368,7 @@ public partial class MainForm : Form
                 MimeMessage m;
                 try { m = LocalStore.Load("Outbox", file); }
                 catch (Exception ex) { Log.Error(ex, "SendDueAsync"); continue; }
-                var id = m.Headers["X-TalkMail-Account"];
+                var id = m.Headers[LocalStore.AccountHeader];
                 var conn = _connections.FirstOrDefault(c => c.Account.Id == id) ?? DefaultSendingAccount();
                 if (conn == null) continue;      // its account is gone: leave it in the outbox
                 var subject = string.IsNullOrWhiteSpace(m.Subject) ? "(no subject)" : m.Subject;
@@ -393,7 +393,7 @@ public partial class MainForm : Form
                         // The account header was stripped before sending, so it is written back
                         // with the account actually tried. The send-time and undo headers are not
                         // restored, so on the next start this message is no longer scheduled.
-                        m.Headers["X-TalkMail-Account"] = conn.Account.Id;
+                        m.Headers[LocalStore.AccountHeader] = conn.Account.Id;
                         m.WriteTo(Path.Combine(LocalStore.DirOf("Outbox"), file));
                     }
                     catch (Exception writeError) { Log.Error(writeError, "SendDueAsync"); }
